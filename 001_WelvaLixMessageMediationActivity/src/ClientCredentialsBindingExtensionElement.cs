@@ -1,0 +1,82 @@
+using System;
+using System.Configuration;
+using System.ServiceModel.Channels;
+using System.ServiceModel.Configuration;
+using System.ServiceModel.Description;
+
+namespace WelvaLix.MessageMediationActivityLibrary {
+  /// <summary>
+  /// Configuration element that lets a custom binding carry a user name and password for
+  /// ClientCredentialsBindingElement.
+  /// </summary>
+  public class ClientCredentialsBindingExtensionElement : BindingElementExtensionElement {
+    public override Type BindingElementType {
+      get { return typeof(ClientCredentialsBindingExtensionElement); }
+    }
+
+    protected override BindingElement CreateBindingElement() {
+      var be = new ClientCredentialsBindingElement();
+      this.ApplyConfiguration(be);
+      return be;
+    }
+
+    /// <summary>
+    /// The cast requires the target to be a ClientCredentialsBindingElement. The password is copied
+    /// as stored and is decrypted only when the channel factory is built.
+    /// </summary>
+    public override void ApplyConfiguration(BindingElement bindingElement) {
+      base.ApplyConfiguration(bindingElement);
+
+      var configCollection = (ClientCredentialsBindingElement)bindingElement;
+      configCollection.UserName = this.UserName;
+      configCollection.Password = this.Password;
+    }
+
+    /// <summary>
+    /// Copies both credentials from another element of this same type.
+    /// </summary>
+    public override void CopyFrom(ServiceModelExtensionElement from) {
+      base.CopyFrom(from);
+      var configElement = (ClientCredentialsBindingExtensionElement)from;
+      this.UserName = configElement.UserName;
+      this.Password = configElement.Password;
+    }
+
+    /// <summary>
+    /// Reads the configuration back from an existing binding element, the reverse of
+    /// ApplyConfiguration.
+    /// </summary>
+    protected override void InitializeFrom(BindingElement bindingElement) {
+      base.InitializeFrom(bindingElement);
+
+      var configCollection = (ClientCredentialsBindingElement) bindingElement;
+      this.UserName = configCollection.UserName;
+      this.Password = configCollection.Password;
+    }
+
+    /// <summary>
+    /// The accessors below read and write through the keys "username" and "password". These key
+    /// strings must match the ones used there.
+    /// </summary>
+    protected override ConfigurationPropertyCollection Properties {
+      get {
+        ConfigurationPropertyCollection configProperties = base.Properties;
+        configProperties.Add(new ConfigurationProperty("username", typeof(string), null, null, null, ConfigurationPropertyOptions.None));
+        configProperties.Add(new ConfigurationProperty("password", typeof(string), null, null, null, ConfigurationPropertyOptions.None));
+        return configProperties;
+      }
+    }
+
+    [ConfigurationProperty("UserName")]
+    public string UserName {
+      get { return (string)base["username"]; }
+      set { base["username"] = value; }
+    }
+
+    [ConfigurationProperty("password")]
+    public string Password {
+      get { return (string)base["password"]; }
+      set { base["password"] = value; }
+    }
+  }
+}

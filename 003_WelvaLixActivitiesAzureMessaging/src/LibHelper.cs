@@ -1,0 +1,107 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Xml;
+
+namespace WelvaLix.Activities.Azure.Messaging
+{
+	/// <summary>A collection of static helpers</summary>
+	public class LibHelper
+	{
+		/// <summary>Deserialize an XML string into the T type that a subclass of <see cref="ConfigurationSection"/></summary>
+		public static T DeserializeSection<T>(string config) where T : class
+		{
+			// T needs a public parameterless constructor, because Activator creates the section
+			// before anything is read.
+			var section = Activator.CreateInstance<T>();
+			// Leading line breaks and spaces are trimmed so the reader starts right at the root
+			// element. The bytes are ASCII, so any non-ASCII character becomes '?'.
+			var xmlData = new ASCIIEncoding().GetBytes(config.TrimStart('\r', '\n', ' '));
+			var settings = new XmlReaderSettings { ConformanceLevel = ConformanceLevel.Fragment };
+			using (var xmlStream = new MemoryStream(xmlData))
+			using (var xmlReader = XmlReader.Create(xmlStream, settings))
+			{
+				try
+				{
+					// ConfigurationSection.DeserializeSection is protected, so it is reached by
+					// reflection on the base type; the parsing errors come back wrapped in a
+					// TargetInvocationException.
+					var m = typeof(ConfigurationSection).GetMethod("DeserializeSection", BindingFlags.NonPublic | BindingFlags.Instance);
+					m.Invoke(section, new object[] { xmlReader });
+				}
+				catch (Exception e)
+				{
+					// The inner message is unwrapped from the reflection wrapper so the real parse
+					// error is what gets reported.
+					throw new Exception(string.Format("DeserializeSection<{0}> failed, {1}", section.ToString(), e.InnerException == null ? e.Message : e.InnerException.Message));
+				}
+			}
+			return section;
+		}
+
+		/// <summary>Get a <see cref="Type"/> referred by name</summary>
+		/// <param name="typeName">Format: 'T' or 'T1&lt;T2, T3>' where T, T1, T2, T3 designate full type string</param>
+		public static Type GetFullType(string typeName)
+		{
+			Type res = null;
+			var ts = new List<Type>();
+			// For example, "System.Collections.Generic.Dictionary<System.String, System.Int32>"
+			// splits into the base name and "System.String, System.Int32".
+			var tns = typeName.TrimEnd('>').Split(new[] { '<' }, 2);
+			if (tns.Length == 1) res = GetType(typeName, true);
+			else if (tns.Length == 2)
+			{
+				// Arguments are split on every comma, so nested generic arguments or
+				// assembly-qualified arguments are split wrongly here.
+				var typeArgs = tns[1].Trim().Split(',');
+				// The CLR name of a generic definition carries a backtick and its arity, for
+				// example Dictionary`2 for two type arguments.
+				var baseTyp = GetType(tns[0].Trim() + ("`" + typeArgs.Length.ToString()), true);
+				if (baseTyp.IsGenericType)
+				{
+					foreach (var t in typeArgs)
+						ts.Add(GetType(t.Trim(), true));
+
+					res = baseTyp.MakeGenericType(ts.ToArray());
+				}
+			}
+			// This is null when the base type resolved but is not generic.
+			return res;
+		}
+
+		/// <summary>Get a <see cref="Type"/> referred by name</summary>
+		/// <param name="typeName">Represent to either type name without assembly info or with it.</param>
+		/// <param name="throwOnError">Defines whether to throw an exception when the type is not found.</param>
+		/// <remarks>
+		/// When the type cannot be resolved directly, the assemblies loaded in the current AppDomain are searched for it.
+		/// </remarks>
+		/// <returns>Type defined in type name if it can be found</returns>
+		public static Type GetType(string typeName, bool throwOnError)
+		{
+			// find without assembly info
+			Type res = Type.GetType(typeName, false, true);
+			if (res == null)
+			{
+				// find within known assemblies
+				foreach (var a in AppDomain.CurrentDomain.GetAssemblies())
+				{
+					// GetTypes can throw ReflectionTypeLoadException for an assembly whose
+					// dependencies fail to load, and that ends the whole search. This match is
+					// exact and case-sensitive, unlike the Type.GetType call above.
+					res = a.GetTypes().FirstOrDefault(t => t.FullName == typeName);
+					if (res != null) break;
+				}
+
+				if (throwOnError && res == null)
+				{
+					throw new Exception(string.Format("Missing assembly reference for type = '{0}'", typeName));
+				}
+			}
+			return res;
+		}
+	}
+}

@@ -1,0 +1,154 @@
+namespace WelvaLix.Activities.Azure.Messaging
+{
+    using System;
+    using System.Activities;
+    using System.Collections.ObjectModel;
+    using System.ComponentModel;
+    using System.ServiceModel;
+    using System.ServiceModel.Channels;
+    using System.ServiceModel.Description;
+    using Microsoft.ServiceBus;
+    using Microsoft.ServiceBus.Messaging;
+    using WelvaLix.Activities.Azure.Messaging;
+
+    public enum EntityType
+    {
+        Topic,
+        Queue
+    }
+
+    /// <summary>
+    /// Sends one WCF Message to a Service Bus queue or topic without blocking the workflow thread.
+    /// </summary>
+    public sealed class Sender : AsyncCodeActivity
+    {
+        [RequiredArgument()]
+        [Category("ServiceBus")]
+        public InArgument<string> ConfigurationName { get; set; }
+
+
+        [DefaultValue(null)]
+        [RequiredArgument()]
+        [Category("ServiceBus")]
+        public InArgument<string> Namespace { get; set; }
+
+        [RequiredArgument()]
+        [DefaultValue(null)]
+        [Category("TopicOrQueue")]
+        public InArgument<string> EntityName { get; set; }
+
+        [Category("Message")]
+        [RequiredArgument()]
+        [DefaultValue(null)]        
+        public InArgument<Message> Message { get; set; }
+
+        /// <summary>
+        /// Binds every argument by hand as required In arguments; SetArgumentsCollection replaces
+        /// the reflected set, so an argument left out here is never visible at runtime.
+        /// </summary>
+        protected override void CacheMetadata(CodeActivityMetadata metadata)
+        {
+            Collection<RuntimeArgument> runtimeArguments;
+            RuntimeArgument arg;
+            
+                runtimeArguments = new Collection<RuntimeArgument>();
+                
+                arg = new RuntimeArgument("ConfigurationName", typeof(string), ArgumentDirection.In, true);
+                metadata.Bind(this.ConfigurationName, arg);
+                runtimeArguments.Add(arg);
+
+                arg = new RuntimeArgument("Namespace", typeof(string), ArgumentDirection.In, true);
+                metadata.Bind(this.Namespace, arg);
+                runtimeArguments.Add(arg);
+
+                arg = new RuntimeArgument("EntityName", typeof(string), ArgumentDirection.In, true);
+                metadata.Bind(this.EntityName, arg);
+                runtimeArguments.Add(arg);
+
+                arg = new RuntimeArgument("Message", typeof(System.ServiceModel.Channels.Message), ArgumentDirection.In, true);
+                metadata.Bind(this.Message, arg);
+                runtimeArguments.Add(arg);
+
+                metadata.SetArgumentsCollection(runtimeArguments);
+        }
+
+        protected override IAsyncResult BeginExecute(AsyncCodeActivityContext context, AsyncCallback callback, object state)
+        {
+            ChannelFactory<IOutputChannel> channelFactory = null;
+            IOutputChannel channel = null;
+
+            string configurationName = this.ConfigurationName.Get(context);
+            string entityName = this.EntityName.Get(context);
+                       
+            // Issuer name and secret come from the named configuration entry, not from workflow
+            // arguments.
+            ShareSecretString ss = new ShareSecretString(configurationName);
+
+            var tokenProvider = TokenProvider.CreateSharedSecretTokenProvider(ss.IssuerName, ss.IssuerSecret);
+            // nameSpaceUri is built but never passed to the endpoint; only the entity address
+            // below is used.
+            var nameSpaceUri = ServiceBusEnvironment.CreateServiceUri("sb",Namespace.Get(context), string.Empty);
+            var fullEntityAddress = ServiceBusEnvironment.CreateServiceUri("sb", Namespace.Get(context), EntityName.Get(context)).AbsoluteUri.Trim('/');
+            var myEndpointAddress = new EndpointAddress(fullEntityAddress);
+            var netMessagingBinding = new NetMessagingBinding();
+            var serviceEndpoint = new ServiceEndpoint(ContractDescription.GetContract(typeof(IOutputChannel)), netMessagingBinding, myEndpointAddress);
+            serviceEndpoint.Behaviors.Add(new TransportClientEndpointBehavior { TokenProvider = tokenProvider });
+            
+            try
+            {
+                channelFactory = new ChannelFactory<IOutputChannel>(serviceEndpoint);
+                channel = channelFactory.CreateChannel();
+                // EndExecute reads the channel back from UserState, so it must be stored before
+                // the send starts.
+                context.UserState = channel;
+               
+                return channel.BeginSend(Message.Get(context),callback,state);
+            }
+            catch (CommunicationException ce)
+            {
+                // On failure the factory is aborted rather than closed so no network wait happens
+                // while rethrowing.
+                if (channelFactory != null)
+                {
+                    if (channelFactory.State != CommunicationState.Closed)
+                        channelFactory.Abort();
+                    channelFactory = null;
+                }
+                throw ce;
+            }
+            catch (Exception ex)
+            {
+                if (channelFactory != null)
+                {
+                    if (channelFactory.State != CommunicationState.Closed)
+                        channelFactory.Abort();
+                    channelFactory = null;
+                }
+                throw ex;
+            }
+        }
+
+        protected override void EndExecute(AsyncCodeActivityContext context, IAsyncResult result)
+        {
+            // The channel is closed after the send completes; the factory created in BeginExecute
+            // is not closed here.
+            var channel = (IOutputChannel)context.UserState;
+            var client = (IClientChannel)channel;
+            try
+            {
+                channel.EndSend(result);
+                client.Close();
+            }
+            catch (CommunicationException)
+            {
+                if (client.State != CommunicationState.Closed)
+                    client.Abort();
+            }
+            catch (Exception)
+            {
+                if (client.State != CommunicationState.Closed)
+                    client.Abort();
+            }
+        }
+    }
+}
