@@ -10,6 +10,7 @@ using Activity = System.Activities.Activity;
 using Argument = System.Activities.Argument;
 using Enum = System.Enum;
 using RuntimeArgument = System.Activities.RuntimeArgument;
+using WelvaLix.Activities.Azure.Messaging;
 
 namespace WelvaLix.MessageMediationActivityLibrary
 {

@@ -13,6 +13,7 @@ using System.Windows.Markup;
 using System.ServiceModel.Configuration;
 using System.Xml;
 using Microsoft.CSharp.RuntimeBinder;
+using WelvaLix.Activities.Azure.Messaging;
 
 
 namespace WelvaLix.MessageMediationActivityLibrary

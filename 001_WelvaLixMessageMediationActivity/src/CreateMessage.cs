@@ -11,6 +11,7 @@ using System.IO;
 using System.Text;
 using System.Xml.XPath;
 using System;
+using WelvaLix.Activities.Azure.Messaging;
 
 namespace WelvaLix.MessageMediationActivityLibrary
 {

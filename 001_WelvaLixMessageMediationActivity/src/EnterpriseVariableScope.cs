@@ -4,6 +4,7 @@ using System.Activities.Validation;
 using System.Collections.ObjectModel;
 using System.Windows.Markup;
 using System.ComponentModel;
+using WelvaLix.Activities.Azure.Messaging;
 
 namespace WelvaLix.MessageMediationActivityLibrary {
   /// <summary>

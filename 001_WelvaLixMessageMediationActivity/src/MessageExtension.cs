@@ -15,9 +15,17 @@ namespace WelvaLix.MessageMediationActivityLibrary
         /// </summary>
         /// <param name="message"></param>
         /// <returns></returns>
+        private static XmlReader GetBodySubtree(this Message message)
+        {
+            var reader = message.GetReaderAtBodyContents();
+            // Mono can hand the body reader back before its first node.
+            reader.MoveToContent();
+            return reader.ReadSubtree();
+        }
+
         public static XElement ToXmlBody(this Message message)
         {
-            return XElement.Load(message.GetReaderAtBodyContents().ReadSubtree());
+            return XElement.Load(message.GetBodySubtree());
         }
 
         /// <summary>
@@ -120,7 +128,7 @@ namespace WelvaLix.MessageMediationActivityLibrary
 				// Make new message with new MessageVersion... but copy the body
 				var newMessage = Message.CreateMessage(newVersion,
 												message.Headers.Action,
-												copy.GetReaderAtBodyContents().ReadSubtree());
+												copy.GetBodySubtree());
 
 				// Copy the addressing headers, then the remaining non-addressing headers
 

@@ -5,6 +5,7 @@ using System;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Dispatcher;
 using System.Diagnostics;
+using WelvaLix.MessageMediationActivityLibrary;
 
 namespace WelvaLix.Activities.Azure.Messaging
 {

@@ -2,6 +2,7 @@ using System.ServiceModel.Dispatcher;
 using System.ServiceModel.Channels;
 using Microsoft.ServiceBus.Messaging;
 using System.Diagnostics;
+using WelvaLix.MessageMediationActivityLibrary;
 
 namespace WelvaLix.Activities.Azure.Messaging
 {

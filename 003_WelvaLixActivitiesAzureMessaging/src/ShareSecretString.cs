@@ -1,4 +1,5 @@
 using System;
+using WelvaLix.MessageMediationActivityLibrary;
 
 namespace WelvaLix.Activities.Azure.Messaging
 {

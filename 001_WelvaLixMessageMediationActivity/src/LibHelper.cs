@@ -4,14 +4,32 @@ using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.ServiceModel.Channels;
 using System.Text;
 using System.Xml;
+using WelvaLix.MessageMediationActivityLibrary;
 
 namespace WelvaLix.Activities.Azure.Messaging
 {
 	/// <summary>A collection of static helpers</summary>
 	public class LibHelper
 	{
+		/// <summary>The <see cref="System.ServiceModel.Channels.MessageVersion"/> that an option names</summary>
+		public static MessageVersion MessageVersion(MessageVersionOption option)
+		{
+			switch (option)
+			{
+				case MessageVersionOption.None: return System.ServiceModel.Channels.MessageVersion.None;
+				case MessageVersionOption.Soap11: return System.ServiceModel.Channels.MessageVersion.Soap11;
+				case MessageVersionOption.Soap12: return System.ServiceModel.Channels.MessageVersion.Soap12;
+				case MessageVersionOption.Soap11WSAddressing10: return System.ServiceModel.Channels.MessageVersion.Soap11WSAddressing10;
+				case MessageVersionOption.Soap12WSAddressing10: return System.ServiceModel.Channels.MessageVersion.Soap12WSAddressing10;
+				case MessageVersionOption.Soap11WSAddressingAugust2004: return System.ServiceModel.Channels.MessageVersion.Soap11WSAddressingAugust2004;
+				case MessageVersionOption.Soap12WSAddressingAugust2004: return System.ServiceModel.Channels.MessageVersion.Soap12WSAddressingAugust2004;
+				default: return System.ServiceModel.Channels.MessageVersion.Default;
+			}
+		}
+
 		/// <summary>Deserialize an XML string into the T type that a subclass of <see cref="ConfigurationSection"/></summary>
 		public static T DeserializeSection<T>(string config) where T : class
 		{
