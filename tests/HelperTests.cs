@@ -190,6 +190,9 @@ namespace WelvaLix.Tests
 		private readonly string address;
 		private readonly List<string> seen = new List<string>();
 
+		public string Address { get { return address; } }
+		public List<string> Seen { get { return seen; } }
+
 		public HttpHelperTests()
 		{
 			address = "http://127.0.0.1:" + FreePort() + "/";

@@ -2,6 +2,7 @@
 // types that the project derives from, with the framework's signatures.
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 
 namespace System.Activities
 {
@@ -15,7 +16,13 @@ namespace System.Activities
 	{
 		internal Metadata Cached;
 
-		protected Activity() { }
+		protected Activity()
+		{
+			var type = GetType();
+			DisplayName = type.IsGenericType
+				? type.Name.Substring(0, type.Name.IndexOf('`')) + "<" + string.Join(",", type.GetGenericArguments().Select(t => t.Name)) + ">"
+				: type.Name;
+		}
 
 		public string DisplayName { get; set; }
 
@@ -43,7 +50,7 @@ namespace System.Activities
 				new NativeActivityContext(instance, executor).ScheduleActivity(children[0]);
 		}
 
-		internal string Name { get { return DisplayName ?? GetType().Name; } }
+		internal string Name { get { return DisplayName; } }
 
 		public override string ToString() { return Id + ": " + Name; }
 	}
