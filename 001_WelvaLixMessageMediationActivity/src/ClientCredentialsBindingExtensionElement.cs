@@ -11,7 +11,7 @@ namespace WelvaLix.MessageMediationActivityLibrary {
   /// </summary>
   public class ClientCredentialsBindingExtensionElement : BindingElementExtensionElement {
     public override Type BindingElementType {
-      get { return typeof(ClientCredentialsBindingExtensionElement); }
+      get { return typeof(ClientCredentialsBindingElement); }
     }
 
     protected override BindingElement CreateBindingElement() {
