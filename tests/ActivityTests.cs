@@ -27,7 +27,6 @@ namespace WelvaLix.Tests
 		public int Age { get; set; }
 	}
 
-	[Collection("Console")]
 	public class ActivityTests
 	{
 		private const string Stylesheet = @"<xsl:stylesheet version='1.0' xmlns:xsl='http://www.w3.org/1999/XSL/Transform'>

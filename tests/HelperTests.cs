@@ -12,9 +12,24 @@ using System.Threading.Tasks;
 using System.Xml.Linq;
 using WelvaLix.MessageMediationActivityLibrary;
 using Xunit;
+using Xunit.Abstractions;
+
+// The tests share Mono's configuration system and local ports, so they run one at a time, and by
+// class name: Mono's metadata exchange client (SimulatorTests) empties the system.serviceModel
+// configuration that SendTests reads.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("WelvaLix.Tests.CollectionsByName", "WelvaLix.Tests")]
 
 namespace WelvaLix.Tests
 {
+	public class CollectionsByName : ITestCollectionOrderer
+	{
+		public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> testCollections)
+		{
+			return testCollections.OrderBy(c => c.DisplayName, StringComparer.Ordinal);
+		}
+	}
+
 	public class XElementHelperTests
 	{
 		private static readonly XElement Doc = XElement.Parse(

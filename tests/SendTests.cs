@@ -61,6 +61,7 @@ namespace WelvaLix.Tests
 
 	public class SendTests
 	{
+
 		[Fact]
 		public void BindingScopeSetsTheBindingAndSendsHeaders()
 		{
@@ -130,9 +131,9 @@ namespace WelvaLix.Tests
 			// The configured password is replaced by one protected on this machine, as DPAPI secrets are.
 			var secret = Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes("pa55"), null, DataProtectionScope.LocalMachine));
 			Assert.Equal("pa55", Cryptor.Decrypt(secret, true));
+			var section = (System.ServiceModel.Configuration.BindingsSection)ConfigurationManager.GetSection("system.serviceModel/bindings");
 			foreach (var name in new[] { "credentials", "windowsCredentials" })
 			{
-				var section = (System.ServiceModel.Configuration.BindingsSection)ConfigurationManager.GetSection("system.serviceModel/bindings");
 				var binding = new CustomBinding();
 				section.CustomBinding.Bindings[name].ApplyConfiguration(binding);
 				var element = binding.Elements.Find<ClientCredentialsBindingElement>();
