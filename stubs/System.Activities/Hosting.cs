@@ -55,7 +55,7 @@ namespace System.Activities
 		{
 			var executor = new ActivityExecutor(workflow, Extensions.Create());
 			var outputs = executor.Run(inputs);
-			if (executor.Fault != null) throw executor.Fault;
+			if (executor.Fault != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(executor.Fault).Throw();
 			return outputs;
 		}
 
