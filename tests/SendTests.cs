@@ -32,10 +32,11 @@ namespace WelvaLix.Tests
 		public readonly Uri Address = new Uri("http://127.0.0.1:" + HttpHelperTests.FreePort() + "/recorder");
 		private readonly ServiceHost host;
 
-		public RecordingService()
+		public RecordingService(IEndpointBehavior behavior = null)
 		{
 			host = new ServiceHost(this, Address);
-			host.AddServiceEndpoint(typeof(IRecorder), new BasicHttpBinding(), "");
+			var endpoint = host.AddServiceEndpoint(typeof(IRecorder), new BasicHttpBinding(), "");
+			if (behavior != null) endpoint.Behaviors.Add(behavior);
 			host.Open();
 		}
 

@@ -74,7 +74,7 @@ namespace WelvaLix.Activities.Azure.Messaging
 
         protected override IAsyncResult BeginExecute(AsyncCodeActivityContext context, AsyncCallback callback, object state)
         {
-            ChannelFactory<IOutputChannel> channelFactory = null;
+            IChannelFactory<IOutputChannel> channelFactory = null;
             IOutputChannel channel = null;
 
             string configurationName = this.ConfigurationName.Get(context);
@@ -91,13 +91,16 @@ namespace WelvaLix.Activities.Azure.Messaging
             var fullEntityAddress = ServiceBusEnvironment.CreateServiceUri("sb", Namespace.Get(context), EntityName.Get(context)).AbsoluteUri.Trim('/');
             var myEndpointAddress = new EndpointAddress(fullEntityAddress);
             var netMessagingBinding = new NetMessagingBinding();
-            var serviceEndpoint = new ServiceEndpoint(ContractDescription.GetContract(typeof(IOutputChannel)), netMessagingBinding, myEndpointAddress);
-            serviceEndpoint.Behaviors.Add(new TransportClientEndpointBehavior { TokenProvider = tokenProvider });
+            // The output channel is built from the binding itself: Mono's ChannelFactory<T> takes
+            // service contracts only, not the IOutputChannel shape.
+            var bindingParameters = new BindingParameterCollection { new TransportClientEndpointBehavior { TokenProvider = tokenProvider } };
             
             try
             {
-                channelFactory = new ChannelFactory<IOutputChannel>(serviceEndpoint);
-                channel = channelFactory.CreateChannel();
+                channelFactory = netMessagingBinding.BuildChannelFactory<IOutputChannel>(bindingParameters);
+                channelFactory.Open();
+                channel = channelFactory.CreateChannel(myEndpointAddress);
+                channel.Open();
                 // EndExecute reads the channel back from UserState, so it must be stored before
                 // the send starts.
                 context.UserState = channel;
@@ -133,7 +136,7 @@ namespace WelvaLix.Activities.Azure.Messaging
             // The channel is closed after the send completes; the factory created in BeginExecute
             // is not closed here.
             var channel = (IOutputChannel)context.UserState;
-            var client = (IClientChannel)channel;
+            var client = channel;
             try
             {
                 channel.EndSend(result);
