@@ -14,19 +14,19 @@ using WelvaLix.MessageMediationActivityLibrary;
 using Xunit;
 using Xunit.Abstractions;
 
-// The tests share Mono's configuration system and local ports, so they run one at a time, and by
-// class name: Mono's metadata exchange client (SimulatorTests) empties the system.serviceModel
-// configuration that SendTests reads.
+// The tests share Mono's configuration system and local ports, so they run one at a time, and
+// SimulatorTests last: Mono's metadata exchange client swaps the program's configuration for the
+// web's, which the other tests read.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
-[assembly: TestCollectionOrderer("WelvaLix.Tests.CollectionsByName", "WelvaLix.Tests")]
+[assembly: TestCollectionOrderer("WelvaLix.Tests.SimulatorTestsLast", "WelvaLix.Tests")]
 
 namespace WelvaLix.Tests
 {
-	public class CollectionsByName : ITestCollectionOrderer
+	public class SimulatorTestsLast : ITestCollectionOrderer
 	{
 		public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> testCollections)
 		{
-			return testCollections.OrderBy(c => c.DisplayName, StringComparer.Ordinal);
+			return testCollections.OrderBy(c => c.DisplayName.EndsWith(".SimulatorTests")).ThenBy(c => c.DisplayName, StringComparer.Ordinal);
 		}
 	}
 

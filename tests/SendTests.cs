@@ -37,7 +37,16 @@ namespace WelvaLix.Tests
 			host = new ServiceHost(this, Address);
 			var endpoint = host.AddServiceEndpoint(typeof(IRecorder), new BasicHttpBinding(), "");
 			if (behavior != null) endpoint.Behaviors.Add(behavior);
-			host.Open();
+			OnOwnThread(host.Open);
+		}
+
+		/// <summary>Mono's ServiceHost leaves a transaction scope on the thread that opens and closes it,
+		/// which Transaction.Current (Log) then refuses; a thread of its own keeps the tests' threads clean.</summary>
+		private static void OnOwnThread(Action action)
+		{
+			var thread = new System.Threading.Thread(() => action());
+			thread.Start();
+			thread.Join();
 		}
 
 		public Message ProcessMessage(Message message)
@@ -48,7 +57,7 @@ namespace WelvaLix.Tests
 			return Message.CreateMessage(message.Version, "urn:reply");
 		}
 
-		public void Dispose() { host.Close(); }
+		public void Dispose() { OnOwnThread(host.Close); }
 
 		public Send CreateSend(string body)
 		{

@@ -247,10 +247,10 @@ namespace WelvaLix.WorkflowChannel
         {
             String query = String.Empty;
 
-            using (var context = new OperationContextScope((OperationContext)null))
+            using (var context = OperationContext.Current == null ? null : new OperationContextScope((OperationContext)null))
             {
                 var bindingFlags = BindingFlags.NonPublic | BindingFlags.Instance;
-                var originalScope = context.GetType().GetField("originalScope", bindingFlags).GetValue(context);
+                var originalScope = context?.GetType().GetField("originalScope", bindingFlags)?.GetValue(context);
                 if (originalScope != null)
                 {
                     var originalContext = originalScope.GetType().GetField("originalContext", bindingFlags).GetValue(originalScope) as OperationContext;

@@ -4,6 +4,11 @@ using System.Threading;
 
 namespace System.Activities.Hosting
 {
+	public abstract class WorkflowInstance
+	{
+		public abstract Guid Id { get; }
+	}
+
 	public class WorkflowInstanceExtensionManager
 	{
 		internal readonly List<object> Items = new List<object>();
@@ -68,7 +73,7 @@ namespace System.Activities
 		public static TResult Invoke<TResult>(Activity<TResult> workflow, IDictionary<string, object> inputs, TimeSpan timeout) { return Invoke(workflow, inputs); }
 	}
 
-	public enum UnhandledExceptionAction { Terminate, Cancel, Abort }
+	public enum UnhandledExceptionAction { Abort, Cancel, Terminate }
 
 	public class WorkflowApplicationEventArgs : EventArgs
 	{
@@ -108,7 +113,7 @@ namespace System.Activities
 	}
 
 	/// <summary>Runs a workflow on a thread of the pool and reports its end through the handlers.</summary>
-	public sealed class WorkflowApplication
+	public sealed class WorkflowApplication : WorkflowInstance
 	{
 		private readonly Activity workflow;
 		private readonly IDictionary<string, object> inputs;
@@ -124,7 +129,7 @@ namespace System.Activities
 			Extensions = new WorkflowInstanceExtensionManager();
 		}
 
-		public Guid Id { get { return id; } }
+		public override Guid Id { get { return id; } }
 		public WorkflowInstanceExtensionManager Extensions { get; private set; }
 		public Action<WorkflowApplicationCompletedEventArgs> Completed { get; set; }
 		public Action<WorkflowApplicationIdleEventArgs> Idle { get; set; }

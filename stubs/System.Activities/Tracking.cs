@@ -59,9 +59,55 @@ namespace System.Activities.Tracking
 
 	public abstract class TrackingQuery
 	{
-		protected TrackingQuery() { }
+		protected TrackingQuery() { QueryAnnotations = new Dictionary<string, string>(); }
+
+		public IDictionary<string, string> QueryAnnotations { get; private set; }
 
 		internal virtual bool Selects(TrackingRecord record) { return false; }
+	}
+
+	/// <summary>Selects the records of a workflow instance's states. The runtime stand-in emits none.</summary>
+	public sealed class WorkflowInstanceQuery : TrackingQuery
+	{
+		public WorkflowInstanceQuery() { States = new Collection<string>(); }
+
+		public Collection<string> States { get; private set; }
+	}
+
+	/// <summary>Selects the records of activities' states. The runtime stand-in emits none.</summary>
+	public sealed class ActivityStateQuery : TrackingQuery
+	{
+		public ActivityStateQuery()
+		{
+			States = new Collection<string>();
+			Arguments = new Collection<string>();
+			Variables = new Collection<string>();
+		}
+
+		public string ActivityName { get; set; }
+		public Collection<string> States { get; private set; }
+		public Collection<string> Arguments { get; private set; }
+		public Collection<string> Variables { get; private set; }
+	}
+
+	/// <summary>Selects the records of cancellation requests. The runtime stand-in emits none.</summary>
+	public sealed class CancelRequestedQuery : TrackingQuery
+	{
+		public string ActivityName { get; set; }
+		public string ChildActivityName { get; set; }
+	}
+
+	/// <summary>Selects the records of faults handed to fault handlers. The runtime stand-in emits none.</summary>
+	public sealed class FaultPropagationQuery : TrackingQuery
+	{
+		public string FaultHandlerActivityName { get; set; }
+		public string FaultSourceActivityName { get; set; }
+	}
+
+	/// <summary>Selects the records of resumed bookmarks. The runtime stand-in emits none.</summary>
+	public sealed class BookmarkResumptionQuery : TrackingQuery
+	{
+		public string Name { get; set; }
 	}
 
 	public sealed class CustomTrackingQuery : TrackingQuery

@@ -1,0 +1,146 @@
+using System;
+using System.CodeDom.Compiler;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Reflection;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
+using System.Xml.Linq;
+using Microsoft.WindowsAzure.Storage;
+using Microsoft.WindowsAzure.Storage.Blob;
+using WelvaLix.MessageMediationActivityLibrary;
+using WelvaLix.WorkflowChannel;
+using Xunit;
+
+namespace WelvaLix.Tests
+{
+	/// <summary>Azurite's blob service on 127.0.0.1:10000, started here unless it runs already.</summary>
+	public class AzuriteFixture : IDisposable
+	{
+		private readonly Process azurite;
+
+		public AzuriteFixture()
+		{
+			if (Listening()) return;
+			var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "azurite-" + Guid.NewGuid().ToString("N"))).FullName;
+			azurite = Process.Start(new ProcessStartInfo("azurite-blob", "--blobHost 127.0.0.1 --blobPort 10000 --silent --skipApiVersionCheck --loose --location " + folder) { UseShellExecute = false });
+			for (var i = 0; i < 100 && !Listening(); i++) System.Threading.Thread.Sleep(100);
+		}
+
+		private static bool Listening()
+		{
+			try { using (new TcpClient("127.0.0.1", 10000)) return true; }
+			catch (SocketException) { return false; }
+		}
+
+		public void Dispose()
+		{
+			if (azurite != null && !azurite.HasExited) azurite.Kill();
+		}
+	}
+
+	public class WorkflowChannelTests : IClassFixture<AzuriteFixture>
+	{
+		private static readonly CloudBlobClient Blobs = CloudStorageAccount.DevelopmentStorageAccount.CreateCloudBlobClient();
+		private static readonly string Echo = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "Echo.xaml"));
+
+		private static CloudBlockBlob Upload(string container, string name, string text, string contentType = "application/xml", params string[] metadata)
+		{
+			var reference = Blobs.GetContainerReference(container);
+			reference.CreateIfNotExists();
+			var blob = reference.GetBlockBlobReference(name);
+			blob.Properties.ContentType = contentType;
+			for (var i = 0; i < metadata.Length; i += 2) blob.Metadata[metadata[i]] = metadata[i + 1];
+			blob.UploadText(text);
+			return blob;
+		}
+
+		private static Message Send(string address, string body = "ping")
+		{
+			var factory = new ChannelFactory<IRecorder>("workflow", new EndpointAddress(address));
+			try { return factory.CreateChannel().ProcessMessage(Message.CreateMessage(MessageVersion.Default, "urn:ping", new XElement("ping", body).CreateReader())); }
+			finally { factory.Abort(); }
+		}
+
+		private static XElement Reply(string address) { return Send(address).ToXmlBody(); }
+
+		[Fact]
+		public void TransportRunsTheNamedWorkflowAndAnswersWithItsOutMessage()
+		{
+			Upload("activities", "Echo", Echo, "application/xml", "owner", "ann");
+			var reply = Reply("wf://repository/activities?xaml=Echo");
+			Assert.Equal("ping", reply.Value);
+			Assert.Equal("ann", (string)reply.Attribute("owner"));
+
+			Upload("activities", "Throws", Echo.Replace("_inMessage.ToXmlBody().Value", "CStr(1 \\ (_metadata.Count - _metadata.Count))"));
+			Assert.Contains("divide", Assert.Throws<FaultException>(() => Send("wf://repository/activities?xaml=Throws")).Message, StringComparison.OrdinalIgnoreCase);
+			Assert.Contains("GetResource name=Missing", Assert.ThrowsAny<Exception>(() => Send("wf://repository/activities?xaml=Missing")).Message);
+			Assert.Contains("uri.query is empty", Assert.ThrowsAny<Exception>(() => Send("wf://repository/activities")).Message);
+			Assert.Contains("Authority 'elsewhere'", Assert.ThrowsAny<Exception>(() => Send("wf://elsewhere/activities?xaml=Echo")).Message);
+		}
+
+		[Fact]
+		public void PointerBlobsTakeTheirMetadataFromWhereTheySay()
+		{
+			Upload("library", "Echo", Echo, "application/xml", "owner", "target");
+			Upload("library", "Settings", "settings", "text/xml", "owner", "settings");
+			Upload("activities", "Pointer", "~/library/Echo", "text/plain", "owner", "pointer");
+			Upload("activities", "Remote", "~/library/Echo", "text/plain", "owner", "pointer", "_metadataLocation", "remote");
+			Upload("activities", "Elsewhere", "~/library/Echo", "text/plain", "owner", "pointer", "_metadataLocation", "~/library/Settings");
+			Assert.Equal("pointer", (string)Reply("wf://repository/activities?xaml=Pointer").Attribute("owner"));
+			Assert.Equal("target", (string)Reply("wf://repository/activities?xaml=Remote").Attribute("owner"));
+			Assert.Equal("settings", (string)Reply("wf://repository/activities?xaml=Elsewhere").Attribute("owner"));
+			Assert.Equal("ping", Reply("wf://repository/?repository=library&xaml=Echo").Value);
+		}
+
+		[Fact]
+		public void WorkflowsThatRequireCredentialsRefuseRequestsWithoutThem()
+		{
+			Upload("activities", "Guarded", Echo, "application/xml", "_username", "ann", "_password", "secret");
+			Assert.Contains("Unknown Username or Incorrect Password", Assert.ThrowsAny<Exception>(() => Send("wf://repository/activities?xaml=Guarded")).Message);
+			Upload("activities", "Open", Echo, "application/xml", "_username", "*", "_password", "*");
+			Assert.Equal("ping", Reply("wf://repository/activities?xaml=Open").Value);
+		}
+
+		[Fact]
+		public void TrackingProfilesAreFoundByName()
+		{
+			foreach (var name in new[] { "Troubleshooting", "E2E", "Health", "Health2", "Health3", "ErrorsOnly", "Off" })
+				Assert.Equal(name, TrackingProfiles.GetProfile(name, "Echo").Name);
+			Assert.Equal(6, TrackingProfiles.GetProfile("Troubleshooting", "Echo").Queries.Count);
+			var unknown = TrackingProfiles.GetProfile("health", "Echo");
+			Assert.Null(unknown.Name);
+			Assert.Equal("Echo", unknown.ActivityDefinitionId);
+			Assert.Empty(unknown.Queries);
+			var configured = TrackingProfiles.GetProfile("Orders", "Echo");
+			Assert.Equal("*", configured.ActivityDefinitionId);
+			Assert.Equal("Log", configured.Queries.OfType<System.Activities.Tracking.CustomTrackingQuery>().Single().ActivityName);
+		}
+
+		[Fact]
+		public void MissingAssembliesAreLoadedFromTheAssembliesContainer()
+		{
+			var name = "Plugin" + Guid.NewGuid().ToString("N");
+			var output = Path.Combine(Path.GetTempPath(), name + ".dll");
+			var compiled = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(
+				new CompilerParameters { OutputAssembly = output }, "public static class Plugin { public static string Hello() { return \"hello\"; } }");
+			Assert.Empty(compiled.Errors);
+			var blob = Blobs.GetContainerReference("assemblies");
+			blob.CreateIfNotExists();
+			blob.GetBlockBlobReference(name).UploadFromFile(output);
+			File.Delete(output);
+
+			new WorkflowTransportElement { RepositorySettingName = "UseDevelopmentStorage=true", ContainerNameForAssemblies = "assemblies" };
+			var loaded = Assembly.Load(name);
+			Assert.Equal("hello", loaded.GetType("Plugin").GetMethod("Hello").Invoke(null, null));
+		}
+
+		[Fact]
+		public void NoneUserNameValidatorAcceptsAnyUser()
+		{
+			new NoneUserNameValidator().Validate("anyone", "anything");
+		}
+	}
+}
