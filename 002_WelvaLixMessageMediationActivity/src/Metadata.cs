@@ -23,6 +23,7 @@ namespace WelvaLix.MessageMediationActivityLibrary.Design
 
             // The expandable converter lets Endpoint's sub-properties be edited inline in the
             // property grid instead of as one value.
+#if OTHER_VERSIONS
             build.AddCustomAttributes(
                 typeof(SendMessage),
                 "Endpoint",
@@ -57,15 +58,30 @@ namespace WelvaLix.MessageMediationActivityLibrary.Design
                 new DesignerAttribute(typeof(XPathMessageInspectorDesigner)));
 
 
+#endif
             build.AddCustomAttributes(
                 typeof(BindingScope),
                 new DesignerAttribute(typeof(BindingScopeDesigner)));
 
 
+#if OTHER_VERSIONS
             build.AddCustomAttributes(
                 typeof(QueueMessage),
                 new DesignerAttribute(typeof(QueueMessageDesigner)));
 
+#endif
+            build.AddCustomAttributes(
+                typeof(BindingScope2),
+                new DesignerAttribute(typeof(BindingScope2Designer)));
+            build.AddCustomAttributes(
+                typeof(AssignToMessage),
+                new DesignerAttribute(typeof(AssignToMessageDesigner)));
+            build.AddCustomAttributes(
+                typeof(AssignToXml),
+                new DesignerAttribute(typeof(AssignToXmlDesigner)));
+            build.AddCustomAttributes(
+                typeof(Transform),
+                new DesignerAttribute(typeof(TransformDesigner)));
             // FeatureAttribute and UpdatableGenericArgumentsFeature are reached by name, so
             // Type.GetType needs the full assembly-qualified name; if either cannot be resolved it
             // returns null and Activator.CreateInstance throws.
@@ -76,14 +92,14 @@ namespace WelvaLix.MessageMediationActivityLibrary.Design
             // The updatable generic arguments feature lets the designer change the type argument
             // of an already placed Assign2 or AssignToDictionary.
             build.AddCustomAttributes(
-                typeof(System.Activities.Statements.Assign2<>),
+                typeof(WelvaLix.MessageMediationActivityLibrary.Assign2<>),
                 new Attribute[] 
                 { 
                         Activator.CreateInstance(featureAttType, updatableGenericArgsFeatureType) as Attribute, 
                 }); 
 
             build.AddCustomAttributes(
-                typeof(WelvaLix.Activities.Statements.AssignToDictionary<>),
+                typeof(WelvaLix.MessageMediationActivityLibrary.AssignToDictionary<>),
                 new Attribute[] 
                 { 
                         Activator.CreateInstance(featureAttType, updatableGenericArgsFeatureType) as Attribute, 
@@ -95,9 +111,11 @@ namespace WelvaLix.MessageMediationActivityLibrary.Design
 
             OperationContextScopeDesigner.RegisterMetadata(build);
 
+#if OTHER_VERSIONS
             CommentOutDesigner.RegisterMetadata(build);
 
             CommentScopeDesigner.RegisterMetadata(build);
+#endif
 
             MetadataStore.AddAttributeTable(build.CreateTable());
         }

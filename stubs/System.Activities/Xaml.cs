@@ -34,7 +34,7 @@ namespace System.Activities
 
 		public DynamicActivity() { Properties = new PropertyCollection(); }
 
-		public string Name { get; set; }
+		public new string Name { get; set; }
 		public KeyedCollection<string, DynamicActivityProperty> Properties { get; private set; }
 		public new Func<Activity> Implementation { get; set; }
 

@@ -14,7 +14,6 @@ using System.Activities.Presentation.View;
 using System.Activities.Presentation.Converters;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Dispatcher;
-using Microsoft.XmlNotepad;
 using System.Xml.Linq;
 
 namespace WelvaLix.MessageMediationActivityLibrary.Design.Editors
