@@ -2,7 +2,9 @@ using System;
 using System.CodeDom.Compiler;
 using System.Diagnostics;
 using System.IO;
+using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.ServiceModel;
@@ -16,28 +18,41 @@ using Xunit;
 
 namespace WelvaLix.Tests
 {
-	/// <summary>Azurite's blob service on 127.0.0.1:10000, started here unless it runs already.</summary>
+	/// <summary>Azurite's blob service on 127.0.0.1:10000, started here unless it runs already, and a
+	/// second one over https on 127.0.0.1:10001 for blobs that pointers name by address.</summary>
 	public class AzuriteFixture : IDisposable
 	{
-		private readonly Process azurite;
+		internal static readonly CloudStorageAccount Https = new CloudStorageAccount(CloudStorageAccount.DevelopmentStorageAccount.Credentials, new Uri("https://127.0.0.1:10001/devstoreaccount1"), null, null, null);
+		private readonly List<Process> started = new List<Process>();
 
 		public AzuriteFixture()
 		{
-			if (Listening()) return;
-			var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "azurite-" + Guid.NewGuid().ToString("N"))).FullName;
-			azurite = Process.Start(new ProcessStartInfo("azurite-blob", "--blobHost 127.0.0.1 --blobPort 10000 --silent --skipApiVersionCheck --loose --location " + folder) { UseShellExecute = false });
-			for (var i = 0; i < 100 && !Listening(); i++) System.Threading.Thread.Sleep(100);
+			// The https instance's certificate is made here, so it is trusted here.
+			ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
+			Start(10000, "");
+			var folder = Folder();
+			Process.Start(new ProcessStartInfo("openssl", "req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=127.0.0.1 -keyout key.pem -out cert.pem") { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardError = true }).WaitForExit();
+			Start(10001, string.Format("--cert {0}/cert.pem --key {0}/key.pem", folder));
 		}
 
-		private static bool Listening()
+		private static string Folder() { return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "azurite-" + Guid.NewGuid().ToString("N"))).FullName; }
+
+		private void Start(int port, string options)
 		{
-			try { using (new TcpClient("127.0.0.1", 10000)) return true; }
+			if (Listening(port)) return;
+			started.Add(Process.Start(new ProcessStartInfo("azurite-blob", string.Format("--blobHost 127.0.0.1 --blobPort {0} --silent --skipApiVersionCheck --loose --location {1} {2}", port, Folder(), options)) { UseShellExecute = false }));
+			for (var i = 0; i < 100 && !Listening(port); i++) System.Threading.Thread.Sleep(100);
+		}
+
+		private static bool Listening(int port)
+		{
+			try { using (new TcpClient("127.0.0.1", port)) return true; }
 			catch (SocketException) { return false; }
 		}
 
 		public void Dispose()
 		{
-			if (azurite != null && !azurite.HasExited) azurite.Kill();
+			foreach (var process in started.Where(p => !p.HasExited)) process.Kill();
 		}
 	}
 
@@ -48,8 +63,13 @@ namespace WelvaLix.Tests
 
 		private static CloudBlockBlob Upload(string container, string name, string text, string contentType = "application/xml", params string[] metadata)
 		{
-			var reference = Blobs.GetContainerReference(container);
-			reference.CreateIfNotExists();
+			return Upload(Blobs, container, name, text, contentType, metadata);
+		}
+
+		private static CloudBlockBlob Upload(CloudBlobClient blobs, string container, string name, string text, string contentType, params string[] metadata)
+		{
+			var reference = blobs.GetContainerReference(container);
+			reference.CreateIfNotExists(BlobContainerPublicAccessType.Blob);
 			var blob = reference.GetBlockBlobReference(name);
 			blob.Properties.ContentType = contentType;
 			for (var i = 0; i < metadata.Length; i += 2) blob.Metadata[metadata[i]] = metadata[i + 1];
@@ -93,6 +113,12 @@ namespace WelvaLix.Tests
 			Assert.Equal("target", (string)Reply("wf://repository/activities?xaml=Remote").Attribute("owner"));
 			Assert.Equal("settings", (string)Reply("wf://repository/activities?xaml=Elsewhere").Attribute("owner"));
 			Assert.Equal("ping", Reply("wf://repository/?repository=library&xaml=Echo").Value);
+
+			var remote = AzuriteFixture.Https.CreateCloudBlobClient();
+			var target = Upload(remote, "shared", "Echo", Echo, "application/xml", "owner", "remote");
+			var settings = Upload(remote, "shared", "Settings", "settings", "text/xml", "owner", "remote settings");
+			Upload("activities", "ByAddress", target.Uri.AbsoluteUri, "text/plain", "owner", "pointer", "_metadataLocation", settings.Uri.AbsoluteUri);
+			Assert.Equal("remote settings", (string)Reply("wf://repository/activities?xaml=ByAddress").Attribute("owner"));
 		}
 
 		[Fact]
