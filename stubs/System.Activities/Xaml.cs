@@ -200,18 +200,18 @@ namespace System.Activities.XamlIntegration
 		private void Assign(object target, PropertyInfo property, IEnumerable<XElement> children)
 		{
 			var current = property.CanRead ? property.GetValue(target, null) : null;
-			var items = children.ToList();
-			if (current is IDictionary && !(items.Count == 1 && property.CanWrite && property.PropertyType.IsInstanceOfType(Build(items[0]))))
+			var items = children.Select(child => new KeyValuePair<string, object>((string)child.Attribute(X + "Key"), Build(child))).ToList();
+			if (current is IDictionary && !(items.Count == 1 && property.CanWrite && property.PropertyType.IsInstanceOfType(items[0].Value)))
 			{
-				foreach (var item in items) ((IDictionary)current).Add((string)item.Attribute(X + "Key"), Build(item));
+				foreach (var item in items) ((IDictionary)current).Add(item.Key, item.Value);
 				return;
 			}
 			if (current is IList && !property.PropertyType.IsArray)
 			{
-				foreach (var item in items) ((IList)current).Add(Build(item));
+				foreach (var item in items) ((IList)current).Add(item.Value);
 				return;
 			}
-			SetProperty(target, property, Convert(Build(items.Single()), property.PropertyType));
+			SetProperty(target, property, Convert(items.Single().Value, property.PropertyType));
 		}
 
 		private static void SetProperty(object target, PropertyInfo property, object value)
