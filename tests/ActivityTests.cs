@@ -143,7 +143,7 @@ namespace WelvaLix.Tests
 			var result = (Dictionary<string, string>)WorkflowInvoker.Invoke(to, new Dictionary<string, object> { { "To", new Dictionary<string, string> { { "a", "0" } } } })["To"];
 			Assert.Equal("1", result["a"]);
 			Assert.True(Guid.TryParse(result["WorkflowInstanceId"], out _));
-			Assert.Contains("'To' nust be initiated", Assert.Throws<ArgumentException>(() => WorkflowInvoker.Invoke(new AssignToDictionary<string> { To = new InOutArgument<Dictionary<string, string>>() })).Message);
+			Assert.Contains("'To' nust be initiated", Assert.Throws<ArgumentException>(() => WorkflowInvoker.Invoke(new AssignToDictionary<string> { To = new InOutArgument<Dictionary<string, string>>() }, new Dictionary<string, object> { { "To", null } })).Message);
 		}
 
 		[Fact]
@@ -158,7 +158,7 @@ namespace WelvaLix.Tests
 			var unknown = new Assign2<Person> { To = new InOutArgument<Person>() };
 			unknown.Parameters.Add("Height", new InArgument<int>(1));
 			Assert.Contains("'Height' doesn't exist", Assert.Throws<ArgumentException>(() => WorkflowInvoker.Invoke(unknown, new Dictionary<string, object> { { "To", new Person() } })).Message);
-			Assert.Contains("nust be initiated", Assert.Throws<ArgumentException>(() => WorkflowInvoker.Invoke(new Assign2<Person> { To = new InOutArgument<Person>() })).Message);
+			Assert.Contains("nust be initiated", Assert.Throws<ArgumentException>(() => WorkflowInvoker.Invoke(new Assign2<Person> { To = new InOutArgument<Person>() }, new Dictionary<string, object> { { "To", null } })).Message);
 		}
 
 		[Fact]
@@ -234,6 +234,8 @@ namespace WelvaLix.Tests
 				Assert.Contains("POST /svc me  body", server.Seen);
 				Assert.Equal("POST " + server.Address + "svc", participant.Records.Single().Name);
 			}
+			var unset = new System.Activities.Statements.Sequence { Activities = { new SendHttpRequest { AddressUri = "http://127.0.0.1:1/" } } };
+			Assert.Contains("'SendHttpRequest': Value for a required activity argument 'Content' was not supplied", Assert.Throws<InvalidWorkflowException>(() => WorkflowInvoker.Invoke(unset)).Message);
 		}
 	}
 }

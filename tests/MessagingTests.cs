@@ -92,14 +92,13 @@ namespace WelvaLix.Tests
 
 			var toProperty = new AssignBMP<BrokeredMessageProperty>
 			{
-				Label = "p", CorrelationId = new InArgument<string>(), SessionId = new InArgument<string>(), ReplyTo = new InArgument<string>(),
+				Label = "p", TimeToLive = TimeSpan.FromSeconds(1), CorrelationId = new InArgument<string>(), SessionId = new InArgument<string>(), ReplyTo = new InArgument<string>(),
 				ReplyToSessionId = new InArgument<string>(), To = new InOutArgument<BrokeredMessageProperty>(),
 			};
 			var given = new BrokeredMessageProperty();
 			var assigned = (BrokeredMessageProperty)WorkflowInvoker.Invoke(toProperty, new Dictionary<string, object> { { "To", given } })["To"];
 			Assert.NotSame(given, assigned);
 			Assert.Equal("p", assigned.Label);
-			Assert.Equal(TimeSpan.MaxValue, assigned.TimeToLive);
 			var unset = new Sequence { Variables = { new Variable<Message>("m") }, Activities = { make(new InOutArgument<Message>(new VisualBasicReference<Message>("m"))) } };
 			Assert.Equal("The variable 'm' nust be initiated", Assert.Throws<ArgumentException>(() => WorkflowInvoker.Invoke(unset)).Message);
 		}

@@ -53,20 +53,28 @@ namespace WelvaLix.Tests
 		[Fact]
 		public void WorkflowXamlLoadsAndRunsOnItsInputs()
 		{
-			var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "Order.xaml");
-			Activity workflow;
-			using (var stream = File.OpenRead(path)) workflow = ActivityXamlServices.Load(stream);
-			Assert.True(((DynamicActivity)workflow).Properties.Contains("_inMessage"));
-			var participant = new RecordingParticipant();
-			var invoker = new WorkflowInvoker(workflow);
-			invoker.Extensions.Add(participant);
-			var outputs = invoker.Invoke(new Dictionary<string, object> { { "order", XElement.Parse("<order><qty>3</qty><price>2.5</price></order>") } });
-			Assert.Equal("<total big=\"false\">7.5</total>", ((XElement)outputs["total"]).ToString(SaveOptions.DisableFormatting));
-			Assert.Equal("7.5", participant.Records.Single().Data["amount"].ToString());
+			using (var service = new RecordingService())
+			{
+				// The designer's form: generic activities with property elements, short assembly names, Send content.
+				var xaml = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "Order.xaml")).Replace("http://127.0.0.1:8000/recorder", service.Address.ToString());
+				Activity workflow;
+				using (var stream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(xaml))) workflow = ActivityXamlServices.Load(stream);
+				Assert.True(((DynamicActivity)workflow).Properties.Contains("_inMessage"));
+				var participant = new RecordingParticipant();
+				var invoker = new WorkflowInvoker(workflow);
+				invoker.Extensions.Add(participant);
+				var outputs = invoker.Invoke(new Dictionary<string, object> { { "order", XElement.Parse("<order><qty>3</qty><price>2.5</price></order>") } });
+				Assert.Equal("<total big=\"false\">7.5</total>", ((XElement)outputs["total"]).ToString(SaveOptions.DisableFormatting));
+				Assert.Equal("7.5", participant.Records.Single().Data["amount"].ToString());
+				Assert.Equal("{\"amount\":7.5}", participant.Records.Single().Data["prices"]);
+				Assert.Equal("<order-total to=\"http://orders.example:8080/\">7.5</order-total>", service.Received.Single().Descendants("order-total").Single().ToString());
 
-			var big = invoker.Invoke(new Dictionary<string, object> { { "order", XElement.Parse("<order><qty>300</qty><price>2</price></order>") } });
-			Assert.Equal("true", ((XElement)big["total"]).Attribute("big").Value);
-			Assert.Equal(1, participant.Records.Count(r => r.Name == "big order"));
+				var big = invoker.Invoke(new Dictionary<string, object> { { "order", XElement.Parse("<order><qty>300</qty><price>2</price></order>") } });
+				Assert.Equal("true", ((XElement)big["total"]).Attribute("big").Value);
+				Assert.Equal(1, participant.Records.Count(r => r.Name == "big order"));
+			}
+			var unknown = "<Activity x:Class='U' xmlns='http://schemas.microsoft.com/netfx/2009/xaml/activities' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml'><Sequence><Missing.Activities /></Sequence></Activity>";
+			Assert.Contains("Missing.Activities", Assert.Throws<InvalidOperationException>(() => ActivityXamlServices.Load(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(unknown)))).Message);
 		}
 
 		[Fact]

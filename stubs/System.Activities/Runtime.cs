@@ -102,6 +102,7 @@ namespace System.Activities
 				}
 				var cached = activity.Cached;
 				errors.AddRange(cached.Errors);
+				if (activity != root) errors.AddRange(Unsupplied(cached, null).Select(a => new ValidationError(RequiredMessage(a)) { Source = activity }));
 				cached.Children.ForEach(pending.Push);
 				cached.Delegates.ForEach(d => pending.Push(d.Handler));
 				cached.Arguments.Where(a => a.BoundArgument != null).ToList().ForEach(a => pending.Push(a.BoundArgument.Expression));
@@ -115,6 +116,18 @@ namespace System.Activities
 					+ string.Join("\r\n", failures.Select(e => string.Format("'{0}': {1}", e.Source.Name, e.Message))));
 		}
 
+		/// <summary>The required arguments that neither an expression nor, for the root, an input gives a value.</summary>
+		private static IEnumerable<RuntimeArgument> Unsupplied(Metadata cached, IDictionary<string, object> inputs)
+		{
+			return cached.Arguments.Where(a => a.IsRequired && (a.BoundArgument == null || a.BoundArgument.Expression == null)
+				&& (inputs == null || a.Direction != ArgumentDirection.Out && !inputs.ContainsKey(a.Name)));
+		}
+
+		private static string RequiredMessage(RuntimeArgument argument)
+		{
+			return string.Format("Value for a required activity argument '{0}' was not supplied.", argument.Name);
+		}
+
 		/// <summary>Runs the workflow to its end and returns the root's outputs.</summary>
 		internal IDictionary<string, object> Run(IDictionary<string, object> inputs)
 		{
@@ -122,6 +135,10 @@ namespace System.Activities
 			var unknown = (inputs ?? new Dictionary<string, object>()).Keys.Except(names).ToList();
 			if (unknown.Count > 0)
 				throw new ArgumentException(string.Format("The values provided for the root activity's arguments did not satisfy the root activity's requirements: no argument named '{0}'", string.Join("', '", unknown)), "inputs");
+			var unsupplied = Unsupplied(rootActivity.Cached, inputs ?? new Dictionary<string, object>()).ToList();
+			if (unsupplied.Count > 0)
+				throw new ArgumentException("The values provided for the root activity's arguments did not satisfy the root activity's requirements:\r\n"
+					+ string.Join("\r\n", unsupplied.Select(a => string.Format("'{0}': {1}", rootActivity.Name, RequiredMessage(a)))), "inputs");
 
 			Root = Schedule(rootActivity, host, null, null, inputs);
 			while (Fault == null)

@@ -115,7 +115,7 @@ namespace System.Activities.XamlIntegration
 			foreach (var member in root.Elements(XamlObjectReader.X + "Members").Elements(XamlObjectReader.X + "Property"))
 				activity.Properties.Add(new DynamicActivityProperty { Name = (string)member.Attribute("Name"), Type = reader.ResolveTypeName((string)member.Attribute("Type"), member) });
 			foreach (var assembly in root.Elements().Where(e => e.Name.LocalName == "TextExpression.ReferencesForImplementation").Descendants().Where(e => !e.HasElements))
-				try { Assembly.Load(assembly.Value.Trim()); } catch (IOException) { }
+				try { XamlObjectReader.LoadAssembly(assembly.Value.Trim()); } catch (IOException) { }
 			activity.Imports.AddRange(root.DescendantsAndSelf().Attributes().Where(a => a.IsNamespaceDeclaration && a.Value.StartsWith("clr-namespace:"))
 				.Select(a => a.Value.Substring("clr-namespace:".Length).Split(';')[0]));
 			activity.Imports.AddRange(root.Elements().Where(e => e.Name.LocalName == "TextExpression.NamespacesForImplementation").Descendants().Where(e => !e.HasElements).Select(e => e.Value.Trim()));
@@ -135,6 +135,7 @@ namespace System.Activities.XamlIntegration
 	{
 		internal static readonly XNamespace X = "http://schemas.microsoft.com/winfx/2006/xaml";
 		private const string ActivitiesNamespace = "http://schemas.microsoft.com/netfx/2009/xaml/activities";
+		private static readonly XNamespace MarkupCompatibility = "http://schemas.openxmlformats.org/markup-compatibility/2006";
 		private const string ServiceModelNamespace = "http://schemas.microsoft.com/netfx/2009/xaml/servicemodel";
 
 		private static readonly Dictionary<string, Type> XamlLanguageTypes = new[]
@@ -157,8 +158,10 @@ namespace System.Activities.XamlIntegration
 				var dot = child.Name.LocalName.IndexOf('.');
 				if (dot < 0)
 					Assign(target, Property(type, ContentProperty(type)), new[] { child });
-				else if (ResolveType(child.Name.Namespace + child.Name.LocalName.Substring(0, dot), null, child, false) is Type owner && owner.IsAssignableFrom(type))
+				else if (OwnsProperty(element, child, type))
 					Assign(target, Property(type, child.Name.LocalName.Substring(dot + 1)), child.Elements());
+				else if (!IsIgnorable(child))
+					throw new InvalidOperationException(string.Format("Cannot set unknown member '{0}'", child.Name.LocalName));
 			}
 			var text = string.Concat(element.Nodes().OfType<XText>().Select(t => t.Value)).Trim();
 			if (text.Length > 0)
@@ -167,6 +170,23 @@ namespace System.Activities.XamlIntegration
 				SetProperty(target, content, FromText(text, content.PropertyType, element));
 			}
 			return target;
+		}
+
+		/// <summary>Whether a property element such as wl:AssignToDictionary.Parameters belongs to the object being built:
+		/// its owner is named as the object's element is (generic or not), or is a type that the object's type derives from.</summary>
+		private bool OwnsProperty(XElement element, XElement child, Type type)
+		{
+			var ownerName = child.Name.Namespace + child.Name.LocalName.Substring(0, child.Name.LocalName.IndexOf('.'));
+			if (ownerName == element.Name) return true;
+			var owner = ResolveType(ownerName, null, child, false);
+			return owner != null && owner.IsAssignableFrom(type);
+		}
+
+		/// <summary>Whether an element is in a namespace that mc:Ignorable lists, such as the designer's view state.</summary>
+		private static bool IsIgnorable(XElement element)
+		{
+			var ignorable = element.AncestorsAndSelf().Select(e => (string)e.Attribute(MarkupCompatibility + "Ignorable")).FirstOrDefault(a => a != null);
+			return ignorable != null && ignorable.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Any(prefix => element.GetNamespaceOfPrefix(prefix) == element.Name.Namespace);
 		}
 
 		private static PropertyInfo Property(Type type, string name)
@@ -247,7 +267,7 @@ namespace System.Activities.XamlIntegration
 					: Activator.CreateInstance(typeof(Literal<>).MakeGenericType(argumentType), FromText(text, argumentType, context));
 				return Convert(expression, type);
 			}
-			if (type == typeof(XName)) return XName.Get(text);
+			if (type == typeof(XName)) return text.StartsWith("{") || !text.Contains(':') ? XName.Get(text) : context.GetNamespaceOfPrefix(text.Split(':')[0]) + text.Split(':')[1];
 			if (type == typeof(Type)) return ResolveTypeName(text, context);
 			if (type == typeof(object) || type == typeof(string)) return text;
 			if (type.IsEnum) return Enum.Parse(type, text);
@@ -283,6 +303,17 @@ namespace System.Activities.XamlIntegration
 			yield return arguments.Substring(start);
 		}
 
+		/// <summary>An assembly that XAML names, as the designer writes it (often by its short name): one already
+		/// loaded by that name, else the one that the name, or the short name alone, loads.</summary>
+		internal static Assembly LoadAssembly(string name)
+		{
+			var shortName = new AssemblyName(name).Name;
+			var loaded = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => shortName == name ? a.GetName().Name == name : a.FullName == name);
+#pragma warning disable 618 // the framework's XAML reader loads short names the same way
+			return loaded ?? (shortName == name ? Assembly.LoadWithPartialName(name) : null) ?? Assembly.Load(name);
+#pragma warning restore 618
+		}
+
 		private Type ResolveType(XName name, string typeArguments, XElement context, bool required = true)
 		{
 			var generics = typeArguments == null ? new Type[0] : SplitArguments(typeArguments).Select(a => ResolveTypeName(a, context)).ToArray();
@@ -302,7 +333,7 @@ namespace System.Activities.XamlIntegration
 				var fullName = parts[0] + "." + clrName;
 				var assembly = parts.Where(p => p.StartsWith("assembly=")).Select(p => p.Substring("assembly=".Length)).FirstOrDefault();
 				type = !string.IsNullOrEmpty(assembly)
-					? Assembly.Load(assembly).GetType(fullName)
+					? LoadAssembly(assembly).GetType(fullName)
 					: AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(fullName)).FirstOrDefault(t => t != null);
 			}
 			if (type == null)

@@ -5,6 +5,7 @@ using System.Activities;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.ServiceModel.Channels;
+using System.Windows.Markup;
 using System.Xml.Linq;
 
 namespace System.ServiceModel
@@ -32,6 +33,7 @@ namespace System.ServiceModel.Activities
 		public static SendMessageContent Create(InArgument message) { return new SendMessageContent(message); }
 	}
 
+	[ContentProperty("Message")]
 	public sealed class SendMessageContent : SendContent
 	{
 		public SendMessageContent() { }
@@ -55,6 +57,7 @@ namespace System.ServiceModel.Activities
 		void ProcessMessage(Message message);
 	}
 
+	[ContentProperty("Content")]
 	public sealed class Send : NativeActivity
 	{
 		public string Action { get; set; }
