@@ -67,7 +67,7 @@ namespace WelvaLix.Tests
 			WorkflowInvoker.Invoke(new Subscribe
 			{
 				ConfigurationName = Secret, Namespace = "ns", Topic = "orders", Name = name, Filter = filter, Renew = renew,
-				Action = action == null ? new InArgument<string>() : new InArgument<string>(action),
+				Action = action == null ? null : new InArgument<string>(action),
 			});
 		}
 
@@ -76,8 +76,7 @@ namespace WelvaLix.Tests
 		{
 			Func<InOutArgument<Message>, AssignBMP<Message>> make = to => new AssignBMP<Message>
 			{
-				Label = "new", CorrelationId = "c-1", TimeToLive = TimeSpan.FromMinutes(5), SessionId = new InArgument<string>(),
-				ReplyTo = new InArgument<string>(), ReplyToSessionId = new InArgument<string>(), To = to,
+				Label = "new", CorrelationId = "c-1", TimeToLive = TimeSpan.FromMinutes(5), To = to,
 			};
 			var assign = make(new InOutArgument<Message>());
 			assign.Parameters.Add("qty", new InArgument<int>(3));
@@ -92,13 +91,13 @@ namespace WelvaLix.Tests
 
 			var toProperty = new AssignBMP<BrokeredMessageProperty>
 			{
-				Label = "p", TimeToLive = TimeSpan.FromSeconds(1), CorrelationId = new InArgument<string>(), SessionId = new InArgument<string>(), ReplyTo = new InArgument<string>(),
-				ReplyToSessionId = new InArgument<string>(), To = new InOutArgument<BrokeredMessageProperty>(),
+				Label = "p", TimeToLive = TimeSpan.FromSeconds(1), To = new InOutArgument<BrokeredMessageProperty>(),
 			};
 			var given = new BrokeredMessageProperty();
 			var assigned = (BrokeredMessageProperty)WorkflowInvoker.Invoke(toProperty, new Dictionary<string, object> { { "To", given } })["To"];
 			Assert.NotSame(given, assigned);
 			Assert.Equal("p", assigned.Label);
+			Assert.Equal("", assigned.CorrelationId);
 			var unset = new Sequence { Variables = { new Variable<Message>("m") }, Activities = { make(new InOutArgument<Message>(new VisualBasicReference<Message>("m"))) } };
 			Assert.Equal("The variable 'm' nust be initiated", Assert.Throws<ArgumentException>(() => WorkflowInvoker.Invoke(unset)).Message);
 		}
@@ -135,6 +134,8 @@ namespace WelvaLix.Tests
 			Assert.Equal("sys.Label = 'a'", filter());
 			Subscribe("audit", "sys.Label = 'b'", "SET seen = 1", renew: true);
 			Assert.Equal("sys.Label = 'b'", filter());
+			Subscribe("audit", "sys.Label = 'c'", renew: true);
+			Assert.Equal("sys.Label = 'c'", filter());
 			Assert.ThrowsAny<Exception>(() => Subscribe("broken", "qty >"));
 			manager.DeleteSubscription("orders", "audit");
 			Assert.False(manager.SubscriptionExists("orders", "audit"));

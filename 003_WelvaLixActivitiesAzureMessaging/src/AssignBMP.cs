@@ -193,10 +193,10 @@ namespace WelvaLix.Activities.Azure.Messaging
                 Label = Label.Get(context) ?? string.Empty,
                 TimeToLive = TimeToLive == null ? TimeSpan.MaxValue : TimeToLive.Get(context),
                 ScheduledEnqueueTimeUtc = ScheduledEnqueueTimeUtc == null ? DateTime.UtcNow : ScheduledEnqueueTimeUtc.Get(context),
-                CorrelationId = CorrelationId.Get(context) ?? string.Empty,
-                SessionId = SessionId.Get(context) ?? string.Empty,
-                ReplyTo = ReplyTo.Get(context) ?? string.Empty,
-                ReplyToSessionId = ReplyToSessionId.Get(context) ?? string.Empty,
+                CorrelationId = CorrelationId == null ? string.Empty : CorrelationId.Get(context) ?? string.Empty,
+                SessionId = SessionId == null ? string.Empty : SessionId.Get(context) ?? string.Empty,
+                ReplyTo = ReplyTo == null ? string.Empty : ReplyTo.Get(context) ?? string.Empty,
+                ReplyToSessionId = ReplyToSessionId == null ? string.Empty : ReplyToSessionId.Get(context) ?? string.Empty,
             };
             // Parameter values go into the property bag under their dictionary keys; a null value
             // is stored as it is.

@@ -142,7 +142,7 @@ namespace WelvaLix.Activities.Azure.Messaging
 			collection.Add(filterArg);
 
 			// Action is bound as optional here, despite its RequiredArgument attribute;
-			// BeginExecute checks its Expression before using it.
+			// BeginExecute checks it and its Expression before using it.
 			var actionArg = new RuntimeArgument("Action", typeof(string), ArgumentDirection.In, false/*optional*/);
 			metadata.Bind(Action, actionArg);
 			collection.Add(actionArg);
@@ -185,7 +185,7 @@ namespace WelvaLix.Activities.Azure.Messaging
 					// The filter becomes the subscription's initial rule. A null or invalid SQL
 					// expression fails here or on the server.
 					var rd = new RuleDescription(new SqlFilter(Filter.Get(context)));
-					if (Action.Expression != null) rd.Action = new SqlRuleAction(Action.Get(context));
+					if (Action != null && Action.Expression != null) rd.Action = new SqlRuleAction(Action.Get(context));
 					return nmClient.BeginCreateSubscription(sd, rd, callback, state);
 				}
 				else // reuse
@@ -202,7 +202,7 @@ namespace WelvaLix.Activities.Azure.Messaging
 				context.UserState = new SubscriberStateInfo() { NamespaceClient = nmClient, SubscriptionExists = false };
 
 				var rd = new RuleDescription(new SqlFilter(Filter.Get(context)));
-				if (Action.Expression != null) rd.Action = new SqlRuleAction(Action.Get(context));
+				if (Action != null && Action.Expression != null) rd.Action = new SqlRuleAction(Action.Get(context));
 				return nmClient.BeginCreateSubscription(sd, rd, callback, state);
 			}
 		}
