@@ -132,10 +132,11 @@ namespace System.Activities
 		internal IDictionary<string, object> Run(IDictionary<string, object> inputs)
 		{
 			var names = rootActivity.Cached.Arguments.Where(a => a.Direction != ArgumentDirection.Out).Select(a => a.Name);
-			var unknown = (inputs ?? new Dictionary<string, object>()).Keys.Except(names).ToList();
+			var given = inputs ?? new Dictionary<string, object>();
+			var unknown = given.Keys.Except(names).ToList();
 			if (unknown.Count > 0)
 				throw new ArgumentException(string.Format("The values provided for the root activity's arguments did not satisfy the root activity's requirements: no argument named '{0}'", string.Join("', '", unknown)), "inputs");
-			var unsupplied = Unsupplied(rootActivity.Cached, inputs ?? new Dictionary<string, object>()).ToList();
+			var unsupplied = Unsupplied(rootActivity.Cached, given).ToList();
 			if (unsupplied.Count > 0)
 				throw new ArgumentException("The values provided for the root activity's arguments did not satisfy the root activity's requirements:\r\n"
 					+ string.Join("\r\n", unsupplied.Select(a => string.Format("'{0}': {1}", rootActivity.Name, RequiredMessage(a)))), "inputs");

@@ -158,7 +158,7 @@ namespace System.Activities.XamlIntegration
 				var dot = child.Name.LocalName.IndexOf('.');
 				if (dot < 0)
 					Assign(target, Property(type, ContentProperty(type)), new[] { child });
-				else if (OwnsProperty(element, child, type))
+				else if (OwnsProperty(element, child.Name.Namespace + child.Name.LocalName.Substring(0, dot), type))
 					Assign(target, Property(type, child.Name.LocalName.Substring(dot + 1)), child.Elements());
 				else if (!IsIgnorable(child))
 					throw new InvalidOperationException(string.Format("Cannot set unknown member '{0}'", child.Name.LocalName));
@@ -174,11 +174,10 @@ namespace System.Activities.XamlIntegration
 
 		/// <summary>Whether a property element such as wl:AssignToDictionary.Parameters belongs to the object being built:
 		/// its owner is named as the object's element is (generic or not), or is a type that the object's type derives from.</summary>
-		private bool OwnsProperty(XElement element, XElement child, Type type)
+		private bool OwnsProperty(XElement element, XName ownerName, Type type)
 		{
-			var ownerName = child.Name.Namespace + child.Name.LocalName.Substring(0, child.Name.LocalName.IndexOf('.'));
 			if (ownerName == element.Name) return true;
-			var owner = ResolveType(ownerName, null, child, false);
+			var owner = ResolveType(ownerName, null, element, false);
 			return owner != null && owner.IsAssignableFrom(type);
 		}
 
