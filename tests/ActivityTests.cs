@@ -103,12 +103,14 @@ namespace WelvaLix.Tests
 		[Fact]
 		public void AssignFromXmlReadsChildrenOrAttributes()
 		{
-			var children = new AssignFromXml { From = In(XElement.Parse("<r xmlns='urn:r'><n>5</n><s>t</s><d><i><Key>k</Key><Value>v</Value></i></d></r>")) };
+			var children = new AssignFromXml { From = In(XElement.Parse("<r xmlns='urn:r'><n>5</n><s>t</s><d><i><Key>k</Key><Value>v</Value></i></d><l>a</l><l>b</l></r>")) };
 			children.To.Add("n", new OutArgument<int>());
 			children.To.Add("s", new OutArgument<string>());
 			children.To.Add("d", new OutArgument<Dictionary<string, string>>());
 			children.To.Add("// note", new OutArgument<string>());
+			children.To.Add("l", new OutArgument<IEnumerable<string>>());
 			var outputs = WorkflowInvoker.Invoke(children);
+			Assert.Equal(new[] { "a", "b" }, outputs["l"]);
 			Assert.Equal(5, outputs["n"]);
 			Assert.Equal("t", outputs["s"]);
 			Assert.Equal("v", ((Dictionary<string, string>)outputs["d"])["k"]);
@@ -132,6 +134,9 @@ namespace WelvaLix.Tests
 			var from = new AssignFromDictionary<string> { From = In(dictionary) };
 			from.To.Add("n", new OutArgument<int>());
 			Assert.Equal(4, WorkflowInvoker.Invoke(from)["n"]);
+			var xml = new AssignFromDictionary<string> { From = In(new Dictionary<string, string> { { "e", "<e>1</e>" } }) };
+			xml.To.Add("e", new OutArgument<XElement>());
+			Assert.Equal("1", ((XElement)WorkflowInvoker.Invoke(xml)["e"]).Value);
 			var strict = new AssignFromDictionary<string> { From = In(dictionary), ValidateName = true };
 			strict.To.Add("x", new OutArgument<int>());
 			Assert.Contains("'x' doesn't exist", Assert.Throws<ArgumentException>(() => WorkflowInvoker.Invoke(strict)).Message);
@@ -174,6 +179,21 @@ namespace WelvaLix.Tests
 			Assert.Equal("Envelope", ((XElement)record.Data["m"]).Name.LocalName);
 			Assert.Equal("Log", record.Activity.Name);
 
+			// Logging a message leaves it readable to later steps: an In message is only looked at,
+			// an InOut one is given back as a fresh copy. Messages that can't be read are reported.
+			var kept = Message.CreateMessage(MessageVersion.Soap11, "urn:kept", new XElement("b", "v").CreateReader());
+			var read = Message.CreateMessage(MessageVersion.Soap11, "urn:read");
+			read.ToXml();
+			var messages = new Log { Text = "messages" };
+			messages.Parameters.Add("in", new InArgument<Message>(c => kept));
+			messages.Parameters.Add("inOut", new InOutArgument<Message>());
+			messages.Parameters.Add("read1", new InArgument<Message>(c => read));
+			messages.Parameters.Add("read2", new InArgument<Message>(c => read));
+			var data = Track(messages, new Dictionary<string, object> { { "inOut", Message.CreateMessage(MessageVersion.Soap11, "urn:io", new XElement("io")) } }).Records.Single().Data;
+			Assert.Equal("v", kept.ToXmlBody().Value);
+			Assert.Equal("Envelope", ((XElement)data["inOut"]).Name.LocalName);
+			Assert.True(data.ContainsKey("LogInternalError"));
+
 			var participant = new RecordingParticipant { TrackingProfile = new TrackingProfile() };
 			participant.TrackingProfile.Queries.Add(new CustomTrackingQuery { Name = "other", ActivityName = "*" });
 			var invoker = new WorkflowInvoker(new Log());
@@ -203,9 +223,11 @@ namespace WelvaLix.Tests
 			try
 			{
 				Console.SetOut(new StringWriter());
-				Console.SetIn(new StringReader("@x\n9\n1\n"));
+				Console.SetIn(new StringReader("@x\n9\n1\n\n"));
 				Assert.Equal("<x>", WorkflowInvoker.Invoke(new ReadLine { Prompt = "?", OutputFormat = "<{0}>" }));
 				Assert.Equal(Path.Combine(dir, "b.xml"), WorkflowInvoker.Invoke(new SelectFileName { Prompt = "pick", DirectoryPathName = dir }));
+				// Enter over a directory with no matching file selects nothing.
+				Assert.Null(WorkflowInvoker.Invoke(new SelectFileName { Prompt = "pick", DirectoryPathName = dir, SearchPattern = "*.none" }));
 			}
 			finally
 			{

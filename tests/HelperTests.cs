@@ -73,6 +73,18 @@ namespace WelvaLix.Tests
 		}
 	}
 
+	[System.Xml.Serialization.XmlRoot("card")]
+	public class Card
+	{
+		public Card Next { get; set; }
+		public int[] Marks { get; set; }
+		public object[] Notes { get; set; }
+		public Tag Tag { get; set; }
+	}
+
+	[System.Xml.Serialization.XmlRoot("tag")]
+	public class Tag { }
+
 	public class StringAndCollectionHelperTests
 	{
 		[Fact]
@@ -81,6 +93,7 @@ namespace WelvaLix.Tests
 			Assert.Equal("a", "{ a }".TrimBrackets());
 			Assert.Equal("b", "key:b".MustStartWithAndGetAfter("KEY:", true, "no key"));
 			Assert.Equal("x | y", "x".MustAdd("y", true, "dup"));
+			Assert.Equal("abc | bc", "abc".MustAdd("bc", true, "dup"));
 			Assert.Equal(new Dictionary<string, string> { { "A", "1" }, { "B", "x=y" } }, "A=1; B=x=y".ToDictionary());
 			Assert.Equal(TimeSpan.FromMinutes(1), "t=00:01:00".ToDictionary<TimeSpan>(';')["t"]);
 			Assert.Equal("hello", "aGVsbG8".FromBase64(true));
@@ -142,6 +155,14 @@ namespace WelvaLix.Tests
 			Assert.Equal("2", xml.Element("Count").Value);
 			Assert.Equal("a", xml.Element("Tags").Element("TagsChild").Value);
 			Assert.True(typeof(int).IsSimpleType());
+			// Null values, and root names without a namespace, are written too.
+			var card = new Card { Notes = new object[] { "n", null }, Tag = new Tag() }.ToXml();
+			Assert.Equal("card", card.Name.LocalName);
+			Assert.Null(card.Element("Next"));
+			Assert.Null(card.Element("Marks"));
+			Assert.Equal(new[] { "n", "" }, card.Element("Notes").Elements().Select(x => x.Value));
+			Assert.Equal("Tag", (string)card.Element("Tag").Attribute("type"));
+			Assert.Equal(new[] { "a", "" }, new List<string> { "a", null }.ToXml().Elements().Select(x => x.Value));
 			Assert.True(typeof(List<int>).IsEnumerable());
 		}
 
@@ -264,8 +285,12 @@ namespace WelvaLix.Tests
 		public void PutsBlobsWithWebClient()
 		{
 			using (var client = new WebClient())
+			{
 				Assert.Equal("ok", client.AddHeader("Authorization", "a").ToBlob(address + "c/b", "<x/>"));
+				client.ToBlob(address + "c/d", "<y/>");
+			}
 			Assert.Contains("PUT /c/b a BlockBlob <x/>", seen);
+			Assert.Contains("PUT /c/d a BlockBlob <y/>", seen);
 		}
 	}
 

@@ -96,10 +96,10 @@ namespace WelvaLix.MessageMediationActivityLibrary
                             // this works with IEnumerable<string>
                             else if (varType.Name == "IEnumerable`1") // Argument of type IEnumerable<T>
                             {
-                                // Matches any single-parameter IEnumerable by name and assigns the
-                                // Elements query itself, which is evaluated lazily against the
-                                // message.
-                                To[name].Set(context, message.Elements(xName));
+                                // Matches any single-parameter IEnumerable by name. IEnumerable<string>
+                                // gets the values of the elements; any other gets the Elements query
+                                // itself, which is evaluated lazily against the message.
+                                To[name].Set(context, varType == typeof(IEnumerable<string>) ? (object)XElementHelper.ToStringArray(message.Elements(xName)) : message.Elements(xName));
                             }
                             // this works with Dictionary<string,string>
                             else if (varType.Name == "Dictionary`2")
@@ -230,7 +230,7 @@ namespace WelvaLix.MessageMediationActivityLibrary
                     }
                     else if (varType == typeof (XElement))
                     {
-                        To[name].Set(context, dictionary[name].ToString());
+                        To[name].Set(context, XElement.Parse(dictionary[name].ToString()));
                     }
                     else
                     {

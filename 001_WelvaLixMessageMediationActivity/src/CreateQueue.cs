@@ -42,21 +42,24 @@ namespace WelvaLix.MessageMediationActivityLibrary
             // check if queue exist
             if (!MessageQueue.Exists(qFormat))
             {
-                var q = MessageQueue.Create(qFormat, bTransactional);
-
-                q.Label = string.IsNullOrEmpty(Label.Get(context)) ? string.Empty : Label.Get(context);
-                var permissions = string.IsNullOrEmpty(SetFullPermissionsFor.Get(context)) ? new string[] { "Everyone", "ANONYMOUS LOGON" } : SetFullPermissionsFor.Get(context).Split(new char[] { ';', ',' });
-                foreach (var group in permissions)
+                using (var q = MessageQueue.Create(qFormat, bTransactional))
                 {
-                    if (string.IsNullOrEmpty(group))
-                        continue;
-                    q.SetPermissions(group.Trim(), MessageQueueAccessRights.FullControl);
+                    q.Label = string.IsNullOrEmpty(Label.Get(context)) ? string.Empty : Label.Get(context);
+                    // Without SetFullPermissionsFor the queue keeps the permissions it is created with.
+                    var permissions = string.IsNullOrEmpty(SetFullPermissionsFor.Get(context)) ? new string[0] : SetFullPermissionsFor.Get(context).Split(new char[] { ';', ',' });
+                    foreach (var group in permissions)
+                    {
+                        if (string.IsNullOrEmpty(group))
+                            continue;
+                        q.SetPermissions(group.Trim(), MessageQueueAccessRights.FullControl);
+                    }
                 }
             }
             else
             {
-                var mq = MessageQueue.GetPrivateQueuesByMachine(string.IsNullOrEmpty(machineName) ? Environment.MachineName : machineName);
-                var cmq = mq.FirstOrDefault(q => q.QueueName.ToLower() == qname.ToLower());
+                var mq = MessageQueue.GetPrivateQueuesByMachine(string.IsNullOrEmpty(machineName) || machineName == "localhost" || machineName == "local" ? Environment.MachineName : machineName);
+                // A queue that is not among the private ones (a public queue) is opened by its path.
+                var cmq = mq.FirstOrDefault(q => q.QueueName.ToLower() == qname.ToLower()) ?? new MessageQueue(qFormat);
 
                 if (bTransactional && !cmq.Transactional)
                     throw new Exception(string.Format("The queue '{0}' on the machine '{1}' must be transactional", qname, machineName));

@@ -43,7 +43,7 @@ namespace WelvaLix.MessageMediationActivityLibrary
 			if (element == null)
 			{
 				var anon = type.GetCustomAttributes(typeof(XmlRootAttribute), false);
-				var ns = anon != null && anon.Count() > 0 ? (anon[0] as XmlRootAttribute).Namespace : String.Empty;
+				var ns = anon != null && anon.Count() > 0 ? (anon[0] as XmlRootAttribute).Namespace ?? String.Empty : String.Empty;
 				var rn = anon != null && anon.Count() > 0 && !String.IsNullOrEmpty((anon[0] as XmlRootAttribute).ElementName) ? (anon[0] as XmlRootAttribute).ElementName : "object";
 				var name = XName.Get(rn, ns);
 
@@ -64,7 +64,7 @@ namespace WelvaLix.MessageMediationActivityLibrary
 				}
 
 				foreach (var o in (input as IEnumerable))
-					ret.Add(o.GetType().IsSimpleType() ? new XElement(element, o) : o.ToXml(element));
+					ret.Add(o == null || o.GetType().IsSimpleType() ? new XElement(element, o) : o.ToXml(element));
 			}
 			else
 			{
@@ -76,7 +76,7 @@ namespace WelvaLix.MessageMediationActivityLibrary
 						a,
 						value = a.a.prop.PropertyType.IsArray
 							? GetArrayElement(a.a.prop, a.a.prop.GetValue(input, null) as Array)
-							: a.a.prop.PropertyType.IsSimpleType() ? new XElement(a.a.name, a.val) : GetValueElement(a.val, ret, a.a.name)
+							: a.a.prop.PropertyType.IsSimpleType() ? new XElement(a.a.name, a.val) : a.val == null ? null : GetValueElement(a.val, ret, a.a.name)
 					})
 					.Where(a => a.value != null)
 					.Select(a => a.value)
@@ -94,7 +94,7 @@ namespace WelvaLix.MessageMediationActivityLibrary
 				return val.ToXml(name);
 
 			var anon = valtype.GetCustomAttributes(typeof(XmlRootAttribute), false);
-			var ns = anon != null && anon.Count() > 0 ? (anon[0] as XmlRootAttribute).Namespace : parent.Name.NamespaceName;
+			var ns = anon != null && anon.Count() > 0 ? (anon[0] as XmlRootAttribute).Namespace ?? parent.Name.NamespaceName : parent.Name.NamespaceName;
 
 			var vname = XName.Get(valtype.Name, ns);
 			var ensure = new XElement(name, new XAttribute("type", vname));
@@ -106,6 +106,9 @@ namespace WelvaLix.MessageMediationActivityLibrary
 
 		private static XElement GetArrayElement(System.Reflection.PropertyInfo info, Array input)
 		{
+			if (input == null)
+				return null;
+
 			var name = XmlConvert.EncodeName(info.Name);
 			var child = XName.Get(input.GetType().Name.TrimEnd('[', ']'));
 			XElement ret = new XElement(name);
@@ -115,7 +118,7 @@ namespace WelvaLix.MessageMediationActivityLibrary
 			{
 				var o = input.GetValue(i);
 
-				var val = o.GetType().IsSimpleType() ? new XElement(name + "Child", o) : o.ToXml(child);
+				var val = o == null || o.GetType().IsSimpleType() ? new XElement(name + "Child", o) : o.ToXml(child);
 				ret.Add(val);
 			}
 

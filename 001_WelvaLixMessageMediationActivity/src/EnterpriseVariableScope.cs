@@ -97,7 +97,7 @@ namespace WelvaLix.MessageMediationActivityLibrary {
               // System.Int32)("Timeout"), prefixed with DisplayName and a dot when
               // VariableFullName is set. The expression is built when the variable is added, so
               // VariableFullName and DisplayName must already be set.
-              if (item.Name.StartsWith("_") && item.Default == null) {
+              if (item.Name != null && item.Name.StartsWith("_") && item.Default == null) {
                 var v = string.Format( "EVar.GetValue(Of {0})(\"{1}{2}\")", item.Type, VariableFullName? this.DisplayName + "." : "" , item.Name.Substring(1));
                 // Turns CLR generic names into VB syntax, so List`1[System.String] becomes List(Of
                 // System.String).

@@ -37,8 +37,8 @@ namespace WelvaLix.Activities.Azure.Messaging
 			// before anything is read.
 			var section = Activator.CreateInstance<T>();
 			// Leading line breaks and spaces are trimmed so the reader starts right at the root
-			// element. The bytes are ASCII, so any non-ASCII character becomes '?'.
-			var xmlData = new ASCIIEncoding().GetBytes(config.TrimStart('\r', '\n', ' '));
+			// element. The bytes are UTF-8, which the reader reads by default.
+			var xmlData = new UTF8Encoding(false).GetBytes(config.TrimStart('\r', '\n', ' '));
 			var settings = new XmlReaderSettings { ConformanceLevel = ConformanceLevel.Fragment };
 			using (var xmlStream = new MemoryStream(xmlData))
 			using (var xmlReader = XmlReader.Create(xmlStream, settings))
@@ -107,10 +107,10 @@ namespace WelvaLix.Activities.Azure.Messaging
 				// find within known assemblies
 				foreach (var a in AppDomain.CurrentDomain.GetAssemblies())
 				{
-					// GetTypes can throw ReflectionTypeLoadException for an assembly whose
-					// dependencies fail to load, and that ends the whole search. This match is
-					// exact and case-sensitive, unlike the Type.GetType call above.
-					res = a.GetTypes().FirstOrDefault(t => t.FullName == typeName);
+					// The type is asked for by name, so an assembly whose other types fail to load
+					// does not end the search. This match is exact and case-sensitive, unlike the
+					// Type.GetType call above.
+					res = a.GetType(typeName, false);
 					if (res != null) break;
 				}
 

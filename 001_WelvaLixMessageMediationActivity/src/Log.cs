@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.ServiceModel.Channels;
 using System.Activities.Presentation.PropertyEditing;
 using System.Windows.Markup;
+using System.Xml.Linq;
 
 namespace WelvaLix.MessageMediationActivityLibrary
 {
@@ -77,20 +78,21 @@ namespace WelvaLix.MessageMediationActivityLibrary
                     {
                         var messageVariable = this.Parameters[name].Get(context) as Message;
                         // Reading a Message consumes it, so an InOut message is buffered, a fresh
-                        // copy is written back for later steps, and the buffer is what gets
-                        // logged.
+                        // copy is written back for later steps, and another copy is what gets
+                        // logged. An In message can't be given back, so its text is logged
+                        // without reading it.
                         if (this.Parameters[name].Direction == ArgumentDirection.InOut)
                         {
                             //make a copy of message
                             using (var buffer = messageVariable.CreateBufferedCopy(int.MaxValue))
                             {
                                 this.Parameters[name].Set(context, buffer.CreateMessage());
-                                record.Data.Add(name, buffer.ToXml());
+                                record.Data.Add(name, buffer.CreateMessage().ToXml());
                             }
                         }
                         else
                         {
-                            record.Data.Add(name, messageVariable.ToXml());
+                            record.Data.Add(name, XElement.Parse(messageVariable.ToString()));
                         }
                     }
                     else
@@ -98,7 +100,9 @@ namespace WelvaLix.MessageMediationActivityLibrary
                 }
                 catch (Exception exception)
                 {
-                    record.Data.Add("LogInternalError", (exception.InnerException == null ? exception.Message : exception.InnerException.Message));
+                    // Each parameter that fails adds its reason to the one entry.
+                    record.Data["LogInternalError"] = (record.Data.ContainsKey("LogInternalError") ? record.Data["LogInternalError"] + "; " : string.Empty)
+                        + (exception.InnerException == null ? exception.Message : exception.InnerException.Message);
                 }
             });
 

@@ -128,7 +128,7 @@ namespace WelvaLix.MessageMediationActivityLibrary
 				// Make new message with new MessageVersion... but copy the body
 				var newMessage = Message.CreateMessage(newVersion,
 												message.Headers.Action,
-												copy.GetBodySubtree());
+												copy.ToXmlBody().CreateReader());
 
 				// Copy the addressing headers, then the remaining non-addressing headers
 
@@ -146,6 +146,7 @@ namespace WelvaLix.MessageMediationActivityLibrary
 					}
 				}
 
+				buffer.Close();
 				return newMessage;
 			}
 		}

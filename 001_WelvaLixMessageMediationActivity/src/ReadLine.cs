@@ -30,7 +30,7 @@ namespace WelvaLix.MessageMediationActivityLibrary {
       var result = Console.ReadLine();
       // Input starting with "@" is passed through OutputFormat with the marker removed. For
       // example, "@42" with "order-{0}.xml" gives "order-42.xml".
-      if (result.StartsWith("@") && !string.IsNullOrEmpty(OutputFormat))
+      if (result != null && result.StartsWith("@") && !string.IsNullOrEmpty(OutputFormat))
         result = string.Format(OutputFormat, result.Substring(1));
 
       // The echo shows the value after any formatting.

@@ -60,7 +60,7 @@ namespace WelvaLix.MessageMediationActivityLibrary {
       while (true) {
         Console.Write("Select=");
         selected = Console.ReadLine();
-        // Empty input selects the first listed file.
+        // Empty input selects the first listed file, or nothing (null) when none is listed.
         if (string.IsNullOrEmpty(selected) == true) {
           selected = files.FirstOrDefault();
           break;
@@ -76,7 +76,7 @@ namespace WelvaLix.MessageMediationActivityLibrary {
 
 
       // An "@" prefix is formatted through OutputFormat, as in ReadLine.
-      if (selected.StartsWith("@") && !string.IsNullOrEmpty(OutputFormat))
+      if (selected != null && selected.StartsWith("@") && !string.IsNullOrEmpty(OutputFormat))
         selected = string.Format(OutputFormat, selected.Substring(1));
 
       Console.WriteLine("Selected file: '{0}'", Path.GetFileName(selected));

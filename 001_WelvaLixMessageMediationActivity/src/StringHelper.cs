@@ -60,7 +60,7 @@ namespace WelvaLix.MessageMediationActivityLibrary
 				return key;
 
 			var tmp = input.Trim() + " | ";
-			if (tmp.IndexOf(key + " |", ignoreCase ? StringComparison.CurrentCultureIgnoreCase : StringComparison.CurrentCulture) >= 0)
+			if ((" | " + tmp).IndexOf(" | " + key + " |", ignoreCase ? StringComparison.CurrentCultureIgnoreCase : StringComparison.CurrentCulture) >= 0)
 				throw new Exception(string.Format(format, args));
 
 			return tmp + key;

@@ -17,10 +17,8 @@ namespace WelvaLix.MessageMediationActivityLibrary
         public static string ToBlob(this WebClient client, string address, string blobContent)
         {
             client.Headers[HttpRequestHeader.ContentType] = "text/xml";
-            // Headers.Add appends, so a second call on the same client repeats these header
-            // values.
-            client.Headers.Add("x-ms-version", "2012-02-12");
-            client.Headers.Add("x-ms-blob-type", "BlockBlob");
+            client.Headers["x-ms-version"] = "2012-02-12";
+            client.Headers["x-ms-blob-type"] = "BlockBlob";
             return client.UploadString(address, "PUT", blobContent);
         }
     }

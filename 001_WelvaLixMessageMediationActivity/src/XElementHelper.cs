@@ -209,10 +209,9 @@ namespace WelvaLix.MessageMediationActivityLibrary
                 throw new XmlFormatException();
 
             XElement child = parent.Element(childName);
-            // The second test alone decides the outcome. A child that holds only whitespace counts
-            // as empty, and such a child is allowed. Any child with visible text throws, and the
-            // exception carries that text.
-            if (child != null && (!string.IsNullOrEmpty(child.Value) || !string.IsNullOrWhiteSpace(child.Value)))
+            // A child that holds only whitespace counts as empty, and such a child is allowed. Any
+            // child with visible text throws, and the exception carries that text.
+            if (child != null && (!string.IsNullOrEmpty(child.Value) && !string.IsNullOrWhiteSpace(child.Value)))
                 throw new XmlFormatException(parent, child.Value);
             return parent;
         }
@@ -688,9 +687,8 @@ namespace WelvaLix.MessageMediationActivityLibrary
             if (ns != null)
                 nsManager.AddNamespace(ns.LocalName, ns.NamespaceName);
             IEnumerable<XElement> childElelements = node.XPathSelectElements(expression, nsManager);
-            // XPathSelectElements returns an empty sequence when nothing matches, not null, so
-            // callers get an empty enumeration on no match.
-            if (childElelements == null)
+            // XPathSelectElements returns an empty sequence when nothing matches, not null.
+            if (!childElelements.Any())
             {
                 if (bThrow)
                     throw new XmlFormatException((XElement)node, string.Format("Didn't find required child elements for xpath = {0}", expression));
@@ -712,7 +710,7 @@ namespace WelvaLix.MessageMediationActivityLibrary
                     nsManager.AddNamespace(kvp.Key, kvp.Value);
             }
             IEnumerable<XElement> childElelements = node.XPathSelectElements(expression, nsManager);
-            if (childElelements == null)
+            if (!childElelements.Any())
             {
                 if (bThrow)
                     throw new XmlFormatException((XElement)node, string.Format("Didn't find required child elements for xpath = {0}", expression));

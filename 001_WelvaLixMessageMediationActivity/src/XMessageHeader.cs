@@ -99,9 +99,8 @@ namespace WelvaLix.Activities.Azure.Messaging
 			get
 			{
 				var x = Element.Attribute("mustUnderstand");
-				// The attribute is read as an integer, so "1" gives true and "0" gives false,
-				// while "true" or "false" throws a FormatException.
-				return x != null && Convert.ToBoolean(Convert.ToInt32(x.Value));
+				// The attribute is read as an XML boolean: "1" or "true", "0" or "false".
+				return x != null && XmlConvert.ToBoolean(x.Value);
 			}
 		}
 
@@ -121,9 +120,8 @@ namespace WelvaLix.Activities.Azure.Messaging
 			var h = CreateHeader(element);
 			headers.Add(h);
 
-			// The index is looked up by name and namespace after the add, so an earlier header
-			// with the same name can cause an exception or a different index to come back.
-			return headers.FindHeader(h.Name, h.Namespace);
+			// Add appends, so the new header is the last one.
+			return headers.Count - 1;
 		}
 	}
 }

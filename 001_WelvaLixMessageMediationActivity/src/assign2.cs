@@ -56,9 +56,9 @@ namespace WelvaLix.MessageMediationActivityLibrary
             {
                 var argType = this.Parameters[name].ArgumentType;
                 PropertyInfo toProp;
-                // Properties are checked against T at design time only when To.ArgumentType is
-                // null; otherwise the check is skipped and only traced.
-                if (this.To.ArgumentType != null)
+                // Properties are checked against T at design time, unless T is object; then the
+                // check is skipped and only traced.
+                if (typeof(T) == typeof(object))
                     Trace.WriteLine("The type of the assign2 is object");
                 else
                 {
