@@ -100,6 +100,9 @@ namespace WelvaLix.Tests
 			Assert.Equal("", assigned.CorrelationId);
 			var unset = new Sequence { Variables = { new Variable<Message>("m") }, Activities = { make(new InOutArgument<Message>(new VisualBasicReference<Message>("m"))) } };
 			Assert.Equal("The variable 'm' nust be initiated", Assert.Throws<ArgumentException>(() => WorkflowInvoker.Invoke(unset)).Message);
+			var unbound = make(null);
+			unbound.Parameters.Add("qty", new InArgument<int>(3));
+			Assert.Contains("'To'", Assert.Throws<InvalidWorkflowException>(() => WorkflowInvoker.Invoke(new Sequence { Activities = { unbound } })).Message);
 		}
 
 		[Fact]
@@ -121,6 +124,12 @@ namespace WelvaLix.Tests
 			WorkflowInvoker.Invoke(new Sender { ConfigurationName = Secret, Namespace = "ns", EntityName = "inbox", Message = new InArgument<Message>(c => Order("urn:q")) });
 			Assert.Single(Stored("inbox"));
 			Assert.Contains("Missing AccountKey", Assert.ThrowsAny<Exception>(() => WorkflowInvoker.Invoke(new Sender { ConfigurationName = "AccountName=x", Namespace = "ns", EntityName = "inbox", Message = new InArgument<Message>(c => Order("urn:q")) })).Message);
+
+			// A broker that can't store the message fails the Sender.
+			var unreachable = Path.Combine(folder, "file");
+			File.WriteAllText(unreachable, "");
+			Environment.SetEnvironmentVariable("SERVICEBUS_BROKER_FOLDER", unreachable);
+			Assert.ThrowsAny<IOException>(() => WorkflowInvoker.Invoke(new Sender { ConfigurationName = Secret, Namespace = "ns", EntityName = "inbox", Message = new InArgument<Message>(c => Order("urn:q")) }));
 		}
 
 		[Fact]
@@ -234,6 +243,7 @@ namespace WelvaLix.Tests
 			var index = XMessageHeader.AddHeader(message.Headers, element);
 			Assert.Equal(message.Headers.Count - 1, index);
 			Assert.False(message.Headers[index].MustUnderstand);
+			Assert.True(XMessageHeader.CreateHeader(XElement.Parse("<ctx mustUnderstand='true'/>")).MustUnderstand);
 			var header = message.ToString().Contains("<user>ann</user>") ? XElement.Parse(message.ToString()).Descendants(XName.Get("ctx", "urn:c")).Single() : null;
 			Assert.NotNull(header);
 			Assert.Equal("7", header.Attribute(XName.Get("id", "urn:p")).Value);

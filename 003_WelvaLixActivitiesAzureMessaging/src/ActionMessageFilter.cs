@@ -34,7 +34,7 @@ namespace WelvaLix.Activities.Azure.Messaging
 			var regex = "^" + Regex.Escape(WildcardExpression).Replace("\\*", ".*").Replace("\\?", ".") + "$";
 			// Singleline lets '*' match across line breaks. The regex is built again on every
 			// call.
-			var match = new Regex(regex, RegexOptions.IgnoreCase | RegexOptions.Singleline).IsMatch(message.Headers.Action);
+			var match = new Regex(regex, RegexOptions.IgnoreCase | RegexOptions.Singleline).IsMatch(message.Headers.Action ?? string.Empty);
 			Trace.TraceInformation("MessageFilter: {0} is {1} for pattern {2}", message.Headers.Action, Convert.ToString(match).ToUpper(), WildcardExpression);
 
 			return match;

@@ -156,9 +156,9 @@ namespace WelvaLix.Activities.Azure.Messaging
             Parameters.Keys.ToList().ForEach(name =>
             {
                 Type t = Parameters[name].ArgumentType;
-                // The check against the properties of T runs only when To carries no argument type
-                // of its own.
-                if (To.ArgumentType == null)
+                // The check against the properties of T runs only when a bound To carries no
+                // argument type of its own.
+                if (To != null && To.ArgumentType == null)
                 {
                     // A key must match a public property of T by name and exactly by type, or
                     // metadata caching fails with an ArgumentException.

@@ -101,9 +101,9 @@ namespace WelvaLix.Activities.Azure.Messaging
                 channelFactory.Open();
                 channel = channelFactory.CreateChannel(myEndpointAddress);
                 channel.Open();
-                // EndExecute reads the channel back from UserState, so it must be stored before
-                // the send starts.
-                context.UserState = channel;
+                // EndExecute reads the factory and the channel back from UserState, so they must be
+                // stored before the send starts.
+                context.UserState = Tuple.Create(channelFactory, channel);
                
                 return channel.BeginSend(Message.Get(context),callback,state);
             }
@@ -133,24 +133,30 @@ namespace WelvaLix.Activities.Azure.Messaging
 
         protected override void EndExecute(AsyncCodeActivityContext context, IAsyncResult result)
         {
-            // The channel is closed after the send completes; the factory created in BeginExecute
-            // is not closed here.
-            var channel = (IOutputChannel)context.UserState;
+            // The channel and the factory created in BeginExecute are closed after the send
+            // completes, or aborted when it fails, and the failure is rethrown.
+            var state = (Tuple<IChannelFactory<IOutputChannel>, IOutputChannel>)context.UserState;
+            var channel = state.Item2;
             var client = channel;
             try
             {
                 channel.EndSend(result);
                 client.Close();
+                state.Item1.Close();
             }
             catch (CommunicationException)
             {
                 if (client.State != CommunicationState.Closed)
                     client.Abort();
+                state.Item1.Abort();
+                throw;
             }
             catch (Exception)
             {
                 if (client.State != CommunicationState.Closed)
                     client.Abort();
+                state.Item1.Abort();
+                throw;
             }
         }
     }
