@@ -32,10 +32,11 @@ namespace WelvaLix.MessageMediationActivityLibrary.Design.Editors
                     string sourceUri = sourceUriProperty == null ? string.Empty : sourceUriProperty.ComputedValue as string;
                     string xpath = propertyValue.Value == null ? string.Empty : ((propertyValue.Value as InArgument<string>).Expression as VisualBasicValue<string>).ExpressionText;
                     // The expression is stored as a Visual Basic string literal, so its outer
-                    // quotes are removed before editing; for "\"/a/b\"" the form gets /a/b.
+                    // quotes are removed and its doubled quotes undone before editing; for
+                    // "\"/a/b\"" the form gets /a/b.
                     if (xpath.Trim().StartsWith("\""))
                     {
-                        xpath = xpath.Trim('"');
+                        xpath = xpath.Trim('"').Replace("\"\"", "\"");
                     }
 
                     XPathForm form = new XPathForm(xpath, namespaces, sourceUri);
@@ -51,9 +52,9 @@ namespace WelvaLix.MessageMediationActivityLibrary.Design.Editors
                         }
                         else
                         {
-                            // The XPath is wrapped in quotes without escaping, so a double quote
-                            // inside the expression ends the Visual Basic literal early.
-                            VisualBasicValue<string> expression = new VisualBasicValue<string>("\"" + form.XPath + "\"");
+                            // The XPath becomes a Visual Basic string literal, with its double
+                            // quotes doubled.
+                            VisualBasicValue<string> expression = new VisualBasicValue<string>("\"" + form.XPath.Replace("\"", "\"\"") + "\"");
                             propertyValue.Value = new InArgument<string>(expression);
                         }
                     }

@@ -43,13 +43,16 @@ namespace WelvaLix.MessageMediationActivityLibrary.Design.Dialogs.Forms
 		// <param name="title">The caption of the box.</param>
 		public static DialogResult Show(string message, string title )
 		{
-			// A new form is created on every call, so no text or title carries over between calls.
-			MessageViewer uio = new MessageViewer();
-            uio.richTextBoxMessage.Text = message;
-			uio.Text = title;
-			// Blocks until the viewer is closed; the caller gets OK only through buttonOK_Click,
-			// otherwise the result the form closes with.
-			return uio.ShowDialog();
+			// A new form is created on every call, so no text or title carries over between calls,
+			// and it is disposed once closed.
+			using (MessageViewer uio = new MessageViewer())
+			{
+				uio.richTextBoxMessage.Text = message;
+				uio.Text = title;
+				// Blocks until the viewer is closed; the caller gets OK only through buttonOK_Click,
+				// otherwise the result the form closes with.
+				return uio.ShowDialog();
+			}
 		}
 
 		/// <summary>

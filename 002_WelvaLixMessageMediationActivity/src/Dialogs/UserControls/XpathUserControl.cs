@@ -134,7 +134,7 @@ namespace WelvaLix.MessageMediationActivityLibrary.Design.Dialogs.UserControls
                     XElement xml = XElement.Parse(xmlNotepadPanelControl1.XmlNotepadForm.GetCurrentXmlDocument);
                     // Only the first element in document order with the same local name and
                     // namespace is changed, which need not be the selected one when several match.
-                    XElement xmlelement = xml.Descendants(XName.Get(xmlnode.LocalName, xmlnode.NamespaceURI)).FirstOrDefault();
+                    XElement xmlelement = xml.DescendantsAndSelf(XName.Get(xmlnode.LocalName, xmlnode.NamespaceURI)).FirstOrDefault();
                     XAttribute xattribute = xmlelement.Attributes().FirstOrDefault(a => a.Name.LocalName == "tns");
                     if (xattribute != null) xattribute.Remove();
 
