@@ -61,9 +61,13 @@ namespace WelvaLix.Tests
 		[Fact]
 		public void MessageHelperShowsTheWholeEnvelope()
 		{
-			var text = MessageHelper.ShowMessage(Message.CreateMessage(MessageVersion.Soap11, "urn:a", new XElement("order", "1").CreateReader()));
+			var message = Message.CreateMessage(MessageVersion.Soap11, "urn:a", new XElement("order", "1").CreateReader());
+			var text = MessageHelper.ShowMessage(ref message);
 			Assert.Equal("1", XElement.Parse(text).Descendants("order").Single().Value);
-			Assert.Equal(string.Empty, MessageHelper.ShowMessage(null));
+			// The caller's message is still readable afterwards.
+			Assert.Equal(text, MessageHelper.ShowMessage(ref message));
+			message = null;
+			Assert.Equal(string.Empty, MessageHelper.ShowMessage(ref message));
 		}
 	}
 }

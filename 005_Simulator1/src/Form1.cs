@@ -136,7 +136,7 @@ namespace Simulator1
 			if (string.IsNullOrEmpty(action) || action == "*")
 				action = contract.Namespace.TrimEnd('/') + "/" + contract.Name + "/" + operation.Name;
 			var message = Message.CreateMessage(VersionOf(SelectedEndpoint), action, body.CreateReader());
-			request.Text = MessageHelper.ShowMessage(message);
+			request.Text = MessageHelper.ShowMessage(ref message);
 		}
 
 		private void Send(bool requestResponse)
@@ -153,7 +153,11 @@ namespace Simulator1
 				if (requestResponse)
 				{
 					var factory = new ChannelFactory<IGenericContract>(endpoint.Binding, endpoint.Address);
-					try { ShowText("Reply:\r\n" + MessageHelper.ShowMessage(factory.CreateChannel().ProcessMessage(message))); }
+					try
+					{
+						var reply = factory.CreateChannel().ProcessMessage(message);
+						ShowText("Reply:\r\n" + MessageHelper.ShowMessage(ref reply));
+					}
 					finally { factory.Abort(); }
 				}
 				else

@@ -39,13 +39,12 @@ namespace Simulator1
             int maxReceivedMessageSize = 3000000;
 
             Uri address = new Uri(url);
-            // A file URI is read straight from disk. The existence check uses the url string as
-            // given, so it only matches when that string is a valid local path.
+            // A file URI is read straight from disk, through its local path.
             if (address.Scheme == Uri.UriSchemeFile)
             {
-                if (File.Exists(url))
+                if (File.Exists(address.LocalPath))
                 {
-                    ServiceDescription description = ServiceDescription.Read(url);
+                    ServiceDescription description = ServiceDescription.Read(address.LocalPath);
                     MetadataSection section = new MetadataSection()
                                                   {
                                                       Dialect = MetadataSection.ServiceDescriptionDialect,
@@ -106,9 +105,10 @@ namespace Simulator1
     public class MessageHelper
     {
         /// <summary>
-        /// Returns the message as indented XML, or an empty string for a null message.
+        /// Returns the message as indented XML, or an empty string for a null message. Reading
+        /// consumes the message, so the caller gets a fresh copy of it back.
         /// </summary>
-        public static string ShowMessage(System.ServiceModel.Channels.Message message)
+        public static string ShowMessage(ref System.ServiceModel.Channels.Message message)
         {
             string text = string.Empty;
             if (message != null)

@@ -27,7 +27,7 @@ namespace Simulator1
 		{
 			var form = OperationContext.Current.Host.Extensions.Find<Form1>();
 			if (form != null)
-				form.ShowText("Received:\r\n" + MessageHelper.ShowMessage(message));
+				form.ShowText("Received:\r\n" + MessageHelper.ShowMessage(ref message));
 		}
 	}
 }
