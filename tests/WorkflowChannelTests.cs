@@ -3,12 +3,16 @@ using System.CodeDom.Compiler;
 using System.Diagnostics;
 using System.IO;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.IdentityModel.Policy;
+using System.IdentityModel.Tokens;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
+using System.ServiceModel.Security;
 using System.Xml.Linq;
 using Microsoft.WindowsAzure.Storage;
 using Microsoft.WindowsAzure.Storage.Blob;
@@ -77,10 +81,16 @@ namespace WelvaLix.Tests
 			return blob;
 		}
 
-		private static Message Send(string address, string body = "ping")
+		private static Message Send(string address, string body = "ping", UserNameSecurityToken user = null, Binding binding = null)
 		{
-			var factory = new ChannelFactory<IRecorder>("workflow", new EndpointAddress(address));
-			try { return factory.CreateChannel().ProcessMessage(Message.CreateMessage(MessageVersion.Default, "urn:ping", new XElement("ping", body).CreateReader())); }
+			var factory = binding == null ? new ChannelFactory<IRecorder>("workflow", new EndpointAddress(address)) : new ChannelFactory<IRecorder>(binding, new EndpointAddress(address));
+			var message = Message.CreateMessage(MessageVersion.Default, "urn:ping", new XElement("ping", body).CreateReader());
+			if (user != null)
+			{
+				message.Properties.Security = new SecurityMessageProperty();
+				message.Properties.Security.IncomingSupportingTokens.Add(new SupportingTokenSpecification(user, new ReadOnlyCollection<IAuthorizationPolicy>(new IAuthorizationPolicy[0]), SecurityTokenAttachmentMode.Signed));
+			}
+			try { return factory.CreateChannel().ProcessMessage(message); }
 			finally { factory.Abort(); }
 		}
 
@@ -99,6 +109,17 @@ namespace WelvaLix.Tests
 			Assert.Contains("GetResource name=Missing", Assert.ThrowsAny<Exception>(() => Send("wf://repository/activities?xaml=Missing")).Message);
 			Assert.Contains("uri.query is empty", Assert.ThrowsAny<Exception>(() => Send("wf://repository/activities")).Message);
 			Assert.Contains("Authority 'elsewhere'", Assert.ThrowsAny<Exception>(() => Send("wf://elsewhere/activities?xaml=Echo")).Message);
+		}
+
+		[Fact]
+		public void TransportReadsItsStorageFromANamedSettingAndKeepsItsTimeout()
+		{
+			Upload("activities", "Echo", Echo);
+			Upload("activities", "Slow", Echo.Replace("_inMessage.ToXmlBody().Value", "System.Threading.Tasks.Task.Delay(3000).ContinueWith(Function(t) &quot;late&quot;).Result"));
+			var binding = new CustomBinding(new TextMessageEncodingBindingElement(), new WorkflowTransportBindingElement { RepositorySettingName = "WorkflowStorage" });
+			Assert.Equal("ping", Send("wf://repository/activities?xaml=Echo", binding: binding).ToXmlBody().Value);
+			binding.SendTimeout = TimeSpan.FromSeconds(1);
+			Assert.ThrowsAny<TimeoutException>(() => Send("wf://repository/activities?xaml=Slow", binding: binding));
 		}
 
 		[Fact]
@@ -128,6 +149,9 @@ namespace WelvaLix.Tests
 			Assert.Contains("Unknown Username or Incorrect Password", Assert.ThrowsAny<Exception>(() => Send("wf://repository/activities?xaml=Guarded")).Message);
 			Upload("activities", "Open", Echo, "application/xml", "_username", "*", "_password", "*");
 			Assert.Equal("ping", Reply("wf://repository/activities?xaml=Open").Value);
+			Upload("activities", "AnyUser", Echo, "application/xml", "_username", "*", "_password", "secret");
+			Assert.Equal("ping", Send("wf://repository/activities?xaml=AnyUser", user: new UserNameSecurityToken("bob", "secret")).ToXmlBody().Value);
+			Assert.Contains("Incorrect Password", Assert.ThrowsAny<Exception>(() => Send("wf://repository/activities?xaml=AnyUser", user: new UserNameSecurityToken("bob", "wrong"))).Message);
 		}
 
 		[Fact]

@@ -42,8 +42,10 @@ namespace WelvaLix.WorkflowChannel
                 throw new ArgumentNullException("Resource must have valid container and name arguments.");
             }
             try {
-                // Has SAS credentials... WCF Client code is calling
-                if (settingName == RuntimeRepository.VirtualBridgesStorageSettingName || settingName == "UseDevelopmentStorage" || settingName.IndexOf('=') > 0)
+                // Has SAS credentials... WCF Client code is calling; a setting that the configuration
+                // holds (app settings or the role's) names the storage too.
+                if (settingName == RuntimeRepository.VirtualBridgesStorageSettingName || settingName == "UseDevelopmentStorage" || settingName.IndexOf('=') > 0
+                    || GetConfigString(settingName) != null)
                 {
                     // With both "sig" and "sr" present the caller holds a shared access signature,
                     // so the address is built from the query rather than from account keys.

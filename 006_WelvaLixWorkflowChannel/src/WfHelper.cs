@@ -184,7 +184,8 @@ namespace WelvaLix.WorkflowChannel
 
             wfa.Run(timeout);
 
-            wfc.WaitOne(10000);
+            if (!wfc.WaitOne(timeout == TimeSpan.MaxValue ? Timeout.InfiniteTimeSpan : timeout))
+                throw new TimeoutException(string.Format("[{0}] The workflow has not completed within {1}", wfa.Id, timeout));
             return message;
         }
 
@@ -338,9 +339,10 @@ namespace WelvaLix.WorkflowChannel
                     if (usernameToken != null)
                     {
                         var sToken = usernameToken.SecurityToken as UserNameSecurityToken;
+                        // "*" takes any user name or any password.
                         if (sToken == null ||
-                            sToken.UserName != resource.Metadata[Username] ||
-                            sToken.Password != resource.Metadata[Password]
+                            (requiredUsername != "*" && sToken.UserName != requiredUsername) ||
+                            (requiredPassword != "*" && sToken.Password != requiredPassword)
                             )
                         {
                             throw new SecurityTokenException("Unknown Username or Incorrect Password");
