@@ -44,7 +44,7 @@ namespace WelvaLix.Tests
 		private void Start(int port, string options)
 		{
 			if (Listening(port)) return;
-			started.Add(Process.Start(new ProcessStartInfo("azurite-blob", string.Format("--blobHost 127.0.0.1 --blobPort {0} --silent --skipApiVersionCheck --loose --location {1} {2}", port, Folder(), options)) { UseShellExecute = false }));
+			started.Add(Process.Start(new ProcessStartInfo("azurite-blob", string.Format("--blobHost 127.0.0.1 --blobPort {0} --silent --skipApiVersionCheck --loose --disableTelemetry --location {1} {2}", port, Folder(), options)) { UseShellExecute = false }));
 			for (var i = 0; i < 100 && !Listening(port); i++) System.Threading.Thread.Sleep(100);
 		}
 
