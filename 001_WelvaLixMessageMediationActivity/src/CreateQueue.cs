@@ -36,8 +36,8 @@ namespace WelvaLix.MessageMediationActivityLibrary
             var qname = QueueName.Get(context);
             var bTransactional = Transaction.Current != null || IsTransactional;
 
-            var qFormat = string.Format("{0}\\{1}",
-                (string.IsNullOrEmpty(machineName) || machineName == "localhost" || machineName == "local" ? "." : machineName), qname);
+            var local = string.IsNullOrEmpty(machineName) || machineName == "localhost" || machineName == "local";
+            var qFormat = string.Format("{0}\\{1}", (local ? "." : machineName), qname);
 
             // check if queue exist
             if (!MessageQueue.Exists(qFormat))
@@ -57,7 +57,7 @@ namespace WelvaLix.MessageMediationActivityLibrary
             }
             else
             {
-                var mq = MessageQueue.GetPrivateQueuesByMachine(string.IsNullOrEmpty(machineName) || machineName == "localhost" || machineName == "local" ? Environment.MachineName : machineName);
+                var mq = MessageQueue.GetPrivateQueuesByMachine(local ? Environment.MachineName : machineName);
                 // A queue that is not among the private ones (a public queue) is opened by its path.
                 var cmq = mq.FirstOrDefault(q => q.QueueName.ToLower() == qname.ToLower()) ?? new MessageQueue(qFormat);
 

@@ -211,7 +211,7 @@ namespace WelvaLix.MessageMediationActivityLibrary
             XElement child = parent.Element(childName);
             // A child that holds only whitespace counts as empty, and such a child is allowed. Any
             // child with visible text throws, and the exception carries that text.
-            if (child != null && (!string.IsNullOrEmpty(child.Value) && !string.IsNullOrWhiteSpace(child.Value)))
+            if (child != null && !string.IsNullOrWhiteSpace(child.Value))
                 throw new XmlFormatException(parent, child.Value);
             return parent;
         }
