@@ -55,14 +55,13 @@ namespace WelvaLix.MessageMediationActivityLibrary
             this.Parameters.Keys.ToList().ForEach(name =>
             {
                 var argType = this.Parameters[name].ArgumentType;
-                PropertyInfo toProp;
                 // Properties are checked against T at design time, unless T is object; then the
                 // check is skipped and only traced.
                 if (typeof(T) == typeof(object))
                     Trace.WriteLine("The type of the assign2 is object");
                 else
                 {
-                    toProp = typeof(T).GetProperty(name);
+                    PropertyInfo toProp = typeof(T).GetProperty(name);
                     if (toProp == null)
                         throw new ArgumentException(string.Format("The parameter '{0}' doesn't exist in the object '{1}', Assign2 = '{2}'", name, typeof(T).FullName, this.DisplayName));
 
