@@ -24,17 +24,17 @@ namespace WelvaLix.MessageMediationActivityLibrary {
     public OutArgument<Message> To { get; set; }
 
     protected override void Execute(CodeActivityContext context) {
-      var y = Value.Get(context);
-      if (y == null)
+      var envelope = Value.Get(context);
+      if (envelope == null)
         throw new ArgumentNullException(string.Format("{0}.Value", DisplayName));
 
-      var version = XElementHelper.GetMessageVersion(y);
+      var version = XElementHelper.GetMessageVersion(envelope);
       if (version == null) 
-        throw new XmlFormatException(y, string.Format("The {0}.Value is not a soap message", DisplayName) );
+        throw new XmlFormatException(envelope, string.Format("The {0}.Value is not a soap message", DisplayName) );
 
       // int.MaxValue removes the header size limit, so large envelope headers are not rejected
       // while reading.
-      var message = Message.CreateMessage(y.CreateReader(), int.MaxValue, version);
+      var message = Message.CreateMessage(envelope.CreateReader(), int.MaxValue, version);
       To.Set(context, message);
     }
   }

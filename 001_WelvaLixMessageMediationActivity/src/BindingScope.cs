@@ -148,7 +148,7 @@ namespace WelvaLix.MessageMediationActivityLibrary
                 {
                     Action = "*",
                     OperationName = "ProcessMessage",
-                    ServiceContractName = (System.Xml.Linq.XName)"IGenericContract"
+                    ServiceContractName = "IGenericContract"
                     , 
                     Endpoint = new System.ServiceModel.Endpoint
                     {

@@ -90,13 +90,13 @@ namespace WelvaLix.MessageMediationActivityLibrary
                     BindingsSection section = LibHelper.DeserializeSection<BindingsSection>("<bindings>" + bindingElement.ToString() + "</bindings>");
                     // The collection is chosen by local name, so any namespace on the element is
                     // ignored.
-                    BindingCollectionElement bc = section.BindingCollections.Find(b => b.BindingName == bindingElement.Name.LocalName);
-                    var concreteBinding = Activator.CreateInstance(bc.BindingType) as System.ServiceModel.Channels.Binding;
+                    BindingCollectionElement collection = section.BindingCollections.Find(b => b.BindingName == bindingElement.Name.LocalName);
+                    var concreteBinding = Activator.CreateInstance(collection.BindingType) as System.ServiceModel.Channels.Binding;
                     // Configuration is applied only when exactly one <binding> child exists. With
                     // none or several, the new binding keeps its defaults.
-                    if(bc.ConfiguredBindings.Count == 1)
+                    if(collection.ConfiguredBindings.Count == 1)
                     {
-                        bc.ConfiguredBindings[0].ApplyConfiguration(concreteBinding);                        
+                        collection.ConfiguredBindings[0].ApplyConfiguration(concreteBinding);                        
                     }   
                     Body.Endpoint.Binding = concreteBinding;
                 } 
@@ -132,7 +132,7 @@ namespace WelvaLix.MessageMediationActivityLibrary
                 {
                     Action = "*",
                     OperationName = "ProcessMessage",
-                    ServiceContractName = (System.Xml.Linq.XName) "IGenericContract"
+                    ServiceContractName = "IGenericContract"
                     ,
                     Endpoint = new System.ServiceModel.Endpoint { 
                         Binding = new System.ServiceModel.BasicHttpBinding() 

@@ -15,9 +15,9 @@ namespace WelvaLix.MessageMediationActivityLibrary {
     }
 
     protected override BindingElement CreateBindingElement() {
-      var be = new ClientCredentialsBindingElement();
-      this.ApplyConfiguration(be);
-      return be;
+      var element = new ClientCredentialsBindingElement();
+      this.ApplyConfiguration(element);
+      return element;
     }
 
     /// <summary>
@@ -27,9 +27,9 @@ namespace WelvaLix.MessageMediationActivityLibrary {
     public override void ApplyConfiguration(BindingElement bindingElement) {
       base.ApplyConfiguration(bindingElement);
 
-      var configCollection = (ClientCredentialsBindingElement)bindingElement;
-      configCollection.UserName = this.UserName;
-      configCollection.Password = this.Password;
+      var element = (ClientCredentialsBindingElement)bindingElement;
+      element.UserName = this.UserName;
+      element.Password = this.Password;
     }
 
     /// <summary>
@@ -49,9 +49,9 @@ namespace WelvaLix.MessageMediationActivityLibrary {
     protected override void InitializeFrom(BindingElement bindingElement) {
       base.InitializeFrom(bindingElement);
 
-      var configCollection = (ClientCredentialsBindingElement) bindingElement;
-      this.UserName = configCollection.UserName;
-      this.Password = configCollection.Password;
+      var element = (ClientCredentialsBindingElement) bindingElement;
+      this.UserName = element.UserName;
+      this.Password = element.Password;
     }
 
     /// <summary>

@@ -155,9 +155,8 @@ namespace WelvaLix.MessageMediationActivityLibrary
                         // types of headers reach the final branch and throw.
                         if (messageHeaders is List<MessageHeader>)
                         {
-                            foreach (dynamic messageHeader in (dynamic)messageHeaders)
+                            foreach (MessageHeader header in (List<MessageHeader>)messageHeaders)
                             {
-                                MessageHeader header  = (MessageHeader)messageHeader;
                                 message.Headers.Add(header);
                             }
                         }

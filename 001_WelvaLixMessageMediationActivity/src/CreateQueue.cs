@@ -33,38 +33,38 @@ namespace WelvaLix.MessageMediationActivityLibrary
         protected override void Execute(CodeActivityContext context)
         {
             var machineName = MachineName.Get(context);
-            var qname = QueueName.Get(context);
-            var bTransactional = Transaction.Current != null || IsTransactional;
+            var queueName = QueueName.Get(context);
+            var transactional = Transaction.Current != null || IsTransactional;
 
             var local = string.IsNullOrEmpty(machineName) || machineName == "localhost" || machineName == "local";
-            var qFormat = string.Format("{0}\\{1}", (local ? "." : machineName), qname);
+            var path = string.Format("{0}\\{1}", (local ? "." : machineName), queueName);
 
             // check if queue exist
-            if (!MessageQueue.Exists(qFormat))
+            if (!MessageQueue.Exists(path))
             {
-                using (var q = MessageQueue.Create(qFormat, bTransactional))
+                using (var queue = MessageQueue.Create(path, transactional))
                 {
-                    q.Label = string.IsNullOrEmpty(Label.Get(context)) ? string.Empty : Label.Get(context);
+                    queue.Label = string.IsNullOrEmpty(Label.Get(context)) ? string.Empty : Label.Get(context);
                     // Without SetFullPermissionsFor the queue keeps the permissions it is created with.
                     var permissions = string.IsNullOrEmpty(SetFullPermissionsFor.Get(context)) ? new string[0] : SetFullPermissionsFor.Get(context).Split(new char[] { ';', ',' });
                     foreach (var group in permissions)
                     {
                         if (string.IsNullOrEmpty(group))
                             continue;
-                        q.SetPermissions(group.Trim(), MessageQueueAccessRights.FullControl);
+                        queue.SetPermissions(group.Trim(), MessageQueueAccessRights.FullControl);
                     }
                 }
             }
             else
             {
-                var mq = MessageQueue.GetPrivateQueuesByMachine(local ? Environment.MachineName : machineName);
+                var privateQueues = MessageQueue.GetPrivateQueuesByMachine(local ? Environment.MachineName : machineName);
                 // A queue that is not among the private ones (a public queue) is opened by its path.
-                var cmq = mq.FirstOrDefault(q => q.QueueName.ToLower() == qname.ToLower()) ?? new MessageQueue(qFormat);
+                var queue = privateQueues.FirstOrDefault(q => q.QueueName.ToLower() == queueName.ToLower()) ?? new MessageQueue(path);
 
-                if (bTransactional && !cmq.Transactional)
-                    throw new Exception(string.Format("The queue '{0}' on the machine '{1}' must be transactional", qname, machineName));
-                if (!bTransactional && cmq.Transactional)
-                    throw new Exception(string.Format("The queue '{0}' on the machine '{1}' must be not transactional", qname, machineName));
+                if (transactional && !queue.Transactional)
+                    throw new Exception(string.Format("The queue '{0}' on the machine '{1}' must be transactional", queueName, machineName));
+                if (!transactional && queue.Transactional)
+                    throw new Exception(string.Format("The queue '{0}' on the machine '{1}' must be not transactional", queueName, machineName));
             }
         }
     }

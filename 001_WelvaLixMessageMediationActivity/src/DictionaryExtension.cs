@@ -94,8 +94,7 @@ namespace WelvaLix.MessageMediationActivityLibrary
                 dic.Add(key, value);
                 return value;
             }
-            string retvalue = dic[key].MustAdd(value, true, format, args);
-            return retvalue;
+            return dic[key].MustAdd(value, true, format, args);
         }
 
         /// <summary>

@@ -9,7 +9,7 @@ namespace WelvaLix.MessageMediationActivityLibrary
 {
 	public static class DynamicHelper
 	{
-		private static readonly Type[] _writeTypes = {
+		private static readonly Type[] _simpleTypes = {
 			typeof(String),
 			typeof(DateTime),
 			typeof(Enum),
@@ -19,7 +19,7 @@ namespace WelvaLix.MessageMediationActivityLibrary
 
 		public static Boolean IsSimpleType(this Type type)
 		{
-			return type.IsPrimitive || _writeTypes.Contains(type);
+			return type.IsPrimitive || _simpleTypes.Contains(type);
 		}
 
 		public static Boolean IsEnumerable(this Type type)
@@ -42,12 +42,11 @@ namespace WelvaLix.MessageMediationActivityLibrary
 
 			if (element == null)
 			{
-				var anon = type.GetCustomAttributes(typeof(XmlRootAttribute), false);
-				var ns = anon != null && anon.Count() > 0 ? (anon[0] as XmlRootAttribute).Namespace ?? String.Empty : String.Empty;
-				var rn = anon != null && anon.Count() > 0 && !String.IsNullOrEmpty((anon[0] as XmlRootAttribute).ElementName) ? (anon[0] as XmlRootAttribute).ElementName : "object";
-				var name = XName.Get(rn, ns);
+				var rootAttributes = type.GetCustomAttributes(typeof(XmlRootAttribute), false);
+				var ns = rootAttributes != null && rootAttributes.Count() > 0 ? (rootAttributes[0] as XmlRootAttribute).Namespace ?? String.Empty : String.Empty;
+				var rootName = rootAttributes != null && rootAttributes.Count() > 0 && !String.IsNullOrEmpty((rootAttributes[0] as XmlRootAttribute).ElementName) ? (rootAttributes[0] as XmlRootAttribute).ElementName : "object";
 
-				element = name;
+				element = XName.Get(rootName, ns);
 			}
 		
 			XElement ret = new XElement(element);
@@ -63,23 +62,19 @@ namespace WelvaLix.MessageMediationActivityLibrary
 					element = XName.Get(element.LocalName.Substring(0, element.LocalName.Length - 1), element.NamespaceName);
 				}
 
-				foreach (var o in (input as IEnumerable))
-					ret.Add(o == null || o.GetType().IsSimpleType() ? new XElement(element, o) : o.ToXml(element));
+				foreach (var item in (input as IEnumerable))
+					ret.Add(item == null || item.GetType().IsSimpleType() ? new XElement(element, item) : item.ToXml(element));
 			}
 			else
 			{
-				ret.Add(properties
-					.Select(prop => new { prop, name = XName.Get(prop.Name, element.NamespaceName) })
-					.Select(a => new { a, val = a.prop.PropertyType.IsArray ? "array" : a.prop.GetValue(input, null) })
-					.Select(a => new
-					{
-						a,
-						value = a.a.prop.PropertyType.IsArray
-							? GetArrayElement(a.a.prop, a.a.prop.GetValue(input, null) as Array)
-							: a.a.prop.PropertyType.IsSimpleType() ? new XElement(a.a.name, a.val) : a.val == null ? null : GetValueElement(a.val, ret, a.a.name)
-					})
-					.Where(a => a.value != null)
-					.Select(a => a.value)
+				ret.Add(from prop in properties
+					let name = XName.Get(prop.Name, element.NamespaceName)
+					let val = prop.PropertyType.IsArray ? "array" : prop.GetValue(input, null)
+					let value = prop.PropertyType.IsArray
+						? GetArrayElement(prop, prop.GetValue(input, null) as Array)
+						: prop.PropertyType.IsSimpleType() ? new XElement(name, val) : val == null ? null : GetValueElement(val, ret, name)
+					where value != null
+					select value
 				);
 			}
 
@@ -88,19 +83,19 @@ namespace WelvaLix.MessageMediationActivityLibrary
 
 		private static XElement GetValueElement(Object val, XElement parent, XName name)
 		{
-			Type valtype = val.GetType();
+			Type valueType = val.GetType();
 
-			if (valtype.Name.IndexOf('`') > 0)
+			if (valueType.Name.IndexOf('`') > 0)
 				return val.ToXml(name);
 
-			var anon = valtype.GetCustomAttributes(typeof(XmlRootAttribute), false);
-			var ns = anon != null && anon.Count() > 0 ? (anon[0] as XmlRootAttribute).Namespace ?? parent.Name.NamespaceName : parent.Name.NamespaceName;
+			var rootAttributes = valueType.GetCustomAttributes(typeof(XmlRootAttribute), false);
+			var ns = rootAttributes != null && rootAttributes.Count() > 0 ? (rootAttributes[0] as XmlRootAttribute).Namespace ?? parent.Name.NamespaceName : parent.Name.NamespaceName;
 
-			var vname = XName.Get(valtype.Name, ns);
-			var ensure = new XElement(name, new XAttribute("type", vname));
-			ensure.Add(val);
+			var typeName = XName.Get(valueType.Name, ns);
+			var valueElement = new XElement(name, new XAttribute("type", typeName));
+			valueElement.Add(val);
 
-			return ensure;
+			return valueElement;
 
 		}
 
@@ -116,9 +111,9 @@ namespace WelvaLix.MessageMediationActivityLibrary
 			var len = input.GetLength(0);
 			for (var i = 0; i < len; i++)
 			{
-				var o = input.GetValue(i);
+				var item = input.GetValue(i);
 
-				var val = o == null || o.GetType().IsSimpleType() ? new XElement(name + "Child", o) : o.ToXml(child);
+				var val = item == null || item.GetType().IsSimpleType() ? new XElement(name + "Child", item) : item.ToXml(child);
 				ret.Add(val);
 			}
 

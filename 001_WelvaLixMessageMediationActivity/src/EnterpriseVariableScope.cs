@@ -40,10 +40,8 @@ namespace WelvaLix.MessageMediationActivityLibrary {
     /// Runs the children one after another. An empty list completes at once.
     /// </summary>
     protected override void Execute(NativeActivityContext context) {
-      Activity firstActivity;
       if (this.activities != null && this.Activities.Count > 0) {
-        firstActivity = this.Activities[0];
-        context.ScheduleActivity(firstActivity, this.onChildComplete);
+        context.ScheduleActivity(this.Activities[0], this.onChildComplete);
       }
     }
 
@@ -98,19 +96,18 @@ namespace WelvaLix.MessageMediationActivityLibrary {
               // VariableFullName is set. The expression is built when the variable is added, so
               // VariableFullName and DisplayName must already be set.
               if (item.Name != null && item.Name.StartsWith("_") && item.Default == null) {
-                var v = string.Format( "EVar.GetValue(Of {0})(\"{1}{2}\")", item.Type, VariableFullName? this.DisplayName + "." : "" , item.Name.Substring(1));
+                var expression = string.Format( "EVar.GetValue(Of {0})(\"{1}{2}\")", item.Type, VariableFullName? this.DisplayName + "." : "" , item.Name.Substring(1));
                 // Turns CLR generic names into VB syntax, so List`1[System.String] becomes List(Of
                 // System.String).
-                v = v.Replace("`1[", "(Of ").Replace("`2[", "(Of ").Replace("`3[", "(Of ").Replace(']',')');
+                expression = expression.Replace("`1[", "(Of ").Replace("`2[", "(Of ").Replace("`3[", "(Of ").Replace(']',')');
 
                 // A type name without a dot gets "System." prefixed before lookup.
-                var tmpTypeName = item.Type.FullName.IndexOf(".") > 0 ? item.Type.FullName : "System." + item.Type.FullName;
-                var tmpType = LibHelper.GetFullType(tmpTypeName);
-                var expType = typeof(Microsoft.VisualBasic.Activities.VisualBasicValue<>).MakeGenericType( new Type[] { tmpType });
+                var typeName = item.Type.FullName.IndexOf(".") > 0 ? item.Type.FullName : "System." + item.Type.FullName;
+                var type = LibHelper.GetFullType(typeName);
+                var expressionType = typeof(Microsoft.VisualBasic.Activities.VisualBasicValue<>).MakeGenericType( new Type[] { type });
 
 
-                var expr = (ActivityWithResult)Activator.CreateInstance( expType , new object[]{ v });
-                item.Default = expr;
+                item.Default = (ActivityWithResult)Activator.CreateInstance( expressionType , new object[]{ expression });
               }
             }
           };

@@ -174,8 +174,7 @@ namespace WelvaLix.MessageMediationActivityLibrary
                 request.Headers.AddHeader("Authorization", "WRAP access_token=\"" + HttpUtility.UrlDecode(token) + "\"");
             }
             // Non-success status codes do not throw; the caller must check the response.
-            HttpResponseMessage response = client.SendAsync(request).Result;
-            return response;
+            return client.SendAsync(request).Result;
         }
 
 
@@ -185,8 +184,8 @@ namespace WelvaLix.MessageMediationActivityLibrary
         /// </summary>
         public static string GetAcsToken(this HttpClient client, string configString, string appliesToAddress)
         {
-            var splitted = configString.ToDictionary(';');
-            return client.GetAcsToken(splitted["AccountName"], splitted["AccountKey"], appliesToAddress);
+            var settings = configString.ToDictionary(';');
+            return client.GetAcsToken(settings["AccountName"], settings["AccountKey"], appliesToAddress);
         }
 
         /// <summary>
@@ -219,8 +218,8 @@ namespace WelvaLix.MessageMediationActivityLibrary
 
         public static string GetAcsToken(string acsAddress, string configString, string appliesToAddress)
         {
-            var splitted = configString.ToDictionary(';');
-            return GetAcsToken(acsAddress, splitted["AccountName"], splitted["AccountKey"], appliesToAddress);
+            var settings = configString.ToDictionary(';');
+            return GetAcsToken(acsAddress, settings["AccountName"], settings["AccountKey"], appliesToAddress);
         }
 
         /// <summary>

@@ -37,8 +37,7 @@ namespace WelvaLix.MessageMediationActivityLibrary {
       // A missing handler is reported as a warning rather than an error, because the second
       // argument marks it as a warning.
       if (Body == null || Body.Handler == null) {
-        var ve = new ValidationError("No Child Activities Defined", true, "Body");
-        metadata.AddValidationError(ve);
+        metadata.AddValidationError(new ValidationError("No Child Activities Defined", true, "Body"));
       }
 
     }

@@ -48,8 +48,8 @@ namespace WelvaLix.Activities.Azure.Messaging
 					// ConfigurationSection.DeserializeSection is protected, so it is reached by
 					// reflection on the base type; the parsing errors come back wrapped in a
 					// TargetInvocationException.
-					var m = typeof(ConfigurationSection).GetMethod("DeserializeSection", BindingFlags.NonPublic | BindingFlags.Instance);
-					m.Invoke(section, new object[] { xmlReader });
+					var method = typeof(ConfigurationSection).GetMethod("DeserializeSection", BindingFlags.NonPublic | BindingFlags.Instance);
+					method.Invoke(section, new object[] { xmlReader });
 				}
 				catch (Exception e)
 				{
@@ -65,30 +65,30 @@ namespace WelvaLix.Activities.Azure.Messaging
 		/// <param name="typeName">Format: 'T' or 'T1&lt;T2, T3>' where T, T1, T2, T3 designate full type string</param>
 		public static Type GetFullType(string typeName)
 		{
-			Type res = null;
-			var ts = new List<Type>();
+			Type type = null;
+			var argumentTypes = new List<Type>();
 			// For example, "System.Collections.Generic.Dictionary<System.String, System.Int32>"
 			// splits into the base name and "System.String, System.Int32".
-			var tns = typeName.TrimEnd('>').Split(new[] { '<' }, 2);
-			if (tns.Length == 1) res = GetType(typeName, true);
-			else if (tns.Length == 2)
+			var parts = typeName.TrimEnd('>').Split(new[] { '<' }, 2);
+			if (parts.Length == 1) type = GetType(typeName, true);
+			else if (parts.Length == 2)
 			{
 				// Arguments are split on every comma, so nested generic arguments or
 				// assembly-qualified arguments are split wrongly here.
-				var typeArgs = tns[1].Trim().Split(',');
+				var argumentNames = parts[1].Trim().Split(',');
 				// The CLR name of a generic definition carries a backtick and its arity, for
 				// example Dictionary`2 for two type arguments.
-				var baseTyp = GetType(tns[0].Trim() + ("`" + typeArgs.Length.ToString()), true);
-				if (baseTyp.IsGenericType)
+				var genericType = GetType(parts[0].Trim() + ("`" + argumentNames.Length.ToString()), true);
+				if (genericType.IsGenericType)
 				{
-					foreach (var t in typeArgs)
-						ts.Add(GetType(t.Trim(), true));
+					foreach (var argumentName in argumentNames)
+						argumentTypes.Add(GetType(argumentName.Trim(), true));
 
-					res = baseTyp.MakeGenericType(ts.ToArray());
+					type = genericType.MakeGenericType(argumentTypes.ToArray());
 				}
 			}
 			// This is null when the base type resolved but is not generic.
-			return res;
+			return type;
 		}
 
 		/// <summary>Get a <see cref="Type"/> referred by name</summary>
@@ -101,25 +101,25 @@ namespace WelvaLix.Activities.Azure.Messaging
 		public static Type GetType(string typeName, bool throwOnError)
 		{
 			// find without assembly info
-			Type res = Type.GetType(typeName, false, true);
-			if (res == null)
+			Type type = Type.GetType(typeName, false, true);
+			if (type == null)
 			{
 				// find within known assemblies
-				foreach (var a in AppDomain.CurrentDomain.GetAssemblies())
+				foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
 				{
 					// The type is asked for by name, so an assembly whose other types fail to load
 					// does not end the search. This match is exact and case-sensitive, unlike the
 					// Type.GetType call above.
-					res = a.GetType(typeName, false);
-					if (res != null) break;
+					type = assembly.GetType(typeName, false);
+					if (type != null) break;
 				}
 
-				if (throwOnError && res == null)
+				if (throwOnError && type == null)
 				{
 					throw new Exception(string.Format("Missing assembly reference for type = '{0}'", typeName));
 				}
 			}
-			return res;
+			return type;
 		}
 	}
 }

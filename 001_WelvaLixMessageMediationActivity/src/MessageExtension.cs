@@ -141,8 +141,7 @@ namespace WelvaLix.MessageMediationActivityLibrary
 					if (!message.Headers[i].Namespace.StartsWith("http://www.w3.org/2005/08/addressing")
 						&& !message.Headers[i].Namespace.StartsWith("http://schemas.microsoft.com/ws/2005/05/addressing"))
 					{
-						MessageHeaderCopier mhc = new MessageHeaderCopier(message, i);
-						newMessage.Headers.Add(mhc);
+						newMessage.Headers.Add(new MessageHeaderCopier(message, i));
 					}
 				}
 
@@ -160,19 +159,13 @@ namespace WelvaLix.MessageMediationActivityLibrary
         {
             using (var stream = new MemoryStream())
             {
-                var writer = XmlWriter.Create(stream, new XmlWriterSettings
+                using (var writer = XmlWriter.Create(stream, new XmlWriterSettings
                 {
                     Encoding = encoding
-                });
-                try
+                }))
                 {
                     message.WriteMessage(writer);
                     writer.Flush();
-                }
-                finally
-                {
-                    if (writer != null)
-                        writer.Dispose();
                 }
 
                 // rewind the stream

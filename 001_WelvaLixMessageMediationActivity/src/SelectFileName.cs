@@ -48,11 +48,11 @@ namespace WelvaLix.MessageMediationActivityLibrary {
       var dir = string.IsNullOrEmpty(DirectoryPathName.Get(context)) ? Directory.GetCurrentDirectory() : DirectoryPathName.Get(context) ;
       Console.WriteLine("Directory '{0}'", dir);
 
-      var ii = 0;
-      // Sorting by full path keeps the printed indexes in line with Skip(ii) below. The query is
+      var index = 0;
+      // Sorting by full path keeps the printed indexes in line with Skip(index) below. The query is
       // deferred, so the directory is read again at each use.
       var files = from f in Directory.GetFiles(dir, SearchPattern) orderby f select f;
-      files.ToList().ForEach(item => { Console.WriteLine("[{0}] {1}", ii++, Path.GetFileName(item)); });
+      files.ToList().ForEach(item => { Console.WriteLine("[{0}] {1}", index++, Path.GetFileName(item)); });
 
       Console.ForegroundColor = ConsoleColor.White;
       var selected = string.Empty;
@@ -65,11 +65,11 @@ namespace WelvaLix.MessageMediationActivityLibrary {
           selected = files.FirstOrDefault();
           break;
         }
-        else if (int.TryParse(selected, out ii)) {
+        else if (int.TryParse(selected, out index)) {
           // A number past the end prompts again. Input that is not a number is kept as a file name
           // exactly as typed.
-          if (ii >= files.Count()) continue;
-          selected = files.Skip(ii).FirstOrDefault();
+          if (index >= files.Count()) continue;
+          selected = files.Skip(index).FirstOrDefault();
         }
         break;
       }

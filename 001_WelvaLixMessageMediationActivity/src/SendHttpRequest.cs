@@ -71,11 +71,11 @@ namespace WelvaLix.MessageMediationActivityLibrary {
       httpRequest.Content = Content.Get(context);
 
       if (Headers != null && Headers.Get(context) != null) {
-        var nvc = Headers.Get(context);
+        var headers = Headers.Get(context);
         // The collection's indexer joins repeated values with commas, so a key holding "a" and "b"
         // sends "a,b".
-        foreach (var item in nvc.Keys) {
-          httpRequest.Headers.Add(item.ToString(), nvc[item.ToString()]);
+        foreach (var item in headers.Keys) {
+          httpRequest.Headers.Add(item.ToString(), headers[item.ToString()]);
         }
       }
 
@@ -99,9 +99,6 @@ namespace WelvaLix.MessageMediationActivityLibrary {
       catch (AggregateException ae) {
         // Unwraps the AggregateException so callers see the original HTTP or timeout exception.
         throw ae.InnerException;
-      }
-      catch {
-        throw;
       }
     }
 

@@ -24,7 +24,7 @@ namespace WelvaLix.Activities.Azure.Messaging
 		#region ISendMessageCallback Members
 		void ISendMessageCallback.OnSendMessage(OperationContext operationContext)
 		{
-			if ((MessageProperties as dynamic) != null)
+			if (MessageProperties != null)
 			{
 				if (MessageProperties is BrokeredMessageProperty)
 				{
@@ -56,33 +56,32 @@ namespace WelvaLix.Activities.Azure.Messaging
 				}
 			}
 
-			if ((MessageHeaders as dynamic) != null)
+			if (MessageHeaders != null)
 			{
 				if (MessageHeaders is List<MessageHeader>)
 				{
-					foreach (var header in MessageHeaders as dynamic)
+					foreach (MessageHeader header in (List<MessageHeader>)MessageHeaders)
 					{
-						MessageHeader messageHeader = (MessageHeader)header;
-						operationContext.OutgoingMessageHeaders.Add(messageHeader);
+						operationContext.OutgoingMessageHeaders.Add(header);
 					}
 				}
 				else if (MessageHeaders is MessageHeader)
 				{
-					operationContext.OutgoingMessageHeaders.Add(MessageHeaders as dynamic);
+					operationContext.OutgoingMessageHeaders.Add((MessageHeader)MessageHeaders);
 				}
 				else if (MessageHeaders is XElement)
 				{
 					// A root named Header, matched ignoring case, is a wrapper: each child becomes
 					// its own header; any other element is one header.
-					if (string.Compare((MessageHeaders as dynamic).Name.LocalName, "Header", true) == 0)
+					if (string.Compare(((XElement)MessageHeaders).Name.LocalName, "Header", true) == 0)
 					{
-						foreach (var element in (MessageHeaders as dynamic).Elements())
+						foreach (var element in ((XElement)MessageHeaders).Elements())
 						{
 							operationContext.OutgoingMessageHeaders.Add(CreateHeader(element));
 						}
 					}
 					else
-						operationContext.OutgoingMessageHeaders.Add(CreateHeader(MessageHeaders as dynamic));
+						operationContext.OutgoingMessageHeaders.Add(CreateHeader((XElement)MessageHeaders));
 				}
 				else
 					throw new Exception("Wrong MessageHeader type");

@@ -12,16 +12,14 @@ namespace WelvaLix.MessageMediationActivityLibrary
 	{
 		public static String TrimBrackets(this String input)
 		{
-			var r = input.TrimStart('{');
-			return r.TrimEnd('}').Trim();	
+			return input.TrimStart('{').TrimEnd('}').Trim();	
 		}
 
 		public static String MustTrimBrackets(this String input, String format, params Object[] args)
 		{
 			input.MustStartWith("{", true, format, args);
 			input.MustEndsWith("}", true, format, args);
-			var r = input.TrimStart('{');
-			return r.TrimEnd('}').Trim();
+			return input.TrimStart('{').TrimEnd('}').Trim();
 		}
 		
 		public static String MustStartWithAndGetAfter(this String input, String key, Boolean ignoreCase, String format, params Object[] args)
@@ -59,11 +57,11 @@ namespace WelvaLix.MessageMediationActivityLibrary
 			if (String.IsNullOrEmpty(input))
 				return key;
 
-			var tmp = input.Trim() + " | ";
-			if ((" | " + tmp).IndexOf(" | " + key + " |", ignoreCase ? StringComparison.CurrentCultureIgnoreCase : StringComparison.CurrentCulture) >= 0)
+			var entries = input.Trim() + " | ";
+			if ((" | " + entries).IndexOf(" | " + key + " |", ignoreCase ? StringComparison.CurrentCultureIgnoreCase : StringComparison.CurrentCulture) >= 0)
 				throw new Exception(string.Format(format, args));
 
-			return tmp + key;
+			return entries + key;
 		}
 
 		public static String NotNullOrEmptyOrEqualWith(this String input, String key, Boolean ignoreCase, String format, params Object[] args)

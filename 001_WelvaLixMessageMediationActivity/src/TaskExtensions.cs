@@ -19,7 +19,7 @@ namespace WelvaLix.MessageMediationActivityLibrary
             if (task.AsyncState == state)
             {
                 if (callback != null)
-                    task.ContinueWith(param0 => callback(task),
+                    task.ContinueWith(antecedent => callback(task),
                         CancellationToken.None,
                         TaskContinuationOptions.None,
                         TaskScheduler.Default);
@@ -32,7 +32,7 @@ namespace WelvaLix.MessageMediationActivityLibrary
             var tcs = new TaskCompletionSource<TResult>(state);
 
             task.ContinueWith(
-                param0 =>
+                antecedent =>
                 {
                     if (task.IsFaulted)
                         tcs.TrySetException(task.Exception.InnerExceptions);

@@ -82,8 +82,8 @@ namespace WelvaLix.MessageMediationActivityLibrary {
           if (!string.IsNullOrEmpty(item.Key) && item.Value != null && item.Value.Expression != null) {
             // A key written as "{ns}name" is split into namespace and local name. A plain key gets
             // an empty namespace.
-            var xn = XName.Get(item.Key);
-            arguments.AddParam(xn.LocalName, xn.NamespaceName, item.Value.Get(context));
+            var name = XName.Get(item.Key);
+            arguments.AddParam(name.LocalName, name.NamespaceName, item.Value.Get(context));
           }
         }
       }
@@ -91,8 +91,8 @@ namespace WelvaLix.MessageMediationActivityLibrary {
       try {
         // The style sheet is reserialized as UTF-8 and read back with maximum quotas, so reader
         // limits do not reject large sheets.
-        using (var mem = new MemoryStream(Encoding.UTF8.GetBytes(Mediator.Get(context).ToString()))) {
-          XmlDictionaryReader reader = XmlDictionaryReader.CreateTextReader(mem, XmlDictionaryReaderQuotas.Max);
+        using (var stylesheet = new MemoryStream(Encoding.UTF8.GetBytes(Mediator.Get(context).ToString()))) {
+          XmlDictionaryReader reader = XmlDictionaryReader.CreateTextReader(stylesheet, XmlDictionaryReaderQuotas.Max);
           // Script blocks compile only when EnableScript is set. The resolver handles xsl:include
           // and xsl:import.
           transform.Load(reader, new XsltSettings() { EnableScript = this.EnableScript }, new XmlUrlResolver());
@@ -107,21 +107,21 @@ namespace WelvaLix.MessageMediationActivityLibrary {
       try {
         // Input is first written out as a complete document, which is then read back as the
         // transform's source.
-        using (MemoryStream memx = new MemoryStream()) {
-          // false leaves memx open, so it can be rewound after this writer is disposed and
+        using (MemoryStream source = new MemoryStream()) {
+          // false leaves source open, so it can be rewound after this writer is disposed and
           // flushed.
-          using (XmlDictionaryWriter writer = XmlDictionaryWriter.CreateTextWriter(memx, Encoding.UTF8, false)) {
+          using (XmlDictionaryWriter writer = XmlDictionaryWriter.CreateTextWriter(source, Encoding.UTF8, false)) {
             writer.WriteStartDocument();
             Input.Get(context).WriteTo(writer);
             writer.WriteEndDocument();
           }
-          memx.Position = 0;
-          using (MemoryStream mem = new MemoryStream()) {
-            using (XmlDictionaryWriter writer = XmlDictionaryWriter.CreateTextWriter(mem, Encoding.UTF8, true)) {
-              using (XmlDictionaryReader r = XmlDictionaryReader.CreateTextReader(memx, XmlDictionaryReaderQuotas.Max)) {
-                transform.Transform(r, arguments, writer);
-                mem.Position = 0;
-                Output.Set(context, XElement.Load(mem));
+          source.Position = 0;
+          using (MemoryStream result = new MemoryStream()) {
+            using (XmlDictionaryWriter writer = XmlDictionaryWriter.CreateTextWriter(result, Encoding.UTF8, true)) {
+              using (XmlDictionaryReader reader = XmlDictionaryReader.CreateTextReader(source, XmlDictionaryReaderQuotas.Max)) {
+                transform.Transform(reader, arguments, writer);
+                result.Position = 0;
+                Output.Set(context, XElement.Load(result));
               }
             }
           }

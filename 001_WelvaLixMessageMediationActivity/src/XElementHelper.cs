@@ -18,8 +18,7 @@ namespace WelvaLix.MessageMediationActivityLibrary
         {
             // href is inserted into the markup as it is, so quotes, ampersands or angle brackets
             // in it make the parse fail.
-            string strXsl  = string.Format("<xsl:stylesheet version=\"1.0\" xmlns:xsl=\"http://www.w3.org/1999/XSL/Transform\"><xsl:import href=\"{0}\"/></xsl:stylesheet>", href);
-            return XElement.Parse(strXsl);
+            return XElement.Parse(string.Format("<xsl:stylesheet version=\"1.0\" xmlns:xsl=\"http://www.w3.org/1999/XSL/Transform\"><xsl:import href=\"{0}\"/></xsl:stylesheet>", href));
         }
 
         public static string[] ToStringArray(this IEnumerable<System.Xml.Linq.XElement> elements)
@@ -36,32 +35,32 @@ namespace WelvaLix.MessageMediationActivityLibrary
         public static object ToDictionary(this IEnumerable<XElement> elements, Type type)
         {
             dynamic value = null;
-            Type[] lstParameterType = type.GetGenericArguments();
+            Type[] genericArguments = type.GetGenericArguments();
             // This index assumes the type has at least two generic arguments. A non-generic type
             // has none, and the lookup throws IndexOutOfRangeException.
-            Type valueType = lstParameterType[1];
+            Type valueType = genericArguments[1];
             dynamic dictionary = Activator.CreateInstance(type);
 
             XElement firstElement = elements.FirstOrDefault();
             if (firstElement != null)
             {
-                XName xnameKey = XName.Get("Key", firstElement.Name.NamespaceName);
-                XName xnameValue = XName.Get("Value", firstElement.Name.NamespaceName);
-                string strKey;
+                XName keyName = XName.Get("Key", firstElement.Name.NamespaceName);
+                XName valueName = XName.Get("Value", firstElement.Name.NamespaceName);
+                string key;
                 foreach (XElement e in elements)
                 {
-                    strKey = e.Element(xnameKey).Value;
+                    key = e.Element(keyName).Value;
                     // Convert.ChangeType cannot turn a string into a Guid, so Guid values are
                     // parsed first. ChangeType then sees a value that is already a Guid.
                     if (typeof(Guid) == valueType)
                     {
-                        value = System.Convert.ChangeType(new Guid(e.Element(xnameValue).Value), valueType);
+                        value = System.Convert.ChangeType(new Guid(e.Element(valueName).Value), valueType);
                     }
                     else
                     {
-                        value = System.Convert.ChangeType(e.Element(xnameValue).Value, valueType);
+                        value = System.Convert.ChangeType(e.Element(valueName).Value, valueType);
                     }
-                    dictionary.Add(strKey, value);
+                    dictionary.Add(key, value);
                 }
             }
             return dictionary;
@@ -87,15 +86,15 @@ namespace WelvaLix.MessageMediationActivityLibrary
         {
             if (typeof(Guid) == typeof(TVal))
             {
-                return elements.Select(element => new { element })
+                return elements
                     .ToDictionary(
-                    x => x.element.Element(XName.Get("Key", x.element.Name.NamespaceName)).Value,
-                    x => (TVal)System.Convert.ChangeType(new Guid(x.element.Element(XName.Get("Value", x.element.Name.NamespaceName)).Value), typeof(TVal)));
+                    element => element.Element(XName.Get("Key", element.Name.NamespaceName)).Value,
+                    element => (TVal)System.Convert.ChangeType(new Guid(element.Element(XName.Get("Value", element.Name.NamespaceName)).Value), typeof(TVal)));
             }
-            return elements.Select(element => new { element })
+            return elements
                 .ToDictionary(
-                x => x.element.Element(XName.Get("Key", x.element.Name.NamespaceName)).Value,
-                x => (TVal)System.Convert.ChangeType(x.element.Element(XName.Get("Value", x.element.Name.NamespaceName)).Value, typeof(TVal)));
+                element => element.Element(XName.Get("Key", element.Name.NamespaceName)).Value,
+                element => (TVal)System.Convert.ChangeType(element.Element(XName.Get("Value", element.Name.NamespaceName)).Value, typeof(TVal)));
         }
 
         public static Dictionary<string, string> ToDictionary(this System.Xml.Linq.XElement root)
@@ -110,18 +109,18 @@ namespace WelvaLix.MessageMediationActivityLibrary
         {
             // Key and Value are looked up in the namespace of xname, not in the namespace of each
             // matched element.
-            return root.Elements(xname).Select(element => new { element })
+            return root.Elements(xname)
                 .ToDictionary(
-                x => x.element.Element(XName.Get("Key", xname.NamespaceName)).Value,
-                x => x.element.Element(XName.Get("Value", xname.NamespaceName)).Value);
+                element => element.Element(XName.Get("Key", xname.NamespaceName)).Value,
+                element => element.Element(XName.Get("Value", xname.NamespaceName)).Value);
         }
 
         public static Dictionary<string, string> ToDictionary(this IEnumerable<System.Xml.Linq.XElement> elements)
         {
-            return elements.Select(element => new { element })
+            return elements
                 .ToDictionary(
-                x => x.element.Element(XName.Get("Key", x.element.Name.NamespaceName)).Value,
-                x => x.element.Element(XName.Get("Value", x.element.Name.NamespaceName)).Value);
+                element => element.Element(XName.Get("Key", element.Name.NamespaceName)).Value,
+                element => element.Element(XName.Get("Value", element.Name.NamespaceName)).Value);
         }
 
         public static bool IsNullOrNoExistOrNoElements(this XElement parent, XName childName)
@@ -229,7 +228,7 @@ namespace WelvaLix.MessageMediationActivityLibrary
                 || !string.IsNullOrWhiteSpace(child.Value))))
                 ||
                 (child != null && child.HasElements))
-                throw new XmlFormatException(parent, child.NodeType == XmlNodeType.Text ? child.Value : (string)"MustNotExistOrNotEmpty '" + expression + "'");
+                throw new XmlFormatException(parent, child.NodeType == XmlNodeType.Text ? child.Value : "MustNotExistOrNotEmpty '" + expression + "'");
             return parent;
         }
 
@@ -240,7 +239,7 @@ namespace WelvaLix.MessageMediationActivityLibrary
 
             XElement child = parent.XPathSelectElementOrDefault(expression, ns);
             if (child != null)
-                throw new XmlFormatException(parent, child.NodeType == XmlNodeType.Text ? child.Value : (string)"MustNotExist '" + expression + "'");
+                throw new XmlFormatException(parent, child.NodeType == XmlNodeType.Text ? child.Value : "MustNotExist '" + expression + "'");
             return parent;
         }
 
@@ -497,9 +496,9 @@ namespace WelvaLix.MessageMediationActivityLibrary
 
             // This binds to the framework's XPathSelectElement with no namespace resolver, so
             // prefixed names in the expression cannot be resolved here.
-            XElement childElelement = element.XPathSelectElement(expression);
-            if (childElelement != null)
-                return childElelement.Value;
+            XElement child = element.XPathSelectElement(expression);
+            if (child != null)
+                return child.Value;
             else
                 return value;
         }
@@ -557,13 +556,13 @@ namespace WelvaLix.MessageMediationActivityLibrary
             if (parent == null)
                 throw new ArgumentNullException("parent element");
 
-            IEnumerable<XElement> childs = parent.Elements(childName);
+            IEnumerable<XElement> children = parent.Elements(childName);
             // Count() enumerates the children once for this check, and the returned sequence is
             // lazy, so later changes to the parent show up when it is enumerated.
-            if (childs == null || childs.Count() == 0)
+            if (children == null || children.Count() == 0)
                 throw new XmlFormatException(parent, string.Format("Didn't find required child elements {0}", childName));
             else
-                return childs;
+                return children;
         }
 
         public static IEnumerable<XElement> RequiredElements(this XElement parent, XName childName, string format, params object[] args)
@@ -571,11 +570,11 @@ namespace WelvaLix.MessageMediationActivityLibrary
             if (parent == null)
                 throw new ArgumentNullException("parent element");
 
-            IEnumerable<XElement> childs = parent.Elements(childName);
-            if (childs == null || childs.Count() == 0)
+            IEnumerable<XElement> children = parent.Elements(childName);
+            if (children == null || children.Count() == 0)
                 throw new XmlFormatException(parent, string.Format(format, args));
             else
-                return childs;
+                return children;
         }
 
         public static XElement EmptyElement(this XElement parent, XName childName)
@@ -637,10 +636,7 @@ namespace WelvaLix.MessageMediationActivityLibrary
             XmlNamespaceManager nsManager = new XmlNamespaceManager(new NameTable());
             if (ns != null)
                 nsManager.AddNamespace(ns.LocalName, ns.NamespaceName);
-            XElement childElelement = node.XPathSelectElement(expression, nsManager);
-            if (childElelement == null)
-                return null;
-            return childElelement;
+            return node.XPathSelectElement(expression, nsManager);
         }
 
         public static XElement XPathSelectElement(this XNode node, string expression, XName ns, bool bThrow = true)
@@ -648,13 +644,13 @@ namespace WelvaLix.MessageMediationActivityLibrary
             XmlNamespaceManager nsManager = new XmlNamespaceManager(new NameTable());
             if (ns != null)
                 nsManager.AddNamespace(ns.LocalName, ns.NamespaceName);
-            XElement childElelement = node.XPathSelectElement(expression, nsManager);
-            if (childElelement == null)
+            XElement child = node.XPathSelectElement(expression, nsManager);
+            if (child == null)
             {
                 if (bThrow)
                     throw new XmlFormatException((XElement)node, string.Format("Didn't find required child element for xpath = {0}", expression));
             }
-            return childElelement;
+            return child;
         }
 
         public static XElement XPathSelectElement(this XNode node, string expression, string ns, bool bThrow = true)
@@ -672,13 +668,13 @@ namespace WelvaLix.MessageMediationActivityLibrary
                 foreach (KeyValuePair<string, string> kvp in ns)
                     nsManager.AddNamespace(kvp.Key, kvp.Value);
             }
-            XElement childElelement = node.XPathSelectElement(expression, nsManager);
-            if (childElelement == null)
+            XElement child = node.XPathSelectElement(expression, nsManager);
+            if (child == null)
             {
                 if (bThrow)
                     throw new XmlFormatException((XElement)node, string.Format("Didn't find required child element for xpath = {0}", expression));
             }
-            return childElelement;
+            return child;
         }
 
         public static IEnumerable<XElement> XPathSelectElements(this XNode node, string expression, XName ns, bool bThrow = true)
@@ -686,14 +682,14 @@ namespace WelvaLix.MessageMediationActivityLibrary
             XmlNamespaceManager nsManager = new XmlNamespaceManager(new NameTable());
             if (ns != null)
                 nsManager.AddNamespace(ns.LocalName, ns.NamespaceName);
-            IEnumerable<XElement> childElelements = node.XPathSelectElements(expression, nsManager);
+            IEnumerable<XElement> children = node.XPathSelectElements(expression, nsManager);
             // XPathSelectElements returns an empty sequence when nothing matches, not null.
-            if (!childElelements.Any())
+            if (!children.Any())
             {
                 if (bThrow)
                     throw new XmlFormatException((XElement)node, string.Format("Didn't find required child elements for xpath = {0}", expression));
             }
-            return childElelements;
+            return children;
         }
 
         public static IEnumerable<XElement> XPathSelectElements(this XNode node, string expression, string ns, bool bThrow = true)
@@ -709,13 +705,13 @@ namespace WelvaLix.MessageMediationActivityLibrary
                 foreach (KeyValuePair<string, string> kvp in ns)
                     nsManager.AddNamespace(kvp.Key, kvp.Value);
             }
-            IEnumerable<XElement> childElelements = node.XPathSelectElements(expression, nsManager);
-            if (!childElelements.Any())
+            IEnumerable<XElement> children = node.XPathSelectElements(expression, nsManager);
+            if (!children.Any())
             {
                 if (bThrow)
                     throw new XmlFormatException((XElement)node, string.Format("Didn't find required child elements for xpath = {0}", expression));
             }
-            return childElelements;
+            return children;
         }
 
         /// <summary>
@@ -737,26 +733,26 @@ namespace WelvaLix.MessageMediationActivityLibrary
                     string addrNS = action.Name.NamespaceName;
                     if (!string.IsNullOrEmpty(soapNS) && !string.IsNullOrEmpty(addrNS))
                     {
-                        EnvelopeVersion ev = null;
+                        EnvelopeVersion envelopeVersion = null;
                         if (soapNS == "http://schemas.xmlsoap.org/soap/envelope/")
-                            ev = EnvelopeVersion.Soap11;
+                            envelopeVersion = EnvelopeVersion.Soap11;
                         else if (soapNS == "http://www.w3.org/2003/05/soap-envelope")
-                            ev = EnvelopeVersion.Soap12;
+                            envelopeVersion = EnvelopeVersion.Soap12;
                         else if (soapNS == "http://schemas.microsoft.com/ws/2005/05/envelope/none")
-                            ev = EnvelopeVersion.None;
+                            envelopeVersion = EnvelopeVersion.None;
 
-                        if (ev != null)
+                        if (envelopeVersion != null)
                         {
-                            AddressingVersion adv = null;
+                            AddressingVersion addressingVersion = null;
                             if (addrNS == "http://www.w3.org/2005/08/addressing")
-                                adv = AddressingVersion.WSAddressing10;
+                                addressingVersion = AddressingVersion.WSAddressing10;
                             else if (addrNS == "http://schemas.xmlsoap.org/ws/2004/08/addressing")
-                                adv = AddressingVersion.WSAddressingAugust2004;
+                                addressingVersion = AddressingVersion.WSAddressingAugust2004;
                             else if (addrNS == "http://schemas.microsoft.com/ws/2005/05/addressing/none")
-                                adv = AddressingVersion.None;
+                                addressingVersion = AddressingVersion.None;
 
-                            if (adv != null)
-                                return MessageVersion.CreateVersion(ev, adv);
+                            if (addressingVersion != null)
+                                return MessageVersion.CreateVersion(envelopeVersion, addressingVersion);
                         }
                     }
                 }
@@ -910,14 +906,14 @@ namespace WelvaLix.MessageMediationActivityLibrary
             if (bflagShow)
                 return element.ToString();
 
-            XElement safemsg = new XElement(element.Name);
-            safemsg.Add(new XComment("... disable by flagShow ..."));
+            XElement safeElement = new XElement(element.Name);
+            safeElement.Add(new XComment("... disable by flagShow ..."));
             foreach (XAttribute attribute in element.Attributes())
             {
-                safemsg.AttributeSetValue(attribute.Name, attribute.Value);
+                safeElement.AttributeSetValue(attribute.Name, attribute.Value);
             }
             
-            return safemsg.ToString();
+            return safeElement.ToString();
         }
 
         public static string ToBase64String(this XElement element, bool bPadding = false)
@@ -929,14 +925,14 @@ namespace WelvaLix.MessageMediationActivityLibrary
             // bytes hold no indentation whitespace, so the same tree always gives the same Base64
             // text whatever its original layout was.
             string flatten = element.ToString(SaveOptions.DisableFormatting | SaveOptions.OmitDuplicateNamespaces);
-            byte[] arrayofbyte = Encoding.UTF8.GetBytes(flatten);
+            byte[] bytes = Encoding.UTF8.GetBytes(flatten);
             // Base64 pads its output with '=' up to a multiple of four characters, so trimming
             // removes at most two. For example, 5 UTF-8 bytes encode to 8 characters, the last one
             // being '='.
             if (bPadding)
-                return Convert.ToBase64String(arrayofbyte).TrimEnd('=');
+                return Convert.ToBase64String(bytes).TrimEnd('=');
             else
-                return Convert.ToBase64String(arrayofbyte);
+                return Convert.ToBase64String(bytes);
         }
     }
 }

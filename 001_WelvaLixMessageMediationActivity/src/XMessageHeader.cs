@@ -45,24 +45,24 @@ namespace WelvaLix.Activities.Azure.Messaging
 			// must follow it and precede any content, or the writer rejects them.
 			base.OnWriteStartHeader(writer, messageVersion);
 
-			foreach (var a in Element.Attributes())
+			foreach (var attribute in Element.Attributes())
 			{
 				// namespace spec
-				if (a.IsNamespaceDeclaration)
+				if (attribute.IsNamespaceDeclaration)
 				{
 					// A default-namespace declaration has the local name "xmlns" and maps to the
 					// empty prefix; any other declaration keeps its own prefix.
-					writer.WriteXmlnsAttribute(a.Name.LocalName == "xmlns" ? "" : a.Name.LocalName, a.Value);
+					writer.WriteXmlnsAttribute(attribute.Name.LocalName == "xmlns" ? "" : attribute.Name.LocalName, attribute.Value);
 					continue;
 				}
 
 				// reserved key word
-				if (a.Name.Equals(XName.Get("mustUnderstand", ""))) continue;
-				if (a.Name.Equals(XName.Get("actor", ""))) continue;
-				if (a.Name.Equals(XName.Get("relay", ""))) continue;
+				if (attribute.Name.Equals(XName.Get("mustUnderstand", ""))) continue;
+				if (attribute.Name.Equals(XName.Get("actor", ""))) continue;
+				if (attribute.Name.Equals(XName.Get("relay", ""))) continue;
 
 				// other attributes
-				writer.WriteAttributeString(a.Name.LocalName, a.Name.NamespaceName, a.Value);
+				writer.WriteAttributeString(attribute.Name.LocalName, attribute.Name.NamespaceName, attribute.Value);
 			}
 		}
 
@@ -85,8 +85,8 @@ namespace WelvaLix.Activities.Azure.Messaging
 		{
 			get
 			{
-				var x = Element.Attribute("actor");
-				return x == null ? string.Empty : x.Value;
+				var actor = Element.Attribute("actor");
+				return actor == null ? string.Empty : actor.Value;
 			}
 		}
 
@@ -98,9 +98,9 @@ namespace WelvaLix.Activities.Azure.Messaging
 		{
 			get
 			{
-				var x = Element.Attribute("mustUnderstand");
+				var mustUnderstand = Element.Attribute("mustUnderstand");
 				// The attribute is read as an XML boolean: "1" or "true", "0" or "false".
-				return x != null && XmlConvert.ToBoolean(x.Value);
+				return mustUnderstand != null && XmlConvert.ToBoolean(mustUnderstand.Value);
 			}
 		}
 
@@ -117,8 +117,7 @@ namespace WelvaLix.Activities.Azure.Messaging
 		/// <returns>Index to the header collection</returns>
 		public static int AddHeader(MessageHeaders headers, XElement element)
 		{
-			var h = CreateHeader(element);
-			headers.Add(h);
+			headers.Add(CreateHeader(element));
 
 			// Add appends, so the new header is the last one.
 			return headers.Count - 1;

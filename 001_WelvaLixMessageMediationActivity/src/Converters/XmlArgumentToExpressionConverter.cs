@@ -44,7 +44,7 @@ namespace WelvaLix.MessageMediationActivityLibrary.Converters
                 }
                 else
                 {
-                    Trace.WriteLine(string.Format("Convert: value is null"));
+                    Trace.WriteLine("Convert: value is null");
                 }
             }
             catch (Exception ex)
@@ -80,7 +80,7 @@ namespace WelvaLix.MessageMediationActivityLibrary.Converters
             // else makes this method return null.
             if (activity != null && inArgumentActivity != null)
             {
-                #region Determine the type of the the new expression, for use in the creation of the Argument
+                #region Determine the type of the new expression, for use in the creation of the Argument
 
                 Type expressionType;
                 // if no direction has been supplied, default to using the Activities ResultType property
@@ -114,7 +114,7 @@ namespace WelvaLix.MessageMediationActivityLibrary.Converters
                     }
                     result = Argument.Create(expressionType, direction);
                     // set the type of the argument to whatever is the return type from the expression
-                    result.Expression = activity as ActivityWithResult;
+                    result.Expression = inArgumentActivity;
                 }
                 catch (Exception ex)
                 {

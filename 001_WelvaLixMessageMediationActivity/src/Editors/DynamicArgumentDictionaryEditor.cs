@@ -22,10 +22,10 @@ namespace WelvaLix.MessageMediationActivityLibrary.Editors
             // The template type is internal to the designer assembly, so it is found by its full
             // assembly-qualified name; if that type is not found, Type.GetType returns null and
             // the next line throws.
-            Type editorResouceType = Type.GetType("System.Activities.Core.Presentation.Themes.EditorCategoryTemplateDictionary, System.Activities.Core.Presentation, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35");
+            Type editorResourceType = Type.GetType("System.Activities.Core.Presentation.Themes.EditorCategoryTemplateDictionary, System.Activities.Core.Presentation, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35");
             // Builds a pack URI from the assembly name and the type path, with dots turned into
             // slashes and .xaml added.
-            Uri uri = new Uri(editorResouceType.Assembly.GetName().Name + ";component/" + editorResouceType.FullName.Replace(".", "/") + ".xaml", UriKind.RelativeOrAbsolute);
+            Uri uri = new Uri(editorResourceType.Assembly.GetName().Name + ";component/" + editorResourceType.FullName.Replace(".", "/") + ".xaml", UriKind.RelativeOrAbsolute);
             var resources = (ResourceDictionary)Application.LoadComponent(uri);
 
             this.InlineEditorTemplate = resources["ArgumentCollection_InlineTemplate"] as DataTemplate;
@@ -37,7 +37,7 @@ namespace WelvaLix.MessageMediationActivityLibrary.Editors
             // The flag passed to Convert picks between the owning activity (false) and the model
             // item of the property entry (true).
             ModelItem ownerActivity = (ModelItem)modelPropertyEntryToOwnerActivityConverter.Convert(propertyValue.ParentProperty, typeof(ModelItem), false, null);
-            ModelItem entryIModelItem = (ModelItem)modelPropertyEntryToOwnerActivityConverter.Convert(propertyValue.ParentProperty, typeof(ModelItem), true, null);
+            ModelItem entryModelItem = (ModelItem)modelPropertyEntryToOwnerActivityConverter.Convert(propertyValue.ParentProperty, typeof(ModelItem), true, null);
             // The editing context has no public route from a ModelItem, so it is reached through
             // an internal interface and a non-public property by reflection.
             Type treeItemType = Type.GetType("System.Activities.Presentation.Model.IModelTreeItem, System.Activities.Presentation, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35");
@@ -47,10 +47,10 @@ namespace WelvaLix.MessageMediationActivityLibrary.Editors
 
             // The dialog edits this model dictionary in place, so changes go through the designer
             // and can be undone.
-            ModelItemDictionary dictionary = entryIModelItem.Properties[propertyValue.ParentProperty.PropertyName].Dictionary;
+            ModelItemDictionary dictionary = entryModelItem.Properties[propertyValue.ParentProperty.PropertyName].Dictionary;
 
-            var designer = new System.Activities.Presentation.DynamicArgumentDesignerOptions { Title = propertyValue.ParentProperty.DisplayName };
-            System.Activities.Presentation.DynamicArgumentDialog.ShowDialog(ownerActivity, dictionary, context, ownerActivity.View, designer);
+            var options = new System.Activities.Presentation.DynamicArgumentDesignerOptions { Title = propertyValue.ParentProperty.DisplayName };
+            System.Activities.Presentation.DynamicArgumentDialog.ShowDialog(ownerActivity, dictionary, context, ownerActivity.View, options);
         }
     }
 
@@ -62,8 +62,8 @@ namespace WelvaLix.MessageMediationActivityLibrary.Editors
     {
         public DynamicArgumentDictionaryEditor2()
         {
-            Type editorResouceType = Type.GetType("System.Activities.Presentation.View.EditorResources, System.Activities.Presentation, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35");
-            Uri uri = new Uri(editorResouceType.Assembly.GetName().Name + ";component/System/WorkflowModel/Design/View/EditorResources.xaml", UriKind.RelativeOrAbsolute);
+            Type editorResourceType = Type.GetType("System.Activities.Presentation.View.EditorResources, System.Activities.Presentation, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35");
+            Uri uri = new Uri(editorResourceType.Assembly.GetName().Name + ";component/System/WorkflowModel/Design/View/EditorResources.xaml", UriKind.RelativeOrAbsolute);
             var resources = (ResourceDictionary)Application.LoadComponent(uri);
 
             this.InlineEditorTemplate = resources["DynamicArgumentDictionaryInlineTemplate"] as DataTemplate;

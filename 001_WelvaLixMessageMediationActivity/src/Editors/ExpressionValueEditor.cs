@@ -21,8 +21,8 @@ namespace WelvaLix.MessageMediationActivityLibrary.Editors
     {
         public ExpressionValueEditor()
         {
-            Type editorResouceType = Type.GetType("System.Activities.Presentation.View.EditorResources, System.Activities.Presentation, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35");
-            Uri uri = new Uri(editorResouceType.Assembly.GetName().Name + ";component/System/WorkflowModel/Design/View/EditorResources.xaml", UriKind.RelativeOrAbsolute);
+            Type editorResourceType = Type.GetType("System.Activities.Presentation.View.EditorResources, System.Activities.Presentation, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35");
+            Uri uri = new Uri(editorResourceType.Assembly.GetName().Name + ";component/System/WorkflowModel/Design/View/EditorResources.xaml", UriKind.RelativeOrAbsolute);
             var resources = (ResourceDictionary)Application.LoadComponent(uri);
 
             this.InlineEditorTemplate = resources["inlineExpressionEditorTemplate"] as DataTemplate;
