@@ -20,14 +20,14 @@ namespace WelvaLix.MessageMediationActivityLibrary.Design
         /// </summary>
         internal static void RegisterMetadata(AttributeTableBuilder builder)
         {
-            var sendMessageType = typeof(CommentOut);
+            var activityType = typeof(CommentOut);
             var designerType = typeof(CommentOutDesigner);
 
-            builder.AddCustomAttributes(sendMessageType, new DesignerAttribute(designerType));
+            builder.AddCustomAttributes(activityType, new DesignerAttribute(designerType));
 
             builder.AddCustomAttributes(
-                sendMessageType,
-                sendMessageType.GetProperty("Body"),
+                activityType,
+                activityType.GetProperty("Body"),
                 new BrowsableAttribute(false));
     
         }

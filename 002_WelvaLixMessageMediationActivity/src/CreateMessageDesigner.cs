@@ -47,8 +47,7 @@ namespace WelvaLix.MessageMediationActivityLibrary.Design
                 var mediatorAddress = ModelItem.Properties.FirstOrDefault(p => p.Name == "SourceUri");
                 var xmlDocText = expMsg.Expression == null ? string.Empty : (string)expMsg.Expression.Properties["ExpressionText"].ComputedValue;
                 var form = new Dialogs.Forms.CreateMessageForm(xmlDocText, mediatorAddress == null ? string.Empty : (string)mediatorAddress.ComputedValue);
-                System.Windows.Forms.DialogResult result;
-                result = form.ShowDialog();
+                var result = form.ShowDialog();
                 if (result == System.Windows.Forms.DialogResult.OK)
                 {
                     // An empty result clears Mediator only when an expression already exists; with
@@ -61,13 +60,13 @@ namespace WelvaLix.MessageMediationActivityLibrary.Design
                     {
                         // Parsing re-formats the XML and throws on malformed text, so nothing is
                         // written to the model when the input is invalid.
-                        var doc = XDocument.Parse(form.XmlText, LoadOptions.None).ToString(SaveOptions.None);
+                        var xmlText = XDocument.Parse(form.XmlText, LoadOptions.None).ToString(SaveOptions.None);
                         // With no Expression yet, the text goes through the box's non-public Text
                         // property so that the box builds the expression itself.
                         if (expMsg.Expression == null)
-                            expMsg.GetType().GetProperty("Text", global::System.Reflection.BindingFlags.NonPublic | global::System.Reflection.BindingFlags.Instance).SetValue(expMsg, doc, null);
+                            expMsg.GetType().GetProperty("Text", global::System.Reflection.BindingFlags.NonPublic | global::System.Reflection.BindingFlags.Instance).SetValue(expMsg, xmlText, null);
                         else
-                            expMsg.Expression.Properties["ExpressionText"].SetValue(doc);
+                            expMsg.Expression.Properties["ExpressionText"].SetValue(xmlText);
                     }
 
                     // MessageVersion and SourceUri are written on every OK, even when the XML text

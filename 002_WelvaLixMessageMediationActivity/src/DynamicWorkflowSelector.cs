@@ -26,10 +26,10 @@ namespace WelvaLix.MessageMediationActivityLibrary.Design
                 // Matches the context item by type name only, so a host can supply it without this
                 // assembly referencing its type; ConnectionString and Editor are then read by
                 // reflection.
-                var iEditorToday = (target as Activities.Presentation.WorkflowViewElement).Context.Items.FirstOrDefault(i => i.ItemType.Name == "TemplateFactoryItem");
-                if (iEditorToday == null)
+                var templateFactoryItem = (target as Activities.Presentation.WorkflowViewElement).Context.Items.FirstOrDefault(i => i.ItemType.Name == "TemplateFactoryItem");
+                if (templateFactoryItem == null)
                 {
-                    var dlgFileOpen = new OpenFileDialog()
+                    var openFileDialog = new OpenFileDialog()
                     {
                         Title = "Select a xaml workflow",
                         InitialDirectory = AppDomain.CurrentDomain.BaseDirectory,
@@ -39,9 +39,9 @@ namespace WelvaLix.MessageMediationActivityLibrary.Design
                         Filter = "Xaml files(*.xaml)|*.xaml"
                     };
 
-                    if (dlgFileOpen.ShowDialog() == DialogResult.OK)
+                    if (openFileDialog.ShowDialog() == DialogResult.OK)
                     {
-                        using (var stream = File.OpenRead(dlgFileOpen.FileName))
+                        using (var stream = File.OpenRead(openFileDialog.FileName))
                         {
                             // The cast throws InvalidCastException if the XAML root is not a
                             // DynamicActivity; that error reaches the message box.
@@ -51,8 +51,8 @@ namespace WelvaLix.MessageMediationActivityLibrary.Design
                 }
                 else
                 {
-                    string connectionString = iEditorToday.ItemType.GetProperty("ConnectionString").GetValue(iEditorToday, null) as string;
-                    var editorType = iEditorToday.ItemType.GetProperty("Editor").GetValue(iEditorToday, null) as Type;
+                    string connectionString = templateFactoryItem.ItemType.GetProperty("ConnectionString").GetValue(templateFactoryItem, null) as string;
+                    var editorType = templateFactoryItem.ItemType.GetProperty("Editor").GetValue(templateFactoryItem, null) as Type;
 
                     if (editorType == null)
                         throw new NullReferenceException("Internal error: editorType is null");

@@ -27,16 +27,16 @@ namespace WelvaLix.MessageMediationActivityLibrary.Design
         /// </summary>
         internal static void RegisterMetadata(AttributeTableBuilder builder)
         {
-            var sendMessageType = typeof(OperationContextScope);
+            var activityType = typeof(OperationContextScope);
             var designerType = typeof(OperationContextScopeDesigner);
 
-            builder.AddCustomAttributes(sendMessageType, new DesignerAttribute(designerType));
+            builder.AddCustomAttributes(activityType, new DesignerAttribute(designerType));
 
             // GetProperty returns null if OperationContextScope has no public Body property, so
             // renaming it changes what this call receives.
             builder.AddCustomAttributes(
-                sendMessageType,
-                sendMessageType.GetProperty("Body"),
+                activityType,
+                activityType.GetProperty("Body"),
                 new BrowsableAttribute(false));
     
         }

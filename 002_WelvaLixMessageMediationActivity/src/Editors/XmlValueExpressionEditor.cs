@@ -91,14 +91,6 @@ namespace WelvaLix.MessageMediationActivityLibrary.Design.Editors
             // The inline editor is the designer's own expression box template, looked up by key;
             // if the key is absent, the as cast leaves the template null.
             this.InlineEditorTemplate = resources["inlineExpressionEditorTemplate"] as DataTemplate;
-
-            try
-            {
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show(ex.Message);
-            }
         }
 
 

@@ -45,13 +45,13 @@ namespace WelvaLix.MessageMediationActivityLibrary.Design.Dialogs.Forms
 		{
 			// A new form is created on every call, so no text or title carries over between calls,
 			// and it is disposed once closed.
-			using (MessageViewer uio = new MessageViewer())
+			using (MessageViewer viewer = new MessageViewer())
 			{
-				uio.richTextBoxMessage.Text = message;
-				uio.Text = title;
+				viewer.richTextBoxMessage.Text = message;
+				viewer.Text = title;
 				// Blocks until the viewer is closed; the caller gets OK only through buttonOK_Click,
 				// otherwise the result the form closes with.
-				return uio.ShowDialog();
+				return viewer.ShowDialog();
 			}
 		}
 

@@ -91,10 +91,10 @@ namespace WelvaLix.MessageMediationActivityLibrary.Design.Dialogs.UserControls
                 foreach (DataGridViewRow dgvr in this.dataGridViewNamespaces.Rows)
                 {
                     string prefix = (string)dgvr.Cells[0].Value;
-                    string namesapceUri = (string)dgvr.Cells[1].Value;
-                    if (string.IsNullOrEmpty(prefix) || string.IsNullOrEmpty(namesapceUri))
+                    string namespaceUri = (string)dgvr.Cells[1].Value;
+                    if (string.IsNullOrEmpty(prefix) || string.IsNullOrEmpty(namespaceUri))
                         continue;
-                    namespaces.Add(prefix, namesapceUri);
+                    namespaces.Add(prefix, namespaceUri);
                 }
                 return namespaces;
             }
@@ -183,7 +183,7 @@ namespace WelvaLix.MessageMediationActivityLibrary.Design.Dialogs.UserControls
         {
             // Enter (character 13) evaluates only the selected part of the text when there is a
             // selection, so a sub-expression can be tested alone.
-            if (e.KeyChar == 13)
+            if (e.KeyChar == (char)Keys.Enter)
             { 
                 this.FindXmlNode((textBoxXPathInput.SelectionLength > 0) ? textBoxXPathInput.SelectedText : textBoxXPathInput.Text);
             }
@@ -209,10 +209,10 @@ namespace WelvaLix.MessageMediationActivityLibrary.Design.Dialogs.UserControls
                     foreach (DataGridViewRow dgvr in this.dataGridViewNamespaces.Rows)
                     {
                         string prefix = (string)dgvr.Cells[0].Value;
-                        string namesapceUri = (string)dgvr.Cells[1].Value;
-                        if (string.IsNullOrEmpty(prefix) || string.IsNullOrEmpty(namesapceUri))
+                        string namespaceUri = (string)dgvr.Cells[1].Value;
+                        if (string.IsNullOrEmpty(prefix) || string.IsNullOrEmpty(namespaceUri))
                             continue;
-                        context.AddNamespace(prefix, namesapceUri);
+                        context.AddNamespace(prefix, namespaceUri);
                     }
 
                     // Without a loaded document, building the filter is the only check, so the

@@ -77,7 +77,7 @@ namespace WelvaLix.MessageMediationActivityLibrary.Design {
             _contentLoaded = true;
             System.Uri resourceLocater = new System.Uri("/MessageMediationActivityLibrary.Design;component/commentscopedesigner.xaml", System.UriKind.Relative);
             
-            #line 1 "..\..\CommentScopeDesigner..xaml"
+            #line 1 "..\..\CommentScopeDesigner.xaml"
             System.Windows.Application.LoadComponent(this, resourceLocater);
             
             #line default
