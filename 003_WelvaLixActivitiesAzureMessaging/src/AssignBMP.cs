@@ -155,22 +155,22 @@ namespace WelvaLix.Activities.Azure.Messaging
             // key cannot clash with the fixed argument names above.
             Parameters.Keys.ToList().ForEach(name =>
             {
-                Type t = Parameters[name].ArgumentType;
+                Type argumentType = Parameters[name].ArgumentType;
                 // The check against the properties of T runs only when a bound To carries no
                 // argument type of its own.
                 if (To != null && To.ArgumentType == null)
                 {
                     // A key must match a public property of T by name and exactly by type, or
                     // metadata caching fails with an ArgumentException.
-                    var inObj = typeof(T).GetProperty(name);
-                    if (inObj == null)
+                    var property = typeof(T).GetProperty(name);
+                    if (property == null)
                         throw new ArgumentException(string.Format("The parameter '{0}' doesn't exist in the object '{1}', Assign2 = '{2}'", name, typeof(T).FullName, this.DisplayName));
-                    if (inObj.PropertyType != t)
+                    if (property.PropertyType != argumentType)
                         throw new ArgumentException(string.Format("The parameter '{0}' has different type from the property defined in the object '{1}', Assign2 = '{2}'", name, typeof(T).FullName, this.DisplayName));
                 }
-                RuntimeArgument inargs = new RuntimeArgument("ra_" + name, t, ArgumentDirection.In);
-                metadata.Bind(Parameters[name], inargs);
-                arguments.Add(inargs);
+                RuntimeArgument argument = new RuntimeArgument("ra_" + name, argumentType, ArgumentDirection.In);
+                metadata.Bind(Parameters[name], argument);
+                arguments.Add(argument);
             });
             metadata.SetArgumentsCollection(arguments);
         }

@@ -13,9 +13,7 @@ namespace WelvaLix.Activities.Azure.Messaging
 		/// <summary>Instanstiate a Subscribe activity for workflow designer</summary>
 		public Activity Create(DependencyObject target)
 		{
-			var z = new Subscribe() { DisplayName = "Subscribe" };
-
-			return z;
+			return new Subscribe() { DisplayName = "Subscribe" };
 		}
 	}
 	/// <summary>Design time only</summary>
@@ -24,9 +22,9 @@ namespace WelvaLix.Activities.Azure.Messaging
 		/// <summary>Instanstiate an AssignBMP activity for Message for workflow designer</summary>
 		public Activity Create(DependencyObject target)
 		{
-			var z = new AssignBMP<Message>() { DisplayName = "AssignBMPtoMessage" };
-			((ICollection<KeyValuePair<string, InArgument>>)z.Parameters).Add(new KeyValuePair<string, InArgument>("myKey", InArgument<string>.FromValue("12345")));
-			return z;
+			var activity = new AssignBMP<Message>() { DisplayName = "AssignBMPtoMessage" };
+			activity.Parameters.Add(new KeyValuePair<string, InArgument>("myKey", InArgument<string>.FromValue("12345")));
+			return activity;
 		}
 	}
 	/// <summary>Design time only</summary>

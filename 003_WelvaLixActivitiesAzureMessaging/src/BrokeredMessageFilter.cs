@@ -39,12 +39,12 @@ namespace WelvaLix.Activities.Azure.Messaging
 				// here, at match time.
 				var filter = new SqlFilter(Expression);
 
-				var response = filter.Preprocess().Match(bmp.Message);
+				var match = filter.Preprocess().Match(bmp.Message);
 				// The full property bag is written to the trace for every message that gets
 				// evaluated.
-				Trace.TraceInformation("BrokeredMessageFilter[expression='{0}', match={1}] propertybag:\r\n{2}", Expression, response.ToString().ToUpper(), bmp.ToXml().ToString());
+				Trace.TraceInformation("BrokeredMessageFilter[expression='{0}', match={1}] propertybag:\r\n{2}", Expression, match.ToString().ToUpper(), bmp.ToXml().ToString());
 
-				return response;
+				return match;
 			}
 
 			Trace.TraceInformation("BrokeredMessageFilter: Message doesn't have object BrokeredMessageProperty");

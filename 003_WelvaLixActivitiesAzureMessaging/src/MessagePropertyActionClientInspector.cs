@@ -29,7 +29,7 @@ namespace WelvaLix.Activities.Azure.Messaging
             if(request.Properties.ContainsKey(BrokeredMessageProperty.Name)) {
                 BrokeredMessageProperty bmp = request.Properties[BrokeredMessageProperty.Name] as BrokeredMessageProperty;
                 SqlRuleAction action = new SqlRuleAction(Expression);
-                var m = action.Preprocess().Execute(bmp.Message);
+                action.Preprocess().Execute(bmp.Message);
                 Trace.TraceInformation("MessagePropertyActionsClientInspector [expression='{0}'] propertybag has been updated:\r\n{1}", 
                     Expression, bmp.ToXml().ToString());
             }
@@ -37,7 +37,7 @@ namespace WelvaLix.Activities.Azure.Messaging
             {
                 BrokeredMessageProperty bmp = new BrokeredMessageProperty();
                 SqlRuleAction action = new SqlRuleAction(Expression);
-                var m = action.Preprocess().Execute(bmp.Message);
+                action.Preprocess().Execute(bmp.Message);
                 // A newly created bag must be attached to the request, or the changes made by the
                 // expression would not be sent.
                 request.Properties.Add(BrokeredMessageProperty.Name, bmp);

@@ -53,10 +53,10 @@ namespace WelvaLix.Activities.Azure.Messaging
     {
         protected override object CreateBehavior()
         {
-            var obj = new MessagePropertyActionEndpointBehavior();
-            obj.Enable = Enable;
-            obj.Expression = Expression;
-            return obj;
+            var behavior = new MessagePropertyActionEndpointBehavior();
+            behavior.Enable = Enable;
+            behavior.Expression = Expression;
+            return behavior;
         }
 
         public override Type BehaviorType

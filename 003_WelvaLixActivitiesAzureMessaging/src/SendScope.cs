@@ -132,26 +132,26 @@ namespace WelvaLix.Activities.Azure.Messaging
             // change binding
             if (Body.Endpoint != null && Binding != null)
             {
-                var b = Binding.Get(context);
+                var value = Binding.Get(context);
                 // A binding can be given as configuration XML, either as an XElement or as a
                 // string that is parsed into one; any other value is cast straight to Binding.
-                if (b is XElement || b is string)
+                if (value is XElement || value is string)
                 {
-                    var bindingElement = (b is XElement) ? (XElement)b : XElement.Parse((string)b);
+                    var bindingElement = (value is XElement) ? (XElement)value : XElement.Parse((string)value);
                     // The element is wrapped in a bindings section so it can be read as standard
                     // WCF configuration; its element name selects the binding collection.
-                    var bSection = LibHelper.DeserializeSection<System.ServiceModel.Configuration.BindingsSection>("<bindings>" + bindingElement.ToString() + "</bindings>");
-                    var b2 = bSection.BindingCollections.Find(
-                        b1 => b1.BindingName == bindingElement.Name.LocalName);
-                    var azBinding = System.Activator.CreateInstance(b2.BindingType) as System.ServiceModel.Channels.Binding;
+                    var section = LibHelper.DeserializeSection<System.ServiceModel.Configuration.BindingsSection>("<bindings>" + bindingElement.ToString() + "</bindings>");
+                    var collection = section.BindingCollections.Find(
+                        b => b.BindingName == bindingElement.Name.LocalName);
+                    var concreteBinding = System.Activator.CreateInstance(collection.BindingType) as System.ServiceModel.Channels.Binding;
                     // Configuration is applied only when exactly one named binding is present;
                     // otherwise the binding keeps its defaults.
-                    if (b2.ConfiguredBindings.Count == 1)
-                        b2.ConfiguredBindings[0].ApplyConfiguration(azBinding);
-                    Body.Endpoint.Binding = azBinding;
+                    if (collection.ConfiguredBindings.Count == 1)
+                        collection.ConfiguredBindings[0].ApplyConfiguration(concreteBinding);
+                    Body.Endpoint.Binding = concreteBinding;
                 }
                 else
-                    Body.Endpoint.Binding = (System.ServiceModel.Channels.Binding)b;
+                    Body.Endpoint.Binding = (System.ServiceModel.Channels.Binding)value;
             }
             // Faults raised by the Send are routed to OnFaulted.
             context.ScheduleActivity(Body, new FaultCallback(OnFaulted));

@@ -82,14 +82,11 @@ namespace WelvaLix.Activities.Azure.Messaging
                        
             // Issuer name and secret come from the named configuration entry, not from workflow
             // arguments.
-            ShareSecretString ss = new ShareSecretString(configurationName);
+            ShareSecretString secret = new ShareSecretString(configurationName);
 
-            var tokenProvider = TokenProvider.CreateSharedSecretTokenProvider(ss.IssuerName, ss.IssuerSecret);
-            // nameSpaceUri is built but never passed to the endpoint; only the entity address
-            // below is used.
-            var nameSpaceUri = ServiceBusEnvironment.CreateServiceUri("sb",Namespace.Get(context), string.Empty);
+            var tokenProvider = TokenProvider.CreateSharedSecretTokenProvider(secret.IssuerName, secret.IssuerSecret);
             var fullEntityAddress = ServiceBusEnvironment.CreateServiceUri("sb", Namespace.Get(context), EntityName.Get(context)).AbsoluteUri.Trim('/');
-            var myEndpointAddress = new EndpointAddress(fullEntityAddress);
+            var endpointAddress = new EndpointAddress(fullEntityAddress);
             var netMessagingBinding = new NetMessagingBinding();
             // The output channel is built from the binding itself: Mono's ChannelFactory<T> takes
             // service contracts only, not the IOutputChannel shape.
@@ -99,7 +96,7 @@ namespace WelvaLix.Activities.Azure.Messaging
             {
                 channelFactory = netMessagingBinding.BuildChannelFactory<IOutputChannel>(bindingParameters);
                 channelFactory.Open();
-                channel = channelFactory.CreateChannel(myEndpointAddress);
+                channel = channelFactory.CreateChannel(endpointAddress);
                 channel.Open();
                 // EndExecute reads the factory and the channel back from UserState, so they must be
                 // stored before the send starts.
@@ -137,24 +134,23 @@ namespace WelvaLix.Activities.Azure.Messaging
             // completes, or aborted when it fails, and the failure is rethrown.
             var state = (Tuple<IChannelFactory<IOutputChannel>, IOutputChannel>)context.UserState;
             var channel = state.Item2;
-            var client = channel;
             try
             {
                 channel.EndSend(result);
-                client.Close();
+                channel.Close();
                 state.Item1.Close();
             }
             catch (CommunicationException)
             {
-                if (client.State != CommunicationState.Closed)
-                    client.Abort();
+                if (channel.State != CommunicationState.Closed)
+                    channel.Abort();
                 state.Item1.Abort();
                 throw;
             }
             catch (Exception)
             {
-                if (client.State != CommunicationState.Closed)
-                    client.Abort();
+                if (channel.State != CommunicationState.Closed)
+                    channel.Abort();
                 state.Item1.Abort();
                 throw;
             }

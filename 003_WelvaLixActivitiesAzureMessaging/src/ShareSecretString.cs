@@ -41,13 +41,13 @@ namespace WelvaLix.Activities.Azure.Messaging
 			// A value that holds '=' after its first character is taken as a literal connection
 			// string. Otherwise it is a key, read from role settings when the role host is present
 			// and from appSettings when it is not.
-			var s = connectionString.IndexOf('=') > 0 ? connectionString : (isAvailable ? Microsoft.WindowsAzure.ServiceRuntime.RoleEnvironment.GetConfigurationSettingValue(connectionString) : System.Configuration.ConfigurationManager.AppSettings.Get(connectionString));
-			if (string.IsNullOrEmpty(s))
+			var connection = connectionString.IndexOf('=') > 0 ? connectionString : (isAvailable ? Microsoft.WindowsAzure.ServiceRuntime.RoleEnvironment.GetConfigurationSettingValue(connectionString) : System.Configuration.ConfigurationManager.AppSettings.Get(connectionString));
+			if (string.IsNullOrEmpty(connection))
 				throw new Exception(string.Format("Missing appSettings key={0} in the configuration file", connectionString));
 
 			// ToDictionary and RequiredItem are extension methods; both keys must be present or
 			// construction fails with the given message.
-			var values = s.ToDictionary();
+			var values = connection.ToDictionary();
 
 			IssuerName = values.RequiredItem("AccountName", "Missing AccountName in the configuration {0}", connectionString);
 			IssuerSecret = values.RequiredItem("AccountKey", "Missing AccountKey in the configuration {0}", connectionString);

@@ -152,17 +152,15 @@ namespace WelvaLix.Activities.Azure.Messaging
 
 		protected override IAsyncResult BeginExecute(AsyncCodeActivityContext context, AsyncCallback callback, object state)
 		{
-			var sbName = ConfigurationName.Get(context);
+			var configurationName = ConfigurationName.Get(context);
 			var subsName = Name.Get(context);
 			var topName = Topic.Get(context);
-			var s = new ShareSecretString(sbName);
-			var token = TokenProvider.CreateSharedSecretTokenProvider(s.IssuerName, s.IssuerSecret);
+			var secret = new ShareSecretString(configurationName);
+			var token = TokenProvider.CreateSharedSecretTokenProvider(secret.IssuerName, secret.IssuerSecret);
 			var addr = ServiceBusEnvironment.CreateServiceUri("sb", Namespace.Get(context), string.Empty);
-			// topAddr is computed but never read.
-			var topAddr = ServiceBusEnvironment.CreateServiceUri("sb", Namespace.Get(context), Topic.Get(context)).AbsoluteUri.Trim(new char[] { '/' });
 			var nmClient = new NamespaceManager(addr, token);
 
-			var sd = new SubscriptionDescription(topName, subsName)
+			var description = new SubscriptionDescription(topName, subsName)
 			{
 				EnableBatchedOperations = EnableBatchedOperations,
 				EnableDeadLetteringOnFilterEvaluationExceptions = EnableDeadLetteringOnFilterEvaluationExceptions,
@@ -184,9 +182,9 @@ namespace WelvaLix.Activities.Azure.Messaging
 
 					// The filter becomes the subscription's initial rule. A null or invalid SQL
 					// expression fails here or on the server.
-					var rd = new RuleDescription(new SqlFilter(Filter.Get(context)));
-					if (Action != null && Action.Expression != null) rd.Action = new SqlRuleAction(Action.Get(context));
-					return nmClient.BeginCreateSubscription(sd, rd, callback, state);
+					var rule = new RuleDescription(new SqlFilter(Filter.Get(context)));
+					if (Action != null && Action.Expression != null) rule.Action = new SqlRuleAction(Action.Get(context));
+					return nmClient.BeginCreateSubscription(description, rule, callback, state);
 				}
 				else // reuse
 				{
@@ -201,20 +199,20 @@ namespace WelvaLix.Activities.Azure.Messaging
 			{
 				context.UserState = new SubscriberStateInfo() { NamespaceClient = nmClient, SubscriptionExists = false };
 
-				var rd = new RuleDescription(new SqlFilter(Filter.Get(context)));
-				if (Action != null && Action.Expression != null) rd.Action = new SqlRuleAction(Action.Get(context));
-				return nmClient.BeginCreateSubscription(sd, rd, callback, state);
+				var rule = new RuleDescription(new SqlFilter(Filter.Get(context)));
+				if (Action != null && Action.Expression != null) rule.Action = new SqlRuleAction(Action.Get(context));
+				return nmClient.BeginCreateSubscription(description, rule, callback, state);
 			}
 		}
 
 		protected override SubscriptionDescription EndExecute(AsyncCodeActivityContext context, IAsyncResult result)
 		{
-			var ss = (SubscriberStateInfo)context.UserState;
+			var stateInfo = (SubscriberStateInfo)context.UserState;
 			// The End call has to pair with the Begin call that was started, so the flag chooses
 			// between EndGetSubscription and EndCreateSubscription.
-			if (ss.SubscriptionExists) return ss.NamespaceClient.EndGetSubscription(result);
+			if (stateInfo.SubscriptionExists) return stateInfo.NamespaceClient.EndGetSubscription(result);
 
-			return ss.NamespaceClient.EndCreateSubscription(result);
+			return stateInfo.NamespaceClient.EndCreateSubscription(result);
 		}
 
 		/// <summary>Not supported</summary>

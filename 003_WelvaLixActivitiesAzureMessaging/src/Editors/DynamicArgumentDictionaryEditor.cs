@@ -50,10 +50,10 @@ namespace WelvaLix.Activities.Azure.Messaging.Editors
             ModelItem owner = (ModelItem)converter.Convert(propertyValue.ParentProperty, typeof(ModelItem), false, null);
 
             ModelItem activity = (ModelItem)converter.Convert(propertyValue.ParentProperty, typeof(ModelItem), true, null);
-            var imiType = Type.GetType("System.Activities.Presentation.Model.IModelTreeItem, System.Activities.Presentation, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35");
+            var modelTreeItemType = Type.GetType("System.Activities.Presentation.Model.IModelTreeItem, System.Activities.Presentation, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35");
             // The editing context is reached through non-public designer members, so each lookup
             // here depends on internal member names staying the same.
-            var modelTreeManager = (ModelTreeManager)imiType.GetProperties().FirstOrDefault(e => e.Name == "ModelTreeManager").GetValue(owner, null);
+            var modelTreeManager = (ModelTreeManager)modelTreeItemType.GetProperties().FirstOrDefault(e => e.Name == "ModelTreeManager").GetValue(owner, null);
             var context = (EditingContext)typeof(ModelTreeManager).GetProperties(BindingFlags.NonPublic | BindingFlags.Instance).FirstOrDefault(e => e.Name == "Context").GetValue(modelTreeManager, null);
 
             // The dialog edits the model dictionary directly, so changes are recorded in the

@@ -32,10 +32,10 @@ namespace WelvaLix.Activities.Azure.Messaging.Editors
         {
             
             // Throws if the value is not an InArgument<XElement> holding a VisualBasicValue.
-            string lhsText = (((propertyValue.Value as InArgument<XElement>).Expression as VisualBasicValue<XElement>).ExpressionText);
+            string text = (((propertyValue.Value as InArgument<XElement>).Expression as VisualBasicValue<XElement>).ExpressionText);
 
 
-            MessageBox.Show(lhsText);
+            MessageBox.Show(text);
 
             (propertyValue.Value as InArgument<XElement>).Expression = new VisualBasicValue<XElement>("<abc>Hello world</abc>");
         }
