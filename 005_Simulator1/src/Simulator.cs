@@ -23,9 +23,9 @@ namespace Simulator1
                 Identifier = description.TargetNamespace,
                 Metadata = description
             };
-            MetadataSet metadata = new MetadataSet((IEnumerable<MetadataSection>) new List<MetadataSection> { section });
+            MetadataSet metadata = new MetadataSet(new List<MetadataSection> { section });
             if (metadata == null)
-                throw new Exception(string.Format("Cannot read metadaset"));
+                throw new Exception("Cannot read metadaset");
             WsdlImporter importer = new WsdlImporter(metadata);
             return importer;
         }
@@ -54,7 +54,7 @@ namespace Simulator1
                     metadata = new MetadataSet(new List<MetadataSection> { section });
                 }
                 else
-                    throw new Exception(string.Format("File doesn't exist"));
+                    throw new Exception("File doesn't exist");
             }
             else
             {
@@ -90,7 +90,7 @@ namespace Simulator1
                     metadata = client.GetMetadata(address, mode);
                 }
                 else
-                    throw new Exception(string.Format("Not supported binding for metadata exchange"));
+                    throw new Exception("Not supported binding for metadata exchange");
             }
             if (metadata != null)
             {
@@ -98,7 +98,7 @@ namespace Simulator1
                 return importer;
             }
             else
-                throw new Exception(string.Format("Cannot read metadaset"));
+                throw new Exception("Cannot read metadaset");
         }
     }
 
@@ -142,7 +142,7 @@ namespace Simulator1
         [STAThread]
         static void Main()
         {
-            ServiceHost sh = null;
+            ServiceHost host = null;
             try
             {
                 Application.EnableVisualStyles();
@@ -152,11 +152,11 @@ namespace Simulator1
                 {
                     // If the host cannot open, the error is shown and the form still runs, but
                     // only as a sender without the Pub/Sub receiver.
-                    sh = new ServiceHost(typeof(Subscriber));
+                    host = new ServiceHost(typeof(Subscriber));
                     // The form is registered as a host extension so that Subscriber instances can
                     // reach it. Form1 must therefore implement IExtension<ServiceHostBase>.
-                    sh.Extensions.Add(form);
-                    sh.Open();
+                    host.Extensions.Add(form);
+                    host.Open();
                     form.ExistSimulatorHost = true;
                 }
                 catch (Exception er)
@@ -172,10 +172,10 @@ namespace Simulator1
                 // A faulted host can only be aborted, because Close on it throws. An opened host
                 // is closed gracefully. Any other state, or a host that never got created, is left
                 // alone.
-                if (sh != null && sh.State == CommunicationState.Faulted) 
-                    sh.Abort();
-                else if (sh != null && sh.State == CommunicationState.Opened) 
-                    sh.Close();
+                if (host != null && host.State == CommunicationState.Faulted) 
+                    host.Abort();
+                else if (host != null && host.State == CommunicationState.Opened) 
+                    host.Close();
             }
         }
     }
