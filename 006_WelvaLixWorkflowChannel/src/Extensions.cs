@@ -20,25 +20,24 @@ namespace WelvaLix.WorkflowChannel
         }
 
         // 必须使用这个方法，直接追加URI不行
-        public static Uri AppendPathToUri(Uri uri, string relativeOrAbslouteUri, string sep)
+        public static Uri AppendPathToUri(Uri uri, string relativeOrAbsoluteUri, string sep)
         {
-            Uri tmp;
+            Uri absoluteUri;
             // if you create the functionality of 
             // returning BlockBlobs directly from BlobContainers, 
             // whereby one would pass just the blob name (like “completereplay.wmv”) in the Create function, 
             // and it would automatically resolve it to the full address (“https://[account-name.].../completereplay.wmv”). 
             // This would otherwise require string concatenation before the Create call.
             // http://social.msdn.microsoft.com/Forums/en-US/windowsazureconduct/thread/13b3408c-f6f0-4b0d-9061-74f621bb6ed9
-            if (Uri.TryCreate(relativeOrAbslouteUri, UriKind.Absolute, out tmp) && (tmp.Scheme == "http" || tmp.Scheme == "https")) {
+            if (Uri.TryCreate(relativeOrAbsoluteUri, UriKind.Absolute, out absoluteUri) && (absoluteUri.Scheme == "http" || absoluteUri.Scheme == "https")) {
                 // An absolute URL under this account is returned unchanged, keeping any query it
                 // carries.
-                if (uri.IsBaseOf(tmp)) {
+                if (uri.IsBaseOf(absoluteUri)) {
                     // If the relative URI we get is the absolute URL of the same storage account, return it as is
-                    return tmp;
+                    return absoluteUri;
                 } else {
                     // If the relative URI we get is the absolute URL of a different storage account, then use its path
-                    Uri tmp3 = new Uri(relativeOrAbslouteUri);
-                    return new Uri(uri, tmp3.AbsolutePath);
+                    return new Uri(uri, absoluteUri.AbsolutePath);
                 }
             } else {
                 UriBuilder separatedUriBuilder = new UriBuilder(uri);
@@ -46,14 +45,12 @@ namespace WelvaLix.WorkflowChannel
                 // Adds the separator only when the base path lacks it, so "c/b" on base path "/"
                 // becomes "/c/b".
                 if (separatedUriBuilder.Path.EndsWith(sep)) {
-                    relativeEscapedUri = relativeOrAbslouteUri;
+                    relativeEscapedUri = relativeOrAbsoluteUri;
                 } else {
-                    relativeEscapedUri = sep + relativeOrAbslouteUri;
+                    relativeEscapedUri = sep + relativeOrAbsoluteUri;
                 }
 
-                string tmp2 = Uri.EscapeUriString(relativeEscapedUri);
-
-                separatedUriBuilder.Path = separatedUriBuilder.Path + tmp2;
+                separatedUriBuilder.Path = separatedUriBuilder.Path + Uri.EscapeUriString(relativeEscapedUri);
 
                 return separatedUriBuilder.Uri;
             }

@@ -35,7 +35,7 @@ namespace WelvaLix.WorkflowChannel
             Resource resource = new Resource();
             NameValueCollection md = null;
             var location = string.Empty;
-            var xaml_location = string.Empty;
+            var xamlLocation = string.Empty;
             // Both the container and the blob name are needed to build a blob address; either
             // being null or empty fails before any storage call.
             if (string.IsNullOrEmpty(container) || string.IsNullOrEmpty(name)) {
@@ -89,16 +89,16 @@ namespace WelvaLix.WorkflowChannel
 
                     if (bIsText) {
                         // Get resource from the container of this app
-                        var frame_resource = blob.DownloadText().TrimStart();
+                        var text = blob.DownloadText().TrimStart();
                         // check if it's a pointer to another storage account, more precisely other XAML
-                        if (blob.Properties.ContentType == "text/plain" && (frame_resource.StartsWith("https://") || frame_resource.StartsWith("~/")))
+                        if (blob.Properties.ContentType == "text/plain" && (text.StartsWith("https://") || text.StartsWith("~/")))
                         {
-                            xaml_location = frame_resource;
+                            xamlLocation = text;
                             // Metadata is taken from the pointer blob before the blob variable is
                             // replaced with the target.
                             md = blob.Metadata.ToNameValueCollection();
-                            blob = frame_resource.StartsWith("~/") ? 
-                                client.GetBlockBlobReference(frame_resource.Replace("~/", "")) : new CloudBlockBlob(new Uri(frame_resource));
+                            blob = text.StartsWith("~/") ? 
+                                client.GetBlockBlobReference(text.Replace("~/", "")) : new CloudBlockBlob(new Uri(text));
                             resource.Body                   = blob.DownloadText();
                             resource.Via                    = blob.Uri;
                             if (md.AllKeys.Contains(WfHelper.MetadataLocation) && ! string.IsNullOrEmpty(md[WfHelper.MetadataLocation]))
@@ -112,13 +112,13 @@ namespace WelvaLix.WorkflowChannel
                                 }
                                 else if (location.StartsWith("https://") || location.StartsWith("~/"))
                                 {
-                                    var blo1 = location.StartsWith("~/") ? 
+                                    var metadataBlob = location.StartsWith("~/") ? 
                                         client.GetBlockBlobReference(location.Replace("~/", "")) : new CloudBlockBlob(new Uri(location));
                                     
                                     // Metadata of a blob reference is empty until its attributes
                                     // are fetched.
-                                    blo1.FetchAttributes();
-                                    md = blo1.Metadata.ToNameValueCollection();
+                                    metadataBlob.FetchAttributes();
+                                    md = metadataBlob.Metadata.ToNameValueCollection();
                                 }
                                 else if (string.Compare(location, "user", true) == 0 && !string.IsNullOrEmpty(metadataName))
                                 {
@@ -126,31 +126,31 @@ namespace WelvaLix.WorkflowChannel
                                     location = metadataName;
                                     // For "user", metadataName must be a full URL; a relative text
                                     // makes the Uri constructor throw.
-                                    var blo1 = new CloudBlockBlob(new Uri(metadataName));
-                                    blo1.FetchAttributes();
-                                    md = blo1.Metadata.ToNameValueCollection();
+                                    var metadataBlob = new CloudBlockBlob(new Uri(metadataName));
+                                    metadataBlob.FetchAttributes();
+                                    md = metadataBlob.Metadata.ToNameValueCollection();
                                 }
                             }
                         } else {
-                            resource.Body = frame_resource;
+                            resource.Body = text;
                             md = blob.Metadata.ToNameValueCollection();
                             if (md.AllKeys.Contains(WfHelper.MetadataLocation) && !string.IsNullOrEmpty(md[WfHelper.MetadataLocation]))
                             {
                                 location = md[WfHelper.MetadataLocation].Trim();
                                 if (location.StartsWith("https://") || location.StartsWith("~/"))
                                 {
-                                    var blo1 = location.StartsWith("~/") ?
+                                    var metadataBlob = location.StartsWith("~/") ?
                                         client.GetBlockBlobReference(location.Replace("~/", "")) : new CloudBlockBlob(new Uri(location));
-                                    blo1.FetchAttributes();
-                                    md = blo1.Metadata.ToNameValueCollection();
+                                    metadataBlob.FetchAttributes();
+                                    md = metadataBlob.Metadata.ToNameValueCollection();
                                 }
                                 else if (string.Compare(location, "user", true) == 0 && !string.IsNullOrEmpty(metadataName))
                                 {
                                     //  这里的metadataName必须是完整URL
                                     location = metadataName;
-                                    var blo1 = new CloudBlockBlob(new Uri(metadataName));
-                                    blo1.FetchAttributes();
-                                    md = blo1.Metadata.ToNameValueCollection();
+                                    var metadataBlob = new CloudBlockBlob(new Uri(metadataName));
+                                    metadataBlob.FetchAttributes();
+                                    md = metadataBlob.Metadata.ToNameValueCollection();
                                 }
                             }
                         }
@@ -175,7 +175,7 @@ namespace WelvaLix.WorkflowChannel
 
                 return resource;
             }
-            catch (Exception x)
+            catch (Exception exception)
             {
 				// Only the first three ';' parts are split, so AccountName is found only when it
 				// is among them; otherwise the message shows "?".
@@ -185,18 +185,18 @@ namespace WelvaLix.WorkflowChannel
 					.ToDictionary(keyvalue => keyvalue[0].Trim(), keyvalue => keyvalue[1].Trim());
                 string accountName      = props.ContainsKey("AccountName") ? props["AccountName"] : "?";
                 // 如果指定了XAML路径，或者config文件路径，则指出都有哪些
-                if (! string.IsNullOrEmpty(xaml_location) || !string.IsNullOrEmpty(location))
+                if (! string.IsNullOrEmpty(xamlLocation) || !string.IsNullOrEmpty(location))
                 {
                     //  这里要排除url中带的token。
-                    xaml_location   = Regex.Split(xaml_location, "&sig=")[0];
+                    xamlLocation   = Regex.Split(xamlLocation, "&sig=")[0];
                     location        = Regex.Split(location, "&sig=")[0];
                     throw new Exception(string.Format(
                      "GetResource failed for [name={0}, container={1}, storage={2}, xamlLoc={3}, metadataLoc={4}]. Reason = {5}",
-                     name, container, accountName, xaml_location, location, x.Message));
+                     name, container, accountName, xamlLocation, location, exception.Message));
                 }
                 // Every failure is rethrown as a plain Exception carrying only the inner message;
                 // the original exception and its type are lost.
-                throw new Exception(string.Format("GetResource name={0}, container={1} from storage={2} failed. Reason = {3}", name, container, accountName, x.Message));
+                throw new Exception(string.Format("GetResource name={0}, container={1} from storage={2} failed. Reason = {3}", name, container, accountName, exception.Message));
             }
         }
 

@@ -19,7 +19,7 @@ namespace WelvaLix.WorkflowChannel
         {
             System.Activities.Tracking.TrackingProfile profile = null;
 
-            TrackingSection trackingSection = (System.ServiceModel.Activities.Tracking.Configuration.TrackingSection)System.Configuration.ConfigurationManager.GetSection("system.serviceModel/tracking");
+            TrackingSection trackingSection = (TrackingSection)System.Configuration.ConfigurationManager.GetSection("system.serviceModel/tracking");
             // With no tracking section, only the built-in names are tried, and this path can
             // return null, unlike the later path, which always returns a profile.
             if (trackingSection == null)

@@ -31,9 +31,9 @@ namespace WelvaLix.WorkflowChannel
 
         public static WorkflowApplication CreateWorkflowApplication(Message message, string repositorySettingName, TrackingParticipant trackingParticipent)
         {
-            var mFaultHandler = PreProcessing(message, repositorySettingName, trackingParticipent);
-            string name = mFaultHandler.name;
-            var wfApp = new WorkflowApplication(mFaultHandler.activity, mFaultHandler.inputs);
+            var preprocessed = PreProcessing(message, repositorySettingName, trackingParticipent);
+            string name = preprocessed.name;
+            var wfApp = new WorkflowApplication(preprocessed.activity, preprocessed.inputs);
             
             if (trackingParticipent != null && trackingParticipent.TrackingProfile != null)
             {
@@ -48,8 +48,8 @@ namespace WelvaLix.WorkflowChannel
                     var ticketId = GetTicketId(message);
                     if (!String.IsNullOrEmpty(ticketId))
                     {
-                        if (workflowInstanceQuery.QueryAnnotations.ContainsKey("__ticketID")) workflowInstanceQuery.QueryAnnotations["__ticketID"] = ticketId.ToString();
-                        else workflowInstanceQuery.QueryAnnotations.Add("__ticketID", ticketId.ToString());
+                        if (workflowInstanceQuery.QueryAnnotations.ContainsKey("__ticketID")) workflowInstanceQuery.QueryAnnotations["__ticketID"] = ticketId;
+                        else workflowInstanceQuery.QueryAnnotations.Add("__ticketID", ticketId);
                     }
                 }
             }
@@ -88,18 +88,18 @@ namespace WelvaLix.WorkflowChannel
 
         public static Message EndRun(IAsyncResult result)
         {
-            ManualResetEvent wfc = new ManualResetEvent(false);
+            ManualResetEvent completed = new ManualResetEvent(false);
             Message message = null;
-            var Flags = BindingFlags.NonPublic | BindingFlags.Instance;
+            var flags = BindingFlags.NonPublic | BindingFlags.Instance;
 
-            Type runAsyncResultType = typeof(WorkflowApplication).GetNestedType("RunAsyncResult", Flags);
+            Type runAsyncResultType = typeof(WorkflowApplication).GetNestedType("RunAsyncResult", flags);
             
-            var wfa = runAsyncResultType.BaseType.GetProperty("Instance", Flags).GetValue(result, null) as WorkflowApplication;
+            var wfa = runAsyncResultType.BaseType.GetProperty("Instance", flags).GetValue(result, null) as WorkflowApplication;
 
-            object ProxyRpc = result.AsyncState.GetType().GetField("Rpc", Flags).GetValue(result.AsyncState);
+            object proxyRpc = result.AsyncState.GetType().GetField("Rpc", flags).GetValue(result.AsyncState);
 
-            FieldInfo ProxyRpcRequest = Type.GetType("System.ServiceModel.Dispatcher.ProxyRpc, System.ServiceModel, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089").GetField("Request", Flags);
-            var request = ProxyRpcRequest.GetValue(ProxyRpc) as Message;
+            FieldInfo proxyRpcRequest = Type.GetType("System.ServiceModel.Dispatcher.ProxyRpc, System.ServiceModel, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089").GetField("Request", flags);
+            var request = proxyRpcRequest.GetValue(proxyRpc) as Message;
             
             wfa.Completed = (e) =>
             {
@@ -139,19 +139,19 @@ namespace WelvaLix.WorkflowChannel
                 }
                 else return;
 
-                wfc.Set();
+                completed.Set();
             };
 
             wfa.EndRun(result);
 
-            wfc.WaitOne(10000);
+            completed.WaitOne(10000);
             return message;
         }
 
         public static Message Run(WorkflowApplication wfa, TimeSpan timeout, Message request)
         {
 
-            ManualResetEvent wfc = new ManualResetEvent(false);
+            ManualResetEvent completed = new ManualResetEvent(false);
             Message message = null;
 
             wfa.Completed = (e) =>
@@ -179,25 +179,25 @@ namespace WelvaLix.WorkflowChannel
                 }
                 else return;
 
-                wfc.Set();
+                completed.Set();
             };
 
             wfa.Run(timeout);
 
-            if (!wfc.WaitOne(timeout == TimeSpan.MaxValue ? Timeout.InfiniteTimeSpan : timeout))
+            if (!completed.WaitOne(timeout == TimeSpan.MaxValue ? Timeout.InfiniteTimeSpan : timeout))
                 throw new TimeoutException(string.Format("[{0}] The workflow has not completed within {1}", wfa.Id, timeout));
             return message;
         }
 
         public static Message WorkflowInvoker(Message message, string repositorySettingName, TimeSpan timeout, TrackingParticipant trackingParticipent)
         {
-            var mFaultHandler = PreProcessing(message, repositorySettingName, trackingParticipent);
-            string name = mFaultHandler.name;
-            var wfa = new WorkflowInvoker(mFaultHandler.activity);
+            var preprocessed = PreProcessing(message, repositorySettingName, trackingParticipent);
+            string name = preprocessed.name;
+            var invoker = new WorkflowInvoker(preprocessed.activity);
 
             if (trackingParticipent != null && trackingParticipent.TrackingProfile != null)
             {
-                wfa.Extensions.Add(trackingParticipent);
+                invoker.Extensions.Add(trackingParticipent);
 
                 var workflowInstanceQuery = trackingParticipent.TrackingProfile.Queries.FirstOrDefault(q => q.GetType() == typeof(WorkflowInstanceQuery));
                 if (workflowInstanceQuery != null)
@@ -208,13 +208,13 @@ namespace WelvaLix.WorkflowChannel
                     var ticketId = GetTicketId(message);
                     if (!String.IsNullOrEmpty(ticketId))
                     {
-                        if (workflowInstanceQuery.QueryAnnotations.ContainsKey("__ticketID")) workflowInstanceQuery.QueryAnnotations["__ticketID"] = ticketId.ToString();
-                        else workflowInstanceQuery.QueryAnnotations.Add("__ticketID", ticketId.ToString());
+                        if (workflowInstanceQuery.QueryAnnotations.ContainsKey("__ticketID")) workflowInstanceQuery.QueryAnnotations["__ticketID"] = ticketId;
+                        else workflowInstanceQuery.QueryAnnotations.Add("__ticketID", ticketId);
                     }
                 }
             }
 
-            var result = wfa.Invoke(mFaultHandler.inputs, timeout);
+            var result = invoker.Invoke(preprocessed.inputs, timeout);
 
             Trace.TraceInformation("WorkflowInvoker '{0}' has been completed", name);
 
@@ -283,16 +283,16 @@ namespace WelvaLix.WorkflowChannel
                 throw new Exception("The uri.query is empty");
 
             string[] list = query.Split(new char[] { ';', '&' }, StringSplitOptions.RemoveEmptyEntries);
-            var kv = list.Select(x => x.Split(new char[] { '=' }, 2)).Where(i => {
+            var parameters = list.Select(x => x.Split(new char[] { '=' }, 2)).Where(i => {
                 if (i.Count() == 2 && !String.IsNullOrEmpty(i[0]) && !String.IsNullOrEmpty(i[1]))
                     return true;
                 else
                     throw new Exception(String.Format("The uri.query '{0}' is wrong", query));
             }).ToDictionary(i => i[0].ToLower(), i => i[1].Trim());
 
-            kv.Add("__fullQuery__", query);
+            parameters.Add("__fullQuery__", query);
 
-            return kv;
+            return parameters;
         }
 
         private static dynamic PreProcessing(Message message, string repositorySettingName, TrackingParticipant trackingParticipent)
@@ -338,11 +338,11 @@ namespace WelvaLix.WorkflowChannel
                         usernameToken = message.Properties.Security.IncomingSupportingTokens.FirstOrDefault(t => t.SecurityToken is UserNameSecurityToken);
                     if (usernameToken != null)
                     {
-                        var sToken = usernameToken.SecurityToken as UserNameSecurityToken;
+                        var userNameToken = usernameToken.SecurityToken as UserNameSecurityToken;
                         // "*" takes any user name or any password.
-                        if (sToken == null ||
-                            (requiredUsername != "*" && sToken.UserName != requiredUsername) ||
-                            (requiredPassword != "*" && sToken.Password != requiredPassword)
+                        if (userNameToken == null ||
+                            (requiredUsername != "*" && userNameToken.UserName != requiredUsername) ||
+                            (requiredPassword != "*" && userNameToken.Password != requiredPassword)
                             )
                         {
                             throw new SecurityTokenException("Unknown Username or Incorrect Password");
@@ -357,9 +357,9 @@ namespace WelvaLix.WorkflowChannel
             }
 
             Activity activity = null;
-            using (var xamlStm = new MemoryStream(Encoding.UTF8.GetBytes(resource.Body)))
+            using (var xamlStream = new MemoryStream(Encoding.UTF8.GetBytes(resource.Body)))
             {
-                activity = ActivityXamlServices.Load(xamlStm);
+                activity = ActivityXamlServices.Load(xamlStream);
             }
 
             if (activity == null)
@@ -392,11 +392,11 @@ namespace WelvaLix.WorkflowChannel
 
         private static string GetTicketId(Message message)
         {
-            int index1 = message.Headers.FindHeader("___Ticket", String.Empty);
-            if (index1 < 0)
+            int index = message.Headers.FindHeader("___Ticket", String.Empty);
+            if (index < 0)
                 return null;
 
-            var node = XElement.Load(message.Headers.GetReaderAtHeader(index1).ReadSubtree());
+            var node = XElement.Load(message.Headers.GetReaderAtHeader(index).ReadSubtree());
             if (node == null)
                 return null;
 

@@ -25,10 +25,9 @@ namespace WelvaLix.WorkflowChannel
                 // Only the simple name before the first comma is used as the blob name, so
                 // version, culture and public key token are ignored and any version of the
                 // assembly matches.
-                var asmname = args.Name.Split(new[] { ',' })[0].Trim();
+                var assemblyName = args.Name.Split(new[] { ',' })[0].Trim();
                 try {
-                    string nfo = "ResolveInternalAssembly: Resolving = '{0}'";
-                    Trace.TraceInformation(nfo, args.Name);
+                    Trace.TraceInformation("ResolveInternalAssembly: Resolving = '{0}'", args.Name);
                     // The element's own container setting wins; otherwise app settings or role
                     // configuration are read, and "assemblies" is used when neither has the key.
                     string containerName = ContainerNameForAssemblies;
@@ -38,21 +37,20 @@ namespace WelvaLix.WorkflowChannel
                     if (!string.IsNullOrEmpty(containerName)) {
                         // The false flag asks for binary content, so Body holds the raw bytes of
                         // the blob.
-                        var rsc = RuntimeRepository.GetResource(RepositorySettingName, containerName, asmname, false);
+                        var resource = RuntimeRepository.GetResource(RepositorySettingName, containerName, assemblyName, false);
                         //  使用动态变量获取的值，参考： http://msdn.microsoft.com/zh-cn/library/system.reflection.assembly.load(v=vs.110).aspx
-                        if (rsc.Body != null) {
+                        if (resource.Body != null) {
                             // Loading from bytes gives the assembly no load location, so it lives
                             // in a separate load context from assemblies loaded from disk.
-                            return Assembly.Load(rsc.Body);
+                            return Assembly.Load(resource.Body);
                         }
                     }
                 }
                 catch (Exception ex)
                 {
-                    string nfo = "ResolveInternalAssembly name = '{0}' failed. Error = {1}";
                     // Failures are only traced; returning null lets the runtime try other handlers
                     // or raise its own load error.
-                    Trace.TraceInformation(nfo, asmname, ex.Message);
+                    Trace.TraceInformation("ResolveInternalAssembly name = '{0}' failed. Error = {1}", assemblyName, ex.Message);
                 }
                 return null;
             };
@@ -64,9 +62,9 @@ namespace WelvaLix.WorkflowChannel
         /// </summary>
         protected override BindingElement CreateBindingElement()
         {
-            var rsc = new WorkflowTransportBindingElement();
-            ApplyConfiguration(rsc);
-            return rsc;
+            var element = new WorkflowTransportBindingElement();
+            ApplyConfiguration(element);
+            return element;
         }
 
         public override void ApplyConfiguration(BindingElement bindingElement)
@@ -74,28 +72,28 @@ namespace WelvaLix.WorkflowChannel
             base.ApplyConfiguration(bindingElement);
             // The cast throws InvalidCastException if WCF hands in a binding element of another
             // type.
-            var msTransportBindingElement = (WorkflowTransportBindingElement)bindingElement;
-            msTransportBindingElement.RepositorySettingName     = RepositorySettingName;
-            msTransportBindingElement.TrackingProfileName       = TrackingProfileName;
-            msTransportBindingElement.ContainerNameForAssemblies = ContainerNameForAssemblies;
+            var element = (WorkflowTransportBindingElement)bindingElement;
+            element.RepositorySettingName     = RepositorySettingName;
+            element.TrackingProfileName       = TrackingProfileName;
+            element.ContainerNameForAssemblies = ContainerNameForAssemblies;
         }
 
         public override void CopyFrom(ServiceModelExtensionElement from)
         {
             base.CopyFrom(from);
-            var msTransport = (WorkflowTransportElement)from;
-            RepositorySettingName       = msTransport.RepositorySettingName;
-            TrackingProfileName         = msTransport.TrackingProfileName;
-            ContainerNameForAssemblies  = msTransport.ContainerNameForAssemblies;
+            var element = (WorkflowTransportElement)from;
+            RepositorySettingName       = element.RepositorySettingName;
+            TrackingProfileName         = element.TrackingProfileName;
+            ContainerNameForAssemblies  = element.ContainerNameForAssemblies;
         }
 
         protected override void InitializeFrom(BindingElement bindingElement)
         {
             base.InitializeFrom(bindingElement);
-            var msTransport = (WorkflowTransportBindingElement)bindingElement;
-            RepositorySettingName       = msTransport.RepositorySettingName;
-            TrackingProfileName         = msTransport.TrackingProfileName;
-            ContainerNameForAssemblies  = msTransport.ContainerNameForAssemblies;
+            var element = (WorkflowTransportBindingElement)bindingElement;
+            RepositorySettingName       = element.RepositorySettingName;
+            TrackingProfileName         = element.TrackingProfileName;
+            ContainerNameForAssemblies  = element.ContainerNameForAssemblies;
         }
 
         /// <summary>
