@@ -152,10 +152,10 @@ namespace WelvaLix.Activities.Azure.Messaging
 
 		protected override IAsyncResult BeginExecute(AsyncCodeActivityContext context, AsyncCallback callback, object state)
 		{
-			var configurationName = ConfigurationName.Get(context);
+			var sbName = ConfigurationName.Get(context);
 			var subsName = Name.Get(context);
 			var topName = Topic.Get(context);
-			var secret = new ShareSecretString(configurationName);
+			var secret = new ShareSecretString(sbName);
 			var token = TokenProvider.CreateSharedSecretTokenProvider(secret.IssuerName, secret.IssuerSecret);
 			var addr = ServiceBusEnvironment.CreateServiceUri("sb", Namespace.Get(context), string.Empty);
 			var nmClient = new NamespaceManager(addr, token);
